@@ -81,7 +81,7 @@ namespace CalmeVik.Linux
             recentPanel.Children.Add(clear);
         }
 
-        private static Button Btn(string text, bool main)
+        private static Button Btn(string text, bool main = false)
         {
             var b = new Button
             {
@@ -98,7 +98,7 @@ namespace CalmeVik.Linux
             return b;
         }
 
-        private static TextBlock Label(string t, double w)
+        private static TextBlock Label(string t, double w = 0)
         {
             var l = new TextBlock { Text = t, VerticalAlignment = VerticalAlignment.Center, Foreground = Pal.B(Pal.BarText) };
             // A width of zero or less leaves the label sized to its text.
@@ -132,7 +132,7 @@ namespace CalmeVik.Linux
         {
             // Only whole percentages from 80 to 250 are honoured; "авто", text that won't parse or
             // an out-of-range number all fall back to the screen-based value.
-            Pal.UiK = int.TryParse(PdfEditor.Cfg.Get("РазмерИнтерфейса", "авто"), out int K) && K >= 80 && K <= 250
+            Pal.UiK = PdfEditor.App.UiK = int.TryParse(PdfEditor.Cfg.Get("РазмерИнтерфейса", "авто"), out int K) && K >= 80 && K <= 250
                 ? K / 100.0 : AutoUiK();
             scaled.LayoutTransform = new ScaleTransform(Pal.UiK, Pal.UiK);
             if (cur != null) Relayout();

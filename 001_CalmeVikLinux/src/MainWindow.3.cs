@@ -49,7 +49,7 @@ internal sealed partial class MainWindow : Window
         if (!await Dialogs.Form(this, "Разделить PDF", pnl, "Разделить…", () =>
             {
                 if (byN.IsChecked == true) { if (!int.TryParse(n.Text, out int v) || v < 1) { n.Focus(); return "Укажите число страниц в части"; } PdfEditor.Cfg.Set("РазделитьN", n.Text.Trim()); }
-                else if (byR.IsChecked == true) { groups = Splitter.ParseGroups(ranges.Text ?? "", count, out var err); if (groups == null) { ranges.Focus(); return err; } }
+                else if (byR.IsChecked == true) { groups = PdfEditor.PdfSplit.ParseGroups(ranges.Text ?? "", count, out var err); if (groups == null) { ranges.Focus(); return err; } }
                 else { double.TryParse((mb.Text ?? "").Replace(",", "."), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double m); limit = m < 0.05 ? 0 : (long)(m * 1024 * 1024); PdfEditor.Cfg.Set("РазделитьМБ", mb.Text.Trim()); }
                 return null;
             }))
@@ -74,7 +74,7 @@ internal sealed partial class MainWindow : Window
         var modes = new RadioButton[3];
         var pnl = new StackPanel { Spacing = 6 };
         pnl.Children.Add(Dialogs.Caption($"«{cur.Name}» — сейчас {PdfEditor.Shrink.Size(data.Length)}. Сжимаются картинки и сканы внутри PDF — на них приходится почти весь вес. Текстовый PDF сильно меньше не станет.", false));
-        int stage = Math.Max(0, Math.Min(2, CI("", 1)));
+        int stage = Math.Max(0, Math.Min(2, CI("СжатиеСтупень", 1)));
         for (int m = 0; m < 3; m++)
         {
             modes[m] = new RadioButton { Content = PdfEditor.Shrink.Names[m], GroupName = "shrink", IsChecked = m == stage, FontWeight = FontWeight.SemiBold };

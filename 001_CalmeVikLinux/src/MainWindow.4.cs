@@ -196,10 +196,10 @@ sealed partial class MainWindow : Window
         var size = Combo(sizes, Math.Max(0, Array.IndexOf(sizes, PdfEditor.Cfg.Get("ЛинуксТекстРазмер", "12"))));
         var colors = new[] { "Чёрный", "Синий", "Красный" };
         var cols = new[] { System.Drawing.Color.Black, System.Drawing.Color.FromArgb(20, 60, 160), System.Drawing.Color.FromArgb(200, 32, 42) };
-        var color = Combo(colors, Math.Max(0, Math.Min(2, CI("", 0))));
+        var color = Combo(colors, Math.Max(0, Math.Min(2, CI("ЛинуксТекстЦвет", 0))));
         var fonts = new[] { "Как Arial (без засечек)", "Как Times New Roman (с засечками)", "Как Courier New (моноширинный)" };
         var fams = new[] { "Arial", "Times New Roman", "Courier New" };
-        var font = Combo(fonts, Math.Max(0, Math.Min(2, CI("", 0))));
+        var font = Combo(fonts, Math.Max(0, Math.Min(2, CI("ЛинуксТекстШрифт", 0))));
         var form = new StackPanel { Spacing = 6 };
         form.Children.Add(box);
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };

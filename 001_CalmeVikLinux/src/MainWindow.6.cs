@@ -52,7 +52,7 @@ internal sealed partial class MainWindow : Window
             thumb.Click += (_, _) => { fileChosen = f; loaded.Text = "Сохранённая подпись"; };
             thumbs.Children.Add(thumb);
         }
-        var width = new NumericUpDown { Minimum = 15, Maximum = 160, Value = CI("", 45), Increment = 5, Width = 140, FormatString = "0" };
+        var width = new NumericUpDown { Minimum = 15, Maximum = 160, Value = CI("ЛинуксПодписьШирина", 45), Increment = 5, Width = 140, FormatString = "0" };
         var keep = new CheckBox { Content = "Запомнить подпись для следующих документов", IsChecked = saved.Count == 0 };
         var stack = new StackPanel { Spacing = 6 };
         stack.Children.Add(Dialogs.Caption("Нарисуйте подпись мышью или пальцем:"));

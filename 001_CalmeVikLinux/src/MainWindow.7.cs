@@ -40,7 +40,7 @@ sealed partial class MainWindow : Window
             "Сама решит по листу (рекомендуется)",
             "Текстом — абзацы перетекают (договоры, письма)",
             "Как на листе — каждая строка на своём месте",
-        }, Math.Max(0, Math.Min(2, CI("", 0))));
+        }, Math.Max(0, Math.Min(2, CI("WordРаскладка", 0))));
         var tables = new CheckBox { Content = "Таблицы — таблицами Word", IsChecked = PdfEditor.Cfg.Get("WordТаблицы", "1") == "1" };
         var images = new CheckBox { Content = "Картинки, печати, подписи — на своих местах", IsChecked = PdfEditor.Cfg.Get("WordКартинки", "1") == "1" };
         var breaks = new CheckBox { Content = "Каждая страница PDF — с новой страницы", IsChecked = PdfEditor.Cfg.Get("WordРазрывы", "1") == "1" };

@@ -1,6 +1,7 @@
 // Окно просмотрщика на Avalonia под Linux.
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -66,8 +67,8 @@ internal sealed partial class MainWindow : Window
 
     public MainWindow(string[] args)
     {
-        markKind = Math.Max(0, Math.Min(2, CI("", 0)));
-        markColor = Math.Max(0, Math.Min(2, CI("", 0)));
+        markKind = Math.Max(0, Math.Min(2, CI("ЛинуксМаркерВид", 0)));
+        markColor = Math.Max(0, Math.Min(2, CI("ЛинуксМаркерЦвет", 0)));
         Pal.ApplyTheme();
         Title = "CalmeVik";
         Width = 1100; Height = 800; MinWidth = 640; MinHeight = 420;

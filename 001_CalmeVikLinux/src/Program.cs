@@ -127,7 +127,7 @@ static class Program
         => AppBuilder.Configure<CpdfApp>().UsePlatformDetect().LogToTrace();
 }
 
-sealed class CpdfApp : Application
+sealed class CpdfApp : Avalonia.Application
 {
     public override void Initialize()
     {

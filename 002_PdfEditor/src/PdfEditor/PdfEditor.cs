@@ -110,7 +110,7 @@ namespace PdfEditor {
             Marshal.Copy(src, 0, dp, src.Length);
             IntPtr doc;
             // Every PDFium call goes through Pdfium.Sync, since PDFium is not thread-safe.
-            lock (Pdfium.Sync) doc = Pf.FPDF_LoadMemDocument64(dp, (uint)src.Length, null);
+            lock (Pdfium.Sync) doc = Pdfium.FPDF_LoadMemDocument64(dp, (uint)src.Length, null);
             // This frees here because the try that frees later is not entered yet.
             if (doc == IntPtr.Zero) { Marshal.FreeHGlobal(dp); throw new Exception("файл не открылся для сжатия"); }
             try {
@@ -146,7 +146,7 @@ namespace PdfEditor {
                                     IntPtr o = Pf.FPDFPage_GetObject(page, i);
                                     if (Pf.FPDFPageObj_GetType(o) == Pf.IMAGE) Pf.FPDFPageObj_Transform(o, 1, 0, 0, 1, 0, 0);
                                 }
-                                Pf.FPDFPage_GenerateContent(page);
+                                Pdfium.FPDFPage_GenerateContent(page);
                             }
                         } finally { Pdfium.FPDF_ClosePage(page); }
                     }
@@ -154,7 +154,7 @@ namespace PdfEditor {
                 lock (Pdfium.Sync) res.Data = PdfDoc.SaveBytes(doc);
                 // сохранённый файл может держать объекты, на которые никто не ссылается, — их выкидываем
                 try { res.Data = PdfGc.Compact(res.Data); } catch { }
-            } finally { lock (Pdfium.Sync) Pf.FPDF_CloseDocument(doc); Marshal.FreeHGlobal(dp); }
+            } finally { lock (Pdfium.Sync) Pdfium.FPDF_CloseDocument(doc); Marshal.FreeHGlobal(dp); }
             // A result no smaller than the source is replaced by the source, unless grey
             // conversion changed images. With CPDF_DEBUG set, the rewritten file is kept for
             // inspection.
@@ -203,7 +203,7 @@ namespace PdfEditor {
             bool isGray = Pf.FPDFBitmap_GetFormat(bmp) == 1;
             byte[] jpg;
             using (Bitmap src = PdfDoc.FromFpdf(bmp, false)) {
-                Pf.FPDFBitmap_Destroy(bmp);
+                Pdfium.FPDFBitmap_Destroy(bmp);
                 // This is 24-bit, with no alpha, matching the transparency check above.
                 using (Bitmap re = new Bitmap(w, h, PixelFormat.Format24bppRgb)) {
                     using (Graphics g = Graphics.FromImage(re)) {
@@ -258,7 +258,7 @@ namespace PdfEditor {
                 return 1;
             };
             Pdfium.FileAccess fa = new Pdfium.FileAccess { FileLen = (uint)data.Length, GetBlock = rd, Param = IntPtr.Zero };
-            if (Pf.FPDFImageObj_LoadJpegFileInline(new[] { p }, 1, o, ref fa) == 0) throw new Exception("картинка не заменилась");
+            if (Pdfium.FPDFImageObj_LoadJpegFileInline(new[] { p }, 1, o, ref fa) == 0) throw new Exception("картинка не заменилась");
             // This keeps the delegate reachable until the native call has returned. Otherwise it
             // could be collected while PDFium still calls it.
             GC.KeepAlive(rd);

@@ -28,4 +28,6 @@ internal static class PdfSplit {
 		if (cur.Count > 0) parts.Add(cur.ToArray());
 		return parts;
 	}
+	/// Диапазоны частей «1–3; 4–7; 8–12»: части через точку с запятой; null и err — если написано не так.
+	public static List<(int, int)> ParseGroups(string text, int count, out string err) { throw new NotImplementedException("Document tools"); }
 }

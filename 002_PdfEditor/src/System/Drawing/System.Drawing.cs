@@ -358,6 +358,15 @@ namespace System.Drawing
             return bmp;
         }
 
+        /// <summary>Картинка в PNG — поток с начала, для показа в окне.</summary>
+        public Stream ToPngStream()
+        {
+            var ms = new MemoryStream();
+            Save(ms, ImageFormat.Png);
+            ms.Position = 0;
+            return ms;
+        }
+
         public void SetResolution(float x, float y)
         {
             // A single resolution serves both axes, so y is ignored.
