@@ -6,7 +6,6 @@ namespace PdfEditor
 {
     internal partial class PdfDoc
     {
-        public PageText GetText(int page) { throw new NotImplementedException("Text"); }
         public string AddText(int page, PointF pt, string text, float size, Color c, string family) { throw new NotImplementedException("Text"); }
         public List<PObj> LineAt(int page, RectangleF r) { throw new NotImplementedException("Text"); }
         public string LineText(int page, List<PObj> line) { throw new NotImplementedException("Text"); }

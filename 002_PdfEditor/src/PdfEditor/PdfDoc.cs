@@ -204,6 +204,36 @@ namespace PdfEditor
             }
         }
 
+        /// <summary>Текст листа: по символу, у каждого рамка в экранных пунктах (у вставленных PDFium пробелов и переводов строки — пустая).</summary>
+        public PageText GetText(int page)
+        {
+            IntPtr pg = Pdfium.FPDF_LoadPage(Doc, page);
+            if (pg == IntPtr.Zero) throw new Exception(Pdfium.ErrorText(6));
+            IntPtr tp = Pf.FPDFText_LoadPage(pg);
+            try
+            {
+                var map = Map(pg);
+                int n = tp == IntPtr.Zero ? 0 : Pf.FPDFText_CountChars(tp);
+                var chars = new char[Math.Max(0, n)];
+                var boxes = new RectangleF[chars.Length];
+                for (int i = 0; i < chars.Length; i++)
+                {
+                    uint u = Pf.FPDFText_GetUnicode(tp, i);
+                    chars[i] = u <= 0xFFFF ? (char)u : '\uFFFD';
+                    double l, r, b, t;
+                    if (Pf.FPDFText_GetCharBox(tp, i, out l, out r, out b, out t) != 0 && (r > l || t > b) && Pf.FPDFText_IsGenerated(tp, i) != 1)
+                        boxes[i] = map.DispRect(l, b, r, t);
+                }
+                var text = new string(chars);
+                return new PageText { Text = text, Box = boxes, Low = PageText.Norm(text) };
+            }
+            finally
+            {
+                if (tp != IntPtr.Zero) Pf.FPDFText_ClosePage(tp);
+                Pdfium.FPDF_ClosePage(pg);
+            }
+        }
+
         /// <summary>Соответствие экранных пунктов листа и его пространства PDF (CropBox и поворот).</summary>
         internal PageMap Map(int page)
         {
@@ -270,6 +300,12 @@ namespace PdfEditor
         [DllImport(L)] public static extern int FPDF_GetPageBoundingBox(IntPtr page, out FS_RECTF rect);
         [DllImport(L)] public static extern float FPDF_GetPageWidthF(IntPtr page);
         [DllImport(L)] public static extern float FPDF_GetPageHeightF(IntPtr page);
+        [DllImport(L)] public static extern IntPtr FPDFText_LoadPage(IntPtr page);
+        [DllImport(L)] public static extern void FPDFText_ClosePage(IntPtr tp);
+        [DllImport(L)] public static extern int FPDFText_CountChars(IntPtr tp);
+        [DllImport(L)] public static extern uint FPDFText_GetUnicode(IntPtr tp, int index);
+        [DllImport(L)] public static extern int FPDFText_IsGenerated(IntPtr tp, int index);
+        [DllImport(L)] public static extern int FPDFText_GetCharBox(IntPtr tp, int index, out double left, out double right, out double bottom, out double top);
 
         // для Shrink: картинки на листе
         public const int IMAGE = 3;                       // FPDF_PAGEOBJ_IMAGE
