@@ -16,6 +16,7 @@ internal sealed partial class MainWindow : Window
 {
     const double MinZoom = 0.1, MaxZoom = 8;
     readonly HashSet<int> stale = new();   // лист перерисовать ещё раз: правка пришла, пока он рисовался
+    PdfEditor.PdfDoc? shownDoc;            // чей лист в кэше: другая вкладка — кэш не годится
 
     /// <summary>Разложить листы текущей вкладки заново: размеры по масштабу, миниатюры.</summary>
     void Relayout()
@@ -28,6 +29,7 @@ internal sealed partial class MainWindow : Window
             double widest = pages.Max(p => p.Width) * PtToDip;
             if (avail > 0 && widest > 0) cur.Zoom = Math.Clamp((avail - 2 * Pad - 4) / widest, MinZoom, MaxZoom);
         }
+        if (!ReferenceEquals(shownDoc, doc)) { ClearView(); shownDoc = doc; }
         layoutGen++;
         pending.Clear(); thumbPending.Clear(); stale.Clear();
         // Старые картинки остаются до перерисовки: помечены устаревшими
@@ -103,9 +105,9 @@ internal sealed partial class MainWindow : Window
             int ph = Math.Clamp((int)Math.Round(size.Height * K * RenderScale), 1, 6000);
             pdf.Run(() => d.Render(page, pw, ph)).ContinueWith(task =>
             {
-                if (gen != layoutGen || !ReferenceEquals(d, doc)) { task.Result?.Dispose(); return; }
+                if (task.IsFaulted) { pending.Remove(page); PdfEditor.Log.Error("рисунок листа " + (page + 1), task.Exception?.InnerException); return; }
+                if (gen != layoutGen || !ReferenceEquals(d, doc)) { task.Result.Dispose(); return; }
                 pending.Remove(page);
-                if (task.IsFaulted) { PdfEditor.Log.Error("рисунок листа " + (page + 1), task.Exception?.InnerException); return; }
                 using var sb = task.Result;
                 var wb = ToAvalonia(sb);
                 if (cache.TryGetValue(page, out var old) && old.bmp != wb) { SlotImage(page).Source = null; old.bmp.Dispose(); }
@@ -123,6 +125,8 @@ internal sealed partial class MainWindow : Window
         double top = thumbScroll.Offset.Y, h = Math.Max(thumbScroll.Viewport.Height, 600);
         for (int i = 0; i < thumbSlots.Count; i++)
         {
+            if (thumbSlots[i].Bounds.Height > 0) thumbTops[i] = thumbSlots[i].Bounds.Y;   // по настоящей раскладке
+
             if (thumbTops[i] + 250 < top - h || thumbTops[i] > top + 2 * h) continue;
             var img = ThumbImage(i);
             if (thumbCache.TryGetValue(i, out var c)) { if (img.Source != c) img.Source = c; continue; }
@@ -134,9 +138,9 @@ internal sealed partial class MainWindow : Window
             int ph = Math.Max(1, (int)Math.Round(pw * size.Height / Math.Max(1, size.Width)));
             pdf.Run(() => d.Render(page, pw, ph)).ContinueWith(task =>
             {
-                if (gen != layoutGen || !ReferenceEquals(d, doc)) { task.Result?.Dispose(); return; }
+                if (task.IsFaulted) { thumbPending.Remove(page); return; }
+                if (gen != layoutGen || !ReferenceEquals(d, doc)) { task.Result.Dispose(); return; }
                 thumbPending.Remove(page);
-                if (task.IsFaulted) return;
                 using var sb = task.Result;
                 var wb = ToAvalonia(sb);
                 thumbCache[page] = wb;
