@@ -113,6 +113,7 @@ static class Program
         try
         {
             PdfEditor.Log.Write($"—— запуск Linux {Updates.Version} · {OsInfo.Pretty} ({Environment.OSVersion}) · .NET {Environment.Version}");
+            if (args.Contains("--hot-folder")) { HotFolder.RunHeadless(); return 0; }
             return BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
         }
         catch (Exception e)
