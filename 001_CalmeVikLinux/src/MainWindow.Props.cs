@@ -14,8 +14,8 @@ internal sealed partial class MainWindow : Window
         var keys = PdfEditor.PdfDoc.InfoKeys;
         var old = await pdf.Run(() => keys.Select(k => d.GetInfo(k).Trim()).ToArray());
         var caps = new[] { "Название", "Автор", "Тема", "Ключевые слова" };
-        var boxes = old.Select(v => Box(v, 420)).ToArray();
-        var stack = new StackPanel { Spacing = 4, MinWidth = 440 };
+        var boxes = old.Select(v => Box(v)).ToArray();
+        var stack = new StackPanel { Spacing = 4, MinWidth = 400 };
         for (int i = 0; i < keys.Length; i++) { stack.Children.Add(Dialogs.Caption(caps[i])); stack.Children.Add(boxes[i]); }
         stack.Children.Add(Dialogs.Caption("Эти сведения показывают свойства файла в программах просмотра PDF и поиск.", true));
         if (!await Dialogs.Form(this, "Свойства документа", stack, "Применить", null)) return;
@@ -70,7 +70,7 @@ internal sealed partial class MainWindow : Window
         var (printers, def) = await Printers();
         if (printers.Count == 0)
         {
-            await Dialogs.Message(this, "Печать", "В системе нет принтеров: CUPS не знает ни одного. Добавьте принтер в настройках системы и повторите.");
+            await Dialogs.Message(this, "Печать", "В системе нет принтеров (или служба печати CUPS не запущена). Добавьте принтер в настройках системы и повторите.");
             return;
         }
         var list = Combo(printers.ToArray(), Math.Max(0, printers.IndexOf(def)));
