@@ -103,7 +103,7 @@ internal static class Dialogs
             SizeToContent = SizeToContent.WidthAndHeight,
             CanResize = false,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            MinWidth = 360, MaxWidth = 560,
+            MinWidth = 360, MaxWidth = 560 * Pal.UiK,   // содержимое увеличено на UiK — окно тоже
             Background = Pal.B(Pal.Panel),
         };
         return w;
