@@ -29,5 +29,21 @@ internal static class PdfSplit {
 		return parts;
 	}
 	/// Диапазоны частей «1–3; 4–7; 8–12»: части через точку с запятой; null и err — если написано не так.
-	public static List<(int, int)> ParseGroups(string text, int count, out string err) { throw new NotImplementedException("Document tools"); }
+	public static List<(int, int)> ParseGroups(string text, int count, out string err) {
+		err = null;
+		var res = new List<(int, int)>();
+		foreach (var part in text.Split(';')) {
+			var t = part.Trim();
+			if (t.Length == 0) continue;
+			// номера страниц — с 1, как их пишет человек; тире и дефис равны
+			var ends = t.Replace('–', '-').Split('-');
+			int a, b;
+			if (ends.Length > 2 || !int.TryParse(ends[0].Trim(), out a) || !int.TryParse(ends[ends.Length - 1].Trim(), out b)) { err = $"«{t}» — не диапазон: пишите «1–3» или «5»"; return null; }
+			if (a < 1 || b > count) { err = $"«{t}» — в документе страницы с 1 по {count}"; return null; }
+			if (a > b) { err = $"«{t}» — первая страница больше последней"; return null; }
+			res.Add((a, b));
+		}
+		if (res.Count == 0) { err = "Укажите диапазоны частей, например «1–3; 4–7»"; return null; }
+		return res;
+	}
 }
