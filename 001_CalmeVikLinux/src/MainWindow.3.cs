@@ -34,9 +34,9 @@ internal sealed partial class MainWindow : Window
         var ranges = Box($"1–{count / 2}; {count / 2 + 1}–{count}", 0);
         var byS = new RadioButton { Content = "По размеру — каждая часть не больше, МБ", GroupName = "split" };
         var mb = Box(PdfEditor.Cfg.Get("РазделитьМБ", "10"), 100);
-        n.TextChanged += (s, e) => byN.IsChecked = true;
-        ranges.TextChanged += (s, e) => byR.IsChecked = true;
-        mb.TextChanged += (s, e) => byS.IsChecked = true;
+        n.TextChanged += (s, e) => { if (n.IsFocused) byN.IsChecked = true; };   // TextChanged приходит и при показе окна
+        ranges.TextChanged += (s, e) => { if (ranges.IsFocused) byR.IsChecked = true; };
+        mb.TextChanged += (s, e) => { if (mb.IsFocused) byS.IsChecked = true; };
         var pnl = new StackPanel { Spacing = 4 };
         pnl.Children.Add(Dialogs.Caption($"Всего: {count} стр. Каждая часть — отдельный файл PDF.", false));
         pnl.Children.Add(byN); pnl.Children.Add(n);

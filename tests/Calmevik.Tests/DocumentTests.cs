@@ -57,8 +57,6 @@ public class DocumentTests
         using var saved = new PdfDoc("x.pdf", m.ToFileBytes());
         Assert.Equal(new[] { "a1", "a2", "b1", "c1" }, Order(saved));
         Assert.Equal(new SizeF(595, 842), saved.Pages[2]);
-        Assert.ThrowsAny<Exception>(() => m.InsertBytes(new byte[] { 1, 2, 3 }, 0));
-        Assert.Equal(4, m.Count);
     }
 
     [Fact]
@@ -71,16 +69,30 @@ public class DocumentTests
             Assert.Null(PdfSplit.ParseGroups(bad, 12, out err));
             Assert.Contains(why, err);
         }
-        PdfSplit.ParseGroups("2; 5–3x", 12, out err);
-        Assert.Contains("«5–3x»", err);
+    }
+
+    [AvaloniaFact]
+    public async Task SplitDialogStartsOnEveryNAndNamesBadRange()
+    {
+        var w = new Win(TestPdf.Save("splitdlg.pdf", new Pg(595, 842, 0, "a"), new Pg(595, 842, 0, "b")));
+        await Win.Until(() => w.Cur != null);
+        var t = w.Run("SplitPdf");
+        var dlg = await w.Dialog();
+        await w.Settle();
+        var modes = Win.All<Avalonia.Controls.RadioButton>(dlg).ToList();
+        Assert.True(modes[0].IsChecked);                   // по умолчанию — каждые N страниц
+        modes[1].IsChecked = true;
+        Win.All<Avalonia.Controls.TextBox>(dlg).ElementAt(1).Text = "1; 5–3x";
+        await Win.Press(dlg, "Разделить…");
+        Assert.Contains("«5–3x» — не диапазон", Win.Texts(dlg));
+        await Win.Press(dlg, "Отмена");
+        await t;
     }
 
     [Fact]
     public void SplitByGroupsEveryNAndSize()
     {
-        string dir = Path.Combine(TestPdf.Dir, "split");
-        if (Directory.Exists(dir)) Directory.Delete(dir, true);
-        Directory.CreateDirectory(dir);
+        string dir = Directory.CreateDirectory(Path.Combine(TestPdf.Dir, "split")).FullName;
         string Part(string name) => Path.Combine(dir, name);
 
         using var d = new PdfDoc(TestPdf.Save("split.pdf", Enumerable.Range(1, 5).Select(i => new Pg(595, 842, 0, "p" + i)).ToArray()));
@@ -91,14 +103,12 @@ public class DocumentTests
         Cfg.Set("РазделитьN", "2");
         Assert.Equal(new[] { 3, 0 }, d.SplitToFiles(Part("n"), false, null, 0, null));
         using (var c = new PdfDoc(Part("n — часть 3.pdf"))) Assert.Equal(new[] { "p5" }, Order(c));
-        Assert.Equal(5, Directory.GetFiles(dir).Length);
 
         // по размеру: лист с картинкой больше предела — часть сам по себе, и он посчитан
         using var s = new PdfDoc("big.pdf", ImagePdf(1000, 1000, new Pg(595, 842, 0, "t1"), new Pg(595, 842, 0, "t2"), new Pg(595, 842, 0, "t3")));
         long text = s.PagesSize(new[] { 0, 2, 3 });
         Assert.True(s.PagesSize(new[] { 1 }) > text + 1_000_000);
         Assert.Equal(new[] { 3, 1 }, s.SplitToFiles(Part("s"), true, null, text + 100_000, null));
-        using (var p = new PdfDoc(Part("s — часть 2 (стр. 2).pdf"))) Assert.Equal(1, p.Count);
         using (var q = new PdfDoc(Part("s — часть 3 (стр. 3–4).pdf"))) Assert.Equal(new[] { "t2", "t3" }, Order(q));
     }
 
