@@ -1,13 +1,94 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Runtime.InteropServices;
 
 namespace PdfEditor
 {
     internal partial class PdfDoc
     {
-        public string FilePassword { get { throw new NotImplementedException("Protection"); } }
-        public bool Restricted { get { throw new NotImplementedException("Protection"); } }
-        public byte[] ToBytesNoSecurity() { throw new NotImplementedException("Protection"); }
+        // Защита, заданная «Защитить паролем»; пока не задана — защита открытого файла.
+        bool protSet;
+        string protPw;
+        int protPerm = PdfCrypt.All;
+
+        /// <summary>Пароль на открытие, который ставит сохранение: null — без защиты, "" — только запреты.</summary>
+        public string FilePassword
+        {
+            get
+            {
+                if (protSet) return protPw;
+                // Снимки ToBytes сохраняют шифр файла, поэтому и после отмены он виден здесь.
+                return Pf.FPDF_GetSecurityHandlerRevision(Doc) < 0 ? null : Password ?? "";
+            }
+        }
+
+        /// <summary>Права /P, которые ставит сохранение.</summary>
+        internal int Permissions
+        {
+            get
+            {
+                if (protSet) return PdfCrypt.Norm(protPerm);
+                // права пользователя из /P, даже если файл открыт паролем владельца
+                return Pf.FPDF_GetSecurityHandlerRevision(Doc) < 0 ? PdfCrypt.All : PdfCrypt.Norm((int)(uint)Pf.FPDF_GetDocUserPermissions(Doc));
+            }
+        }
+
+        /// <summary>Есть запреты (печать, копирование, правка).</summary>
+        public bool Restricted { get { return Permissions != PdfCrypt.All; } }
+
+        /// <summary>Байты без шифра и без запретов (для копии без защиты).</summary>
+        public byte[] ToBytesNoSecurity()
+        {
+            BeforeSave();
+            return SaveBytes(Doc, 3);             // FPDF_REMOVE_SECURITY
+        }
+
+        /// <summary>
+        /// Защита для следующих сохранений: пароль на открытие (null — снять защиту) и права /P
+        /// (PdfCrypt.Print, Copy…; запрещённое — без своего бита).
+        /// </summary>
+        public void SetProtection(string password, int permissions)
+        {
+            protSet = true;
+            protPw = password;
+            protPerm = password == null ? PdfCrypt.All : permissions;
+            Modified = true;
+        }
+
+        partial void Protect(ref byte[] pdf)
+        {
+            string pw = FilePassword;
+            if (pw == null) return;
+            int perm = Permissions;
+            if (PdfCrypt.IsEncrypted(pdf)) pdf = Plain(pdf);
+            // Пароль владельца случайный: запреты не снимет никто, кто знает только пароль на открытие.
+            pdf = PdfCrypt.Encrypt(pdf, pw, Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)), perm);
+        }
+
+        /// <summary>Байты, зашифрованные шифром этого файла (снимок PDFium), — без шифра.</summary>
+        byte[] Plain(byte[] pdf)
+        {
+            IntPtr p = Marshal.AllocHGlobal(Math.Max(1, pdf.Length));
+            try
+            {
+                Marshal.Copy(pdf, 0, p, pdf.Length);
+                lock (Pdfium.Sync)
+                {
+                    IntPtr d = Password == null ? Pdfium.FPDF_LoadMemDocument64(p, (UIntPtr)pdf.Length, null)
+                        : Pdfium.LoadMemPw(p, (UIntPtr)pdf.Length, Utf8z(Password));
+                    if (d == IntPtr.Zero) throw new PasswordException(Password != null);
+                    try { return SaveBytes(d, 3); }
+                    finally { Pdfium.FPDF_CloseDocument(d); }
+                }
+            }
+            finally { Marshal.FreeHGlobal(p); }
+        }
+    }
+
+    internal static partial class Pf
+    {
+        [DllImport(L)] public static extern int FPDF_GetSecurityHandlerRevision(IntPtr doc);
+        [DllImport(L)] public static extern ulong FPDF_GetDocUserPermissions(IntPtr doc);
     }
 }
