@@ -11,6 +11,7 @@ internal sealed partial class MainWindow : Window
     {
         var pw1 = PasswordBox("Пароль на открытие");
         var pw2 = PasswordBox("Пароль ещё раз");
+        pw1.Loaded += (_, _) => pw1.Focus();
         var noPrint = new CheckBox { Content = "Запретить печать" };
         var noCopy = new CheckBox { Content = "Запретить копирование текста и картинок" };
         var noEdit = new CheckBox { Content = "Запретить правку" };
