@@ -10,7 +10,7 @@ namespace PdfEditor
         // Защита, заданная «Защитить паролем»; пока не задана — защита открытого файла.
         bool protSet;
         string protPw;
-        int protPerm = PdfCrypt.All;
+        int protPerm;
 
         /// <summary>Пароль на открытие, который ставит сохранение: null — без защиты, "" — только запреты.</summary>
         public string FilePassword
@@ -45,14 +45,14 @@ namespace PdfEditor
         }
 
         /// <summary>
-        /// Защита для следующих сохранений: пароль на открытие (null — снять защиту) и права /P
+        /// Защита для следующих сохранений: пароль на открытие и права /P
         /// (PdfCrypt.Print, Copy…; запрещённое — без своего бита).
         /// </summary>
         public void SetProtection(string password, int permissions)
         {
             protSet = true;
             protPw = password;
-            protPerm = password == null ? PdfCrypt.All : permissions;
+            protPerm = permissions;
             Modified = true;
         }
 
