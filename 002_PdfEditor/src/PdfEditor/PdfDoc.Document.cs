@@ -10,6 +10,5 @@ namespace PdfEditor
         public int[] SplitToFiles(string baseName, bool pagesInName, List<(int, int)> groups, long limit, Func<int, int, bool> step) { throw new NotImplementedException("Document tools"); }
         public long PagesSize(int[] pages) { throw new NotImplementedException("Document tools"); }
         public int ToA4(List<int> pages, bool enlarge, float marginMm) { throw new NotImplementedException("Document tools"); }
-        public void AddPageNumbers(int[] pages, Func<int, string> text, int place, float size, float margin) { throw new NotImplementedException("Document tools"); }
     }
 }

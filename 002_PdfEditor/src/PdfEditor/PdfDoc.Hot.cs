@@ -7,7 +7,6 @@ namespace PdfEditor
     internal partial class PdfDoc
     {
         public List<int> PagesWithoutText() { throw new NotImplementedException("Hot folder"); }
-        public void AddOcrLayer(int page, List<OcrWord> words) { throw new NotImplementedException("Hot folder"); }
         public static byte[] ImagesPdf(List<Jpeg> pages, bool a4) { throw new NotImplementedException("Hot folder"); }
 
         public class Jpeg { public byte[] Data; public int W, H, Rot; }
