@@ -203,14 +203,17 @@ public class TextTests
     [Fact]
     public void FontWithoutLettersRefusesAndSystemFontReplaces()
     {
-        var f = Raw("glyphs.pdf", "BT /F1 14 Tf 40 100 Td (Hello world) Tj ET");
+        // как подмножество шрифта: ширины есть только у напечатанных букв
+        string widths = string.Join(" ", Enumerable.Range(32, 88).Select(c => "Helo wrd".Contains((char)c) ? "556" : "0"));
+        var f = Raw("glyphs.pdf", "BT /F1 14 Tf 40 100 Td (Hello world) Tj ET", "/FirstChar 32/LastChar 119/Widths[" + widths + "]");
         using var d = new PdfDoc(f);
         var at = BoxOf(d, 0, "Hello");
         var line = d.LineAt(0, new RectangleF(at.X + 2, at.Y + 2, 2, 2));
-        Assert.False(d.TryReplaceLine(0, line, "Привет"));
+        Assert.False(d.TryReplaceLine(0, line, "Привет"));                 // кириллицы в шрифте нет
+        Assert.False(d.TryReplaceLine(0, line, "Hello Zed"));              // Z в файле не напечатана
         Assert.StartsWith("Hello world", d.GetText(0).Text);              // лист не тронут
-        Assert.True(d.TryReplaceLine(0, line, "Hello there"));
-        Assert.StartsWith("Hello there", d.GetText(0).Text);
+        Assert.True(d.TryReplaceLine(0, line, "Hello word"));
+        Assert.StartsWith("Hello word", d.GetText(0).Text);
         line = d.LineAt(0, new RectangleF(at.X + 2, at.Y + 2, 2, 2));
         d.ReplaceTextLine(0, line, "Привет", false);
         var now = BoxOf(d, 0, "Привет");
@@ -234,11 +237,11 @@ public class TextTests
     }
 
     /// <summary>PDF из одного листа 300×200 с этим содержимым; /F1 — Helvetica без встраивания (кириллицы нет).</summary>
-    static string Raw(string name, string content)
+    static string Raw(string name, string content, string font = "")
     {
         string pdf = "%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[3 0 R]/Count 1>>endobj\n" +
             "3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 300 200]/Resources<</Font<</F1 4 0 R>>>>/Contents 5 0 R>>endobj\n" +
-            "4 0 obj<</Type/Font/Subtype/Type1/BaseFont/Helvetica/Encoding/WinAnsiEncoding>>endobj\n" +
+            "4 0 obj<</Type/Font/Subtype/Type1/BaseFont/Helvetica/Encoding/WinAnsiEncoding" + font + ">>endobj\n" +
             $"5 0 obj<</Length {content.Length}>>stream\n{content}\nendstream endobj\ntrailer<</Root 1 0 R/Size 6>>\n%%EOF\n";
         Directory.CreateDirectory(TestPdf.Dir);
         string path = Path.Combine(TestPdf.Dir, name);

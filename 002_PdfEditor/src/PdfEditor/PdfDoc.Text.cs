@@ -314,6 +314,7 @@ namespace PdfEditor
                 var objs = Resolve(pg, line);
                 if (objs == null) return false;
                 IntPtr first = objs[0].H;
+                if (!HasGlyphs(Pf.FPDFTextObj_GetFont(first), text)) return false;
                 Pf.FPDFText_SetText(first, Wide(text));
                 // лист закрывается без GenerateContent — правка в объекте пропадает
                 if (!Reads(pg, first, text)) return false;
@@ -325,6 +326,41 @@ namespace PdfEditor
             {
                 Pdfium.FPDF_ClosePage(pg);
             }
+        }
+
+        /// <summary>
+        /// Есть ли в шрифте знаки всех букв text. В подмножестве шрифта, встроенном в файл, лишь напечатанные
+        /// буквы: у прочих ширина 0 или вместо знака — пустой .notdef (знак кода 0), хотя код прочтётся верно.
+        /// </summary>
+        static bool HasGlyphs(IntPtr font, string text)
+        {
+            if (font == IntPtr.Zero) return false;
+            IntPtr notdef = Pf.FPDFFont_GetGlyphPath(font, 0, 1000);
+            foreach (char ch in text.Distinct())
+            {
+                float w;
+                if (Pf.FPDFFont_GetGlyphWidth(font, ch, 1000, out w) == 0 || w <= 0) return false;
+                if (char.IsWhiteSpace(ch)) continue;
+                IntPtr p = Pf.FPDFFont_GetGlyphPath(font, ch, 1000);
+                if (p == IntPtr.Zero || Pf.FPDFGlyphPath_CountGlyphSegments(p) <= 0 || SamePath(p, notdef)) return false;
+            }
+            return true;
+        }
+
+        static bool SamePath(IntPtr a, IntPtr b)
+        {
+            if (b == IntPtr.Zero) return false;
+            int n = Pf.FPDFGlyphPath_CountGlyphSegments(a);
+            if (n != Pf.FPDFGlyphPath_CountGlyphSegments(b)) return false;
+            for (int i = 0; i < n; i++)
+            {
+                float ax, ay, bx, by;
+                IntPtr sa = Pf.FPDFGlyphPath_GetGlyphPathSegment(a, i), sb = Pf.FPDFGlyphPath_GetGlyphPathSegment(b, i);
+                Pf.FPDFPathSegment_GetPoint(sa, out ax, out ay);
+                Pf.FPDFPathSegment_GetPoint(sb, out bx, out by);
+                if (ax != bx || ay != by) return false;
+            }
+            return true;
         }
 
         static void Remove(IntPtr pg, IntPtr obj)
@@ -422,5 +458,10 @@ namespace PdfEditor
         [DllImport(L)] public static extern int FPDFPageObj_GetFillColor(IntPtr obj, out uint r, out uint g, out uint b, out uint a);
         [DllImport(L)] public static extern int FPDFPage_RemoveObject(IntPtr page, IntPtr obj);
         [DllImport(L)] public static extern void FPDFPageObj_Destroy(IntPtr obj);
+        [DllImport(L)] public static extern int FPDFFont_GetGlyphWidth(IntPtr font, uint glyph, float size, out float width);
+        [DllImport(L)] public static extern IntPtr FPDFFont_GetGlyphPath(IntPtr font, uint glyph, float size);
+        [DllImport(L)] public static extern int FPDFGlyphPath_CountGlyphSegments(IntPtr path);
+        [DllImport(L)] public static extern IntPtr FPDFGlyphPath_GetGlyphPathSegment(IntPtr path, int index);
+        [DllImport(L)] public static extern int FPDFPathSegment_GetPoint(IntPtr segment, out float x, out float y);
     }
 }
