@@ -222,10 +222,11 @@ public class TextTests
     }
 
     [Fact]
-    public void TextOnRotatedPageLandsWhereClicked()
+    public void TextOnRotatedPageLandsWhereClickedAndSharesTheFont()
     {
         var f = TestPdf.Save("rot.pdf", new Pg(842, 595, 90), new Pg(595, 842, 270));
         using var d = new PdfDoc(f);
+        var size = new int[2];
         for (int i = 0; i < 2; i++)
         {
             d.AddText(i, new PointF(150, 120), "Поворот", 20, Color.Blue, "Times New Roman");
@@ -233,7 +234,9 @@ public class TextTests
             Assert.InRange(t.Box[0].X, 149, 156);
             Assert.InRange(t.Box[0].Y, 119, 130);
             Assert.True(t.Box[1].X > t.Box[0].Right - 1 && Math.Abs(t.Box[1].Bottom - t.Box[0].Bottom) < 1, "строка идёт вправо по экрану");
+            size[i] = d.ToBytes().Length;
         }
+        Assert.True(size[1] - size[0] < 20000, "шрифт встроен второй раз: " + size[0] + " → " + size[1]);
     }
 
     /// <summary>PDF из одного листа 300×200 с этим содержимым; /F1 — Helvetica без встраивания (кириллицы нет).</summary>

@@ -21,11 +21,36 @@ namespace PdfEditor
         /// </summary>
         IntPtr LoadSystemFont(string family, bool bold, bool italic, out string used)
         {
-            string file = LinuxFonts.Find(family, bold, italic, out used);
+            return LoadFont(LinuxFonts.Find(family, bold, italic, out used), used);
+        }
+
+        IntPtr LoadFont(string file, string used)
+        {
             byte[] data = File.ReadAllBytes(file);
             IntPtr f = Pf.FPDFText_LoadFont(Doc, data, (uint)data.Length, 2, 1);   // FPDF_FONT_TRUETYPE, CID
             if (f == IntPtr.Zero) throw new Exception("шрифт «" + used + "» не удалось встроить в PDF");
             return f;
+        }
+
+        int textPage = -1;   // лист, куда AddText вставил текст последним: его шрифт берётся снова
+
+        /// <summary>
+        /// Шрифт из файла file, уже встроенный в лист (PDFium называет его по имени PostScript — обычно имя
+        /// файла без «-Regular»), если в нём есть все буквы text; иначе IntPtr.Zero. Живёт, пока лист открыт.
+        /// </summary>
+        static IntPtr SameFont(IntPtr pg, string file, string text)
+        {
+            string ps = System.IO.Path.GetFileNameWithoutExtension(file);
+            if (ps.EndsWith("-Regular", StringComparison.Ordinal)) ps = ps.Substring(0, ps.Length - 8);
+            int n = Pf.FPDFPage_CountObjects(pg);
+            for (int i = 0; i < n; i++)
+            {
+                IntPtr o = Pf.FPDFPage_GetObject(pg, i);
+                if (Pf.FPDFPageObj_GetType(o) != 1) continue;
+                IntPtr f = Pf.FPDFTextObj_GetFont(o);
+                if (f != IntPtr.Zero && Pf.FPDFFont_GetIsEmbedded(f) == 1 && FontName(f) == ps && HasGlyphs(f, text)) return f;
+            }
+            return IntPtr.Zero;
         }
 
         static byte[] Wide(string s)
@@ -80,28 +105,39 @@ namespace PdfEditor
         public string AddText(int page, PointF pt, string text, float size, Color c, string family)
         {
             string used;
-            IntPtr font = LoadSystemFont(family, false, false, out used);
-            IntPtr pg = Pdfium.FPDF_LoadPage(Doc, page);
+            string file = LinuxFonts.Find(family, false, false, out used);
+            string[] lines = text.Replace("\r\n", "\n").Replace('\r', '\n').Replace('\t', ' ').Split('\n');
+            IntPtr pg = Pdfium.FPDF_LoadPage(Doc, page), other = IntPtr.Zero, font = IntPtr.Zero;
+            bool own = false;
             try
             {
                 if (pg == IntPtr.Zero) throw new Exception(Pdfium.ErrorText(6));
+                // этот шрифт уже встроен в лист или в лист прошлой вставки — вторая копия файлу не нужна
+                font = SameFont(pg, file, string.Concat(lines));
+                if (font == IntPtr.Zero && textPage >= 0 && textPage != page && textPage < Count)
+                {
+                    other = Pdfium.FPDF_LoadPage(Doc, textPage);
+                    if (other != IntPtr.Zero) font = SameFont(other, file, string.Concat(lines));
+                }
+                if (font == IntPtr.Zero) { font = LoadFont(file, used); own = true; }
                 var map = Map(pg);
-                string[] lines = text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
                 for (int k = 0; k < lines.Length; k++)
                 {
                     if (lines[k].Length == 0) continue;
                     float w;
-                    IntPtr t = NewText(font, lines[k].Replace('\t', ' '), size, out w);
+                    IntPtr t = NewText(font, lines[k], size, out w);
                     PutText(t, map, pt.X, pt.Y + size * Ascent + k * size * Leading, 1);
                     Pf.FPDFPageObj_SetFillColor(t, c.R, c.G, c.B, 255);
                     Pdfium.FPDFPage_InsertObject(pg, t);
                 }
                 Pdfium.FPDFPage_GenerateContent(pg);
+                textPage = page;
             }
             finally
             {
                 if (pg != IntPtr.Zero) Pdfium.FPDF_ClosePage(pg);
-                Pf.FPDFFont_Close(font);
+                if (other != IntPtr.Zero) Pdfium.FPDF_ClosePage(other);
+                if (own) Pf.FPDFFont_Close(font);
             }
             return used;
         }
@@ -292,7 +328,7 @@ namespace PdfEditor
                     sb.Append(s);
                     prev = o;
                 }
-                return sb.ToString();
+                return sb.ToString().TrimEnd();
             }
             finally
             {
@@ -377,7 +413,7 @@ namespace PdfEditor
         {
             IntPtr pg = Pdfium.FPDF_LoadPage(Doc, page);
             if (pg == IntPtr.Zero) throw new Exception(Pdfium.ErrorText(6));
-            IntPtr font = IntPtr.Zero;
+            IntPtr font = IntPtr.Zero, same = IntPtr.Zero;
             try
             {
                 var objs = Resolve(pg, line);
@@ -386,7 +422,9 @@ namespace PdfEditor
                 IntPtr f0 = Pf.FPDFTextObj_GetFont(first);
                 string name = FontName(f0);
                 string used;
-                font = LoadSystemFont(systemFont ? Generic(name) : Family(name), IsBold(f0, name), IsItalic(f0, name), out used);
+                string file = LinuxFonts.Find(systemFont ? Generic(name) : Family(name), IsBold(f0, name), IsItalic(f0, name), out used);
+                same = SameFont(pg, file, text);
+                font = same != IntPtr.Zero ? same : LoadFont(file, used);
                 float size;
                 if (Pf.FPDFTextObj_GetFontSize(first, out size) == 0 || size <= 0) size = 12;
                 IntPtr t = Pf.FPDFPageObj_CreateTextObj(Doc, font, size);
@@ -408,7 +446,7 @@ namespace PdfEditor
             finally
             {
                 Pdfium.FPDF_ClosePage(pg);
-                if (font != IntPtr.Zero) Pf.FPDFFont_Close(font);
+                if (font != IntPtr.Zero && font != same) Pf.FPDFFont_Close(font);
             }
         }
 
