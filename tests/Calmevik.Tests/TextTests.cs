@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Drawing;
-using System.Runtime.InteropServices;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using PdfEditor;
@@ -19,11 +18,15 @@ public class TextTests
         return s;
     }
 
-    static async Task Save(Win w)
+    static async Task<Win> Open(string f)
     {
-        await w.Run("Save", false);
+        var w = new Win(f);
+        await Win.Until(() => w.Cur != null);
         await w.Settle();
+        return w;
     }
+
+    static async Task Save(Win w) { await w.Run("Save", false); await w.Settle(); }
 
     /// <summary>Следующий диалог окна после prev.</summary>
     static async Task<Window> Next(Win w, Window prev)
@@ -45,9 +48,7 @@ public class TextTests
     public async Task AddTextThroughDialogIsExtractableAndUndoes()
     {
         var f = TestPdf.Save("add.pdf", new Pg(595, 842, 0, "Исходная строка"));
-        var w = new Win(f);
-        await Win.Until(() => w.Cur != null);
-        await w.Settle();
+        var w = await Open(f);
         var run = w.Run("AddTextAt", 0, new PointF(100, 300));
         var dlg = await w.Dialog();
         Win.All<TextBox>(dlg).First().Text = "Привет, мир\nВторая строка";
@@ -58,11 +59,11 @@ public class TextTests
         var b = BoxOf(w.Doc, 0, "Привет");
         Assert.InRange(b.X, 99, 104);
         Assert.InRange(b.Y, 299, 306);
+        var o = w.Doc.LineAt(0, new RectangleF(b.X + 1, b.Y + 2, 2, 2))[0];
+        Assert.Equal((200, 12f), (o.Color.R, o.Size));                      // цвет и размер из диалога
         Assert.True(BoxOf(w.Doc, 0, "Вторая").Y > b.Bottom);               // вторая строка ниже первой
         await Save(w);
-        var txt = PdfToText(f);
-        Assert.Contains("Привет, мир", txt);
-        Assert.Contains("Вторая строка", txt);
+        Assert.Contains("Привет, мир\nВторая строка", PdfToText(f));
         await w.Run("Undo");
         await w.Settle();
         Assert.DoesNotContain("Привет", w.Doc.GetText(0).Text);
@@ -72,9 +73,7 @@ public class TextTests
     public async Task EditLineReplacesInPlace()
     {
         var f = TestPdf.Save("edit.pdf", new Pg(595, 842, 0, "Первая строка", "Вторая строка", "Третья строка"));
-        var w = new Win(f);
-        await Win.Until(() => w.Cur != null);
-        await w.Settle();
+        var w = await Open(f);
         var before = BoxOf(w.Doc, 0, "Вторая");
         var run = w.Run("EditLineAt", 0, new PointF(before.X + 20, before.Y + before.Height / 2));
         var dlg = await w.Dialog();
@@ -87,20 +86,14 @@ public class TextTests
         var after = BoxOf(w.Doc, 0, "Вторая исправлена");
         Assert.True(Math.Abs(after.X - before.X) < 0.5 && Math.Abs(after.Y - before.Y) < 0.5, before + " → " + after);
         await Save(w);
-        var txt = PdfToText(f);
-        Assert.Contains("Первая строка", txt);
-        Assert.Contains("Вторая исправлена", txt);
-        Assert.Contains("Третья строка", txt);
-        Assert.DoesNotContain("Вторая строка", txt);
+        Assert.Matches("^Первая строка\\s+Вторая исправлена\\s+Третья строка\\s*$", PdfToText(f));
     }
 
     [AvaloniaFact]
     public async Task FindReplaceCountsAndSaysNotFound()
     {
         var f = TestPdf.Save("find.pdf", new Pg(595, 842, 0, "Кот и кот", "Пёс"), new Pg(595, 842, 0, "Мой КОТ"));
-        var w = new Win(f);
-        await Win.Until(() => w.Cur != null);
-        await w.Settle();
+        var w = await Open(f);
         var run = w.Run("FindReplace");
         var dlg = await w.Dialog();
         var boxes = Win.All<TextBox>(dlg).ToList();
@@ -129,9 +122,7 @@ public class TextTests
     public async Task NumberPagesDrawsChosenFormatAndPlace()
     {
         var f = TestPdf.Save("num.pdf", new Pg(595, 842, 0, "Один"), new Pg(842, 595, 90, "Два"));
-        var w = new Win(f);
-        await Win.Until(() => w.Cur != null);
-        await w.Settle();
+        var w = await Open(f);
         var run = w.Run("NumberPages");
         var dlg = await w.Dialog();
         var combos = Win.All<ComboBox>(dlg).ToList();
