@@ -186,6 +186,9 @@ public class TextTests
         var line = d.LineAt(0, new RectangleF(mid.X + 2, mid.Y + 2, 2, 2));
         Assert.Equal(2, line.Count);
         Assert.Equal("Left right", d.LineText(0, line));
+        Assert.True(d.TryReplaceLine(0, line, "Left word"));               // вся строка — в первый объект
+        line = d.LineAt(0, new RectangleF(mid.X + 2, mid.Y + 2, 2, 2));
+        Assert.Equal((1, "Left word"), (line.Count, d.LineText(0, line)));
         Assert.Null(d.LineAt(0, new RectangleF(mid.X, mid.Bottom + 6, 2, 2))); // между строками — ничего
         var other = d.LineAt(0, new RectangleF(mid.X + 2, BoxOf(d, 0, "Bottom").Y + 3, 2, 2));
         Assert.Equal("Bottom", d.LineText(0, other));

@@ -193,7 +193,7 @@ namespace PdfEditor
             return res;
         }
 
-        /// <summary>Тот же ли строке: направление, базовая линия и промежуток не больше пары пробелов.</summary>
+        /// <summary>На той же ли строке: то же направление и та же базовая линия.</summary>
         static bool SameLine(TObj a, TObj o)
         {
             return a.Dx * o.Dx + a.Dy * o.Dy > 0.99 && Math.Abs(o.Base - a.Base) < a.Em * 0.35;
@@ -242,8 +242,6 @@ namespace PdfEditor
                 foreach (var o in line.OrderBy(x => x.Index))
                 {
                     IntPtr f = Pf.FPDFTextObj_GetFont(o.H);
-                    float size;
-                    Pf.FPDFTextObj_GetFontSize(o.H, out size);
                     uint cr, cg, cb, ca;
                     var col = Pf.FPDFPageObj_GetFillColor(o.H, out cr, out cg, out cb, out ca) != 0 ? Color.FromArgb((int)ca, (int)cr, (int)cg, (int)cb) : Color.Black;
                     string name = FontName(f);
@@ -352,9 +350,9 @@ namespace PdfEditor
                 IntPtr first = objs[0].H;
                 if (!HasGlyphs(Pf.FPDFTextObj_GetFont(first), text)) return false;
                 Pf.FPDFText_SetText(first, Wide(text));
-                // лист закрывается без GenerateContent — правка в объекте пропадает
-                if (!Reads(pg, first, text)) return false;
                 foreach (var o in objs.Skip(1).OrderByDescending(x => x.Index)) Remove(pg, o.H);
+                // лист закрывается без GenerateContent — правка пропадает
+                if (!Reads(pg, first, text)) return false;
                 Pdfium.FPDFPage_GenerateContent(pg);
                 return true;
             }
@@ -434,13 +432,10 @@ namespace PdfEditor
                 Pf.FPDFPageObj_SetMatrix(t, ref m);
                 uint r, g, b, a;
                 if (Pf.FPDFPageObj_GetFillColor(first, out r, out g, out b, out a) != 0) Pf.FPDFPageObj_SetFillColor(t, r, g, b, a);
-                Pdfium.FPDFPage_InsertObject(pg, t);
-                if (!Reads(pg, t, text))
-                {
-                    Remove(pg, t);
-                    throw new Exception("в шрифте «" + used + "» нет нужных букв");
-                }
                 foreach (var o in objs.OrderByDescending(x => x.Index)) Remove(pg, o.H);
+                Pdfium.FPDFPage_InsertObject(pg, t);
+                // лист закрывается без GenerateContent — правка пропадает
+                if (!Reads(pg, t, text)) throw new Exception("в шрифте «" + used + "» нет нужных букв");
                 Pdfium.FPDFPage_GenerateContent(pg);
             }
             finally
