@@ -321,6 +321,7 @@ namespace PdfEditor
                 foreach (var o in objs)
                 {
                     string s = ObjText(o.H, tp).Replace("\r", "").Replace("\n", "");
+                    if (sb.Length > 0 && sb[sb.Length - 1] == ' ') s = s.TrimStart(' ');   // пробел на стыке — один
                     if (prev != null && o.S0 - prev.S1 > prev.Em * 0.15 && sb.Length > 0 && sb[sb.Length - 1] != ' ' && !s.StartsWith(" "))
                         sb.Append(' ');
                     sb.Append(s);
