@@ -5,7 +5,6 @@ namespace CalmeVik.Linux;
 
 internal sealed partial class MainWindow : Window
 {
-    Task NumberPages() => throw new NotImplementedException("Document tools");
 
     /// <summary>Куда записать: окно «Сохранить» с именем name в папке текущего файла; null — отказались.</summary>
     async Task<string> AskFolderFile(string title, string name)

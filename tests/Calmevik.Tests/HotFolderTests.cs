@@ -28,7 +28,7 @@ public class HotFolderTests
         Assert.Contains("битый.pdf — Распознать: ошибка: это не PDF или файл повреждён", Log());
     }
 
-    [Fact(Skip = "ждёт слияния: PdfDoc.FilePassword (Защита) и PdfDoc.AddPageNumbers (Документ) пока бросают NotImplementedException")]
+    [Fact]
     public void TextPdfIsNumberedIntoDoneAndSourceMovedToOrigins()
     {
         var dir = Folder("hot-ok");

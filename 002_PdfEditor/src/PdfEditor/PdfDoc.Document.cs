@@ -88,7 +88,6 @@ namespace PdfEditor
             return changed;
         }
 
-        public void AddPageNumbers(int[] pages, Func<int, string> text, int place, float size, float margin) { throw new NotImplementedException("Document tools"); }
     }
 
     internal static partial class Pf

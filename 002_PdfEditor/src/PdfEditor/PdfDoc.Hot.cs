@@ -20,7 +20,6 @@ namespace PdfEditor
             return res;
         }
 
-        public void AddOcrLayer(int page, List<OcrWord> words) { throw new NotImplementedException("Hot folder"); }
 
         /// <summary>
         /// PDF из JPEG: по листу на картинку, байты JPEG вкладываются как есть, поворот Rot (по часовой)
