@@ -26,14 +26,4 @@ namespace PdfEditor
     {
         public static Bitmap Render(StampLayout l, StampData d, int w, int h) { throw new NotImplementedException("Pictures"); }
     }
-
-    internal static class PdfToWord
-    {
-        public static WordResult Convert(PdfDoc doc, string file, WordOptions o, Func<int, int, bool> step) { throw new NotImplementedException("Export"); }
-    }
-
-    internal static class PdfToExcel
-    {
-        public static int Convert(PdfDoc doc, string file, bool sheetPerPage, string book, Func<int, int, bool> step) { throw new NotImplementedException("Export"); }
-    }
 }
