@@ -109,6 +109,15 @@ public class ExportTests
         Assert.Contains("<wp:inline", xml);                           // картинка в строку, скан — во весь лист
         Assert.Contains("behindDoc=\"1\"", xml);
         Assert.Equal(2, Count(Part(z, "word/_rels/document.xml.rels"), "relationships/image\""));
+        Assert.Contains("w:ascii=\"DejaVu Sans\"", xml);              // шрифт строки — семейством из PDF
+    }
+
+    [Fact]
+    public void FontNamesOfPdfBecomeFamilies()
+    {
+        Assert.Equal("Times New Roman", PdfLayout.Family("BAAAAA+TimesNewRomanPS-BoldMT"));
+        Assert.Equal("Arial", PdfLayout.Family("ArialMT"));
+        Assert.Equal("DejaVu Sans", PdfLayout.Family("DejaVuSans,Bold"));
     }
 
     [Fact]

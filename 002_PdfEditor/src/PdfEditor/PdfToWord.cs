@@ -256,14 +256,15 @@ namespace PdfEditor
                 }
                 text.Append(t);
             }
-            Runs(b, text.ToString(), size, first.Bold);
+            Runs(b, text.ToString(), size, first.Bold, first.Font);
             b.Append("</w:p>");
             ctx.Res.Paragraphs++;
         }
 
-        static void Runs(StringBuilder b, string text, float size, bool bold)
+        static void Runs(StringBuilder b, string text, float size, bool bold, string font)
         {
-            string rpr = "<w:rPr>" + (bold ? "<w:b/>" : "") + "<w:sz w:val=\"" + Math.Max(2, (int)Math.Round(size * 2)) + "\"/></w:rPr>";
+            string f = font == null ? "" : Esc(font);
+            string rpr = "<w:rPr>" + (font != null ? "<w:rFonts w:ascii=\"" + f + "\" w:hAnsi=\"" + f + "\" w:cs=\"" + f + "\"/>" : "") + (bold ? "<w:b/>" : "") + "<w:sz w:val=\"" + Math.Max(2, (int)Math.Round(size * 2)) + "\"/></w:rPr>";
             var parts = text.Split('\t');
             for (int i = 0; i < parts.Length; i++)
             {
@@ -294,7 +295,7 @@ namespace PdfEditor
                     b.Append("<w:p><w:pPr><w:framePr w:w=\"" + Tw(w) + "\" w:hAnchor=\"page\" w:vAnchor=\"page\" w:x=\"" + Tw(Math.Max(0, p.R.Left))
                         + "\" w:y=\"" + Tw(Math.Max(0, y)) + "\" w:wrap=\"around\"/>"
                         + "<w:spacing w:before=\"0\" w:after=\"0\" w:line=\"" + Tw(p.Size * 1.2f) + "\" w:lineRule=\"exact\"/></w:pPr>");
-                    Runs(b, p.Text, p.Size, p.Bold);
+                    Runs(b, p.Text, p.Size, p.Bold, p.Font);
                     b.Append("</w:p>");
                     ctx.Res.Paragraphs++;
                 }
@@ -318,7 +319,14 @@ namespace PdfEditor
             b.Append("<w:tblBorders>");
             foreach (var side in new[] { "top", "left", "bottom", "right", "insideH", "insideV" })
                 b.Append("<w:" + side + " w:val=\"single\" w:sz=\"4\" w:space=\"0\" w:color=\"000000\"/>");
-            b.Append("</w:tblBorders><w:tblLayout w:type=\"fixed\"/><w:tblCellMar><w:top w:w=\"0\" w:type=\"dxa\"/><w:bottom w:w=\"0\" w:type=\"dxa\"/></w:tblCellMar></w:tblPr><w:tblGrid>");
+            // поля ячеек — не шире, чем у текста в ячейках листа, иначе строки в ячейках переносятся
+            float pad = 2.85f;
+            foreach (var cell in t.Cells)
+                foreach (var l in cell.Lines)
+                    pad = Math.Min(pad, Math.Min(l.R.Left - cell.R.Left, cell.R.Right - l.R.Right) - 0.5f);
+            pad = Math.Max(0, pad);
+            b.Append("</w:tblBorders><w:tblLayout w:type=\"fixed\"/><w:tblCellMar><w:top w:w=\"0\" w:type=\"dxa\"/><w:left w:w=\"" + Tw(pad)
+                + "\" w:type=\"dxa\"/><w:bottom w:w=\"0\" w:type=\"dxa\"/><w:right w:w=\"" + Tw(pad) + "\" w:type=\"dxa\"/></w:tblCellMar></w:tblPr><w:tblGrid>");
             for (int c = 0; c < t.Cols; c++) b.Append("<w:gridCol w:w=\"" + Tw(t.Xs[c + 1] - t.Xs[c]) + "\"/>");
             b.Append("</w:tblGrid>");
             for (int r = 0; r < t.Rows; r++)
@@ -345,7 +353,7 @@ namespace PdfEditor
                         float mid = (cell.R.Left + cell.R.Right) / 2, lm = (l.R.Left + l.R.Right) / 2;
                         string jc = Math.Abs(mid - lm) < 3 && l.R.Left - cell.R.Left > 6 ? "center" : cell.R.Right - l.R.Right < 6 && l.R.Left - cell.R.Left > 12 ? "right" : null;
                         b.Append("<w:p>" + (jc != null ? "<w:pPr><w:jc w:val=\"" + jc + "\"/></w:pPr>" : ""));
-                        Runs(b, l.Text.Replace('\t', ' '), l.Size, l.Bold);
+                        Runs(b, l.Text.Replace('\t', ' '), l.Size, l.Bold, l.Font);
                         b.Append("</w:p>");
                     }
                     b.Append("</w:tc>");
@@ -445,13 +453,14 @@ namespace PdfEditor
     /// </summary>
     internal class PdfLayout
     {
-        public class Glyph { public char C; public RectangleF R; public float Size; public bool Bold; }
+        public class Glyph { public char C; public RectangleF R; public float Size; public bool Bold; public string Font; }
         public class Line
         {
             public readonly List<Glyph> G = new List<Glyph>();
             public RectangleF R;
             public float Size;
             public bool Bold;
+            public string Font;
             public string Text = "";
             /// <summary>Части строки, разделённые широкими промежутками (колонки, поля форм).</summary>
             public List<Line> Parts = new List<Line>();
@@ -497,6 +506,7 @@ namespace PdfEditor
             {
                 var map = PdfDoc.Map(pg);
                 IntPtr tp = Pf.FPDFText_LoadPage(pg);
+                var name = new byte[256];
                 try
                 {
                     for (int i = 0; i < text.Length && i < text.Box.Length; i++)
@@ -509,8 +519,9 @@ namespace PdfEditor
                         float h = Math.Max(r.Height, r.Width * 0.5f);
                         // Размер шрифта, не похожий на высоту знака, берём по рамке знака.
                         if (size < h * 0.8f || size > Math.Max(h, 4) * 4f) size = h / 0.72f;
-                        bool bold = tp != IntPtr.Zero && Pf.FPDFText_GetFontWeight(tp, i) >= 600;
-                        glyphs.Add(new Glyph { C = c, R = r, Size = size, Bold = bold });
+                        string font = tp == IntPtr.Zero ? null : FontName(tp, i, name);
+                        bool bold = tp != IntPtr.Zero && Pf.FPDFText_GetFontWeight(tp, i) >= 600 || font != null && font.Contains("Bold");
+                        glyphs.Add(new Glyph { C = c, R = r, Size = size, Bold = bold, Font = font == null ? null : Family(font) });
                     }
                 }
                 finally { if (tp != IntPtr.Zero) Pf.FPDFText_ClosePage(tp); }
@@ -551,6 +562,27 @@ namespace PdfEditor
                 }
             res.Lines.AddRange(MakeLines(free, 2.5f));
             return res;
+        }
+
+        static string FontName(IntPtr tp, int i, byte[] buf)
+        {
+            int flags;
+            ulong n = Pf.FPDFText_GetFontInfo(tp, i, buf, (ulong)buf.Length, out flags);
+            return n == 0 || n > (ulong)buf.Length ? null : System.Text.Encoding.UTF8.GetString(buf, 0, (int)n - 1);
+        }
+
+        /// <summary>Семейство шрифта по имени в PDF: «BAAAAA+TimesNewRomanPS-BoldMT» → «Times New Roman».</summary>
+        internal static string Family(string pdfName)
+        {
+            string s = pdfName;
+            int plus = s.IndexOf('+');
+            if (plus == 6) s = s.Substring(7);                   // метка подмножества шрифта
+            int cut = s.IndexOfAny(new[] { '-', ',' });
+            if (cut > 0) s = s.Substring(0, cut);
+            foreach (string tail in new[] { "PSMT", "MT", "PS" })
+                if (s.EndsWith(tail) && s.Length > tail.Length + 2) { s = s.Substring(0, s.Length - tail.Length); break; }
+            s = System.Text.RegularExpressions.Regex.Replace(s, "(?<=[a-z])(?=[A-Z])", " ").Replace("Deja Vu", "DejaVu");
+            return s.Length == 0 ? null : s;
         }
 
         // Объекты листа по порядку; в формах (XObject) — со своей матрицей.
@@ -762,20 +794,34 @@ namespace PdfEditor
         /// </summary>
         public static List<Line> MakeLines(List<Glyph> glyphs, float split)
         {
-            var lines = new List<Line>();
-            foreach (var g in glyphs.OrderBy(g => g.R.Top + g.R.Height / 2))
+            // Сначала отрезки идущих подряд в тексте знаков, перекрытых по высоте (запятая ниже строки
+            // остаётся с ней), затем отрезки — в строки по середине высоты.
+            var runs = new List<Line>();
+            Line run = null;
+            Glyph last = null;
+            foreach (var g in glyphs)
             {
-                float cy = g.R.Y + g.R.Height / 2;
+                if (run != null && g.R.Top < run.R.Bottom && g.R.Bottom > run.R.Top && g.R.Left > last.R.Left - 1
+                    && g.R.Left - last.R.Right < Math.Max(g.Size, last.Size) * 2)
+                    run.R = RectangleF.Union(run.R, g.R);
+                else { run = new Line { R = g.R }; runs.Add(run); }
+                run.G.Add(g);
+                last = g;
+            }
+            var lines = new List<Line>();
+            foreach (var rn in runs.OrderBy(r => r.R.Top + r.R.Height / 2))
+            {
+                float cy = rn.R.Y + rn.R.Height / 2;
                 Line best = null;
                 for (int i = lines.Count - 1; i >= 0 && i >= lines.Count - 4; i--)
                 {
                     var l = lines[i];
                     float lc = l.R.Y + l.R.Height / 2;
-                    if (Math.Abs(cy - lc) < Math.Max(g.R.Height, l.R.Height) * 0.5f) { best = l; break; }
+                    if (Math.Abs(cy - lc) < Math.Max(rn.R.Height, l.R.Height) * 0.5f) { best = l; break; }
                 }
-                if (best == null) { best = new Line { R = g.R }; lines.Add(best); }
-                else best.R = RectangleF.Union(best.R, g.R);
-                best.G.Add(g);
+                if (best == null) { best = new Line { R = rn.R }; lines.Add(best); }
+                else best.R = RectangleF.Union(best.R, rn.R);
+                best.G.AddRange(rn.G);
             }
             foreach (var l in lines)
             {
@@ -798,6 +844,7 @@ namespace PdfEditor
                     var sizes = p.G.Select(g => g.Size).OrderBy(s => s).ToList();
                     p.Size = sizes.Count == 0 ? 12 : sizes[sizes.Count / 2];
                     p.Bold = p.G.Count(g => g.Bold) * 2 > p.G.Count;
+                    p.Font = p.G.GroupBy(g => g.Font).OrderByDescending(x => x.Count()).Select(x => x.Key).FirstOrDefault();
                 }
                 l.Text = string.Join("\t", l.Parts.Select(p => p.Text));
             }
@@ -824,6 +871,7 @@ namespace PdfEditor
         public const int PATH = 2, FORM = 5;               // FPDF_PAGEOBJ_PATH, FPDF_PAGEOBJ_FORM
         [DllImport(L)] public static extern double FPDFText_GetFontSize(IntPtr tp, int index);
         [DllImport(L)] public static extern int FPDFText_GetFontWeight(IntPtr tp, int index);
+        [DllImport(L)] public static extern ulong FPDFText_GetFontInfo(IntPtr tp, int index, byte[] buf, ulong len, out int flags);
         [DllImport(L)] public static extern int FPDFFormObj_CountObjects(IntPtr form);
         [DllImport(L)] public static extern IntPtr FPDFFormObj_GetObject(IntPtr form, ulong index);
         [DllImport(L)] public static extern int FPDFPath_GetDrawMode(IntPtr path, out int fillmode, out int stroke);
