@@ -37,12 +37,12 @@ public class ExportTests
                 Pf.FPDFPageObj_Transform(t, 1, 0, 0, 1, x, y);
                 Pdfium.FPDFPage_InsertObject(pg, t);
             }
-            void Rule(float x0, float y0, float x1, float y1)
+            void Rule(float x0, float y0, float x1, float y1, IntPtr on = default)
             {
                 IntPtr p = FPDFPageObj_CreateNewPath(x0, y0);
                 FPDFPath_LineTo(p, x1, y1);
                 FPDFPath_SetDrawMode(p, 0, 1);
-                Pdfium.FPDFPage_InsertObject(page, p);
+                Pdfium.FPDFPage_InsertObject(on == default ? page : on, p);
             }
             Text(page, 16, 220, 760, "Договор поставки");
             Text(page, 12, 72, 720, "Поставщик обязуется передать товар покупателю в срок и в");
@@ -70,6 +70,8 @@ public class ExportTests
             {
                 IntPtr c = Pdfium.FPDFPage_New(doc, 2, 595, 842);
                 for (int i = 0; i < 6; i++) { Text(c, 12, 60, 760 - i * 16, "Левая колонка " + i); Text(c, 12, 330, 760 - i * 16, "Правая " + i); }
+                Rule(100, 500, 160, 560, c); Rule(160, 560, 220, 500, c);          // «подпись» из косых линий — рисунок
+                Text(c, 12, 60, 400, "Подпись");
                 Pdfium.FPDFPage_GenerateContent(c);
                 Pdfium.FPDF_ClosePage(c);
             }
@@ -127,7 +129,8 @@ public class ExportTests
         string outF = Path.Combine(TestPdf.Dir, "cols.docx");
         var auto = PdfToWord.Convert(d, outF, new WordOptions { Layout = 0, Pages = new List<int> { 0, 2 } }, null);
         Assert.Equal(1, auto.FramePages);                             // сама решила: колонки — рамками, абзацы — текстом
-        using (var z = ZipFile.OpenRead(outF)) Assert.Equal(12, Count(Part(z, "word/document.xml"), "<w:framePr"));
+        Assert.Equal(2, auto.Images);                                 // картинка листа 1 и рисунок из линий
+        using (var z = ZipFile.OpenRead(outF)) Assert.Equal(13, Count(Part(z, "word/document.xml"), "<w:framePr"));
         var sheet = PdfToWord.Convert(d, outF, new WordOptions { Layout = 2, Pages = new List<int> { 0 } }, null);
         Assert.Equal((1, 1), (sheet.FramePages, sheet.Tables));
         using var z2 = ZipFile.OpenRead(outF);

@@ -115,6 +115,10 @@ namespace PdfEditor
         /// </summary>
         static bool LooksLaidOut(PdfLayout lay)
         {
+            // картинка рядом с картинкой или строкой (в одной полосе по высоте) — тоже
+            Func<RectangleF, RectangleF, bool> beside = (a, b) => a.Left >= b.Right || b.Left >= a.Right
+                ? Math.Min(a.Bottom, b.Bottom) - Math.Max(a.Top, b.Top) > Math.Min(a.Height, b.Height) * 0.5f : false;
+            if (lay.Pics.Any(p => lay.Pics.Any(q => q != p && beside(p.R, q.R)) || lay.Lines.Any(l => beside(p.R, l.R)))) return true;
             if (lay.Lines.Count == 0) return false;
             int multi = lay.Lines.Count(l => l.Parts.Count > 1);
             return multi * 4 > lay.Lines.Count;
@@ -160,8 +164,9 @@ namespace PdfEditor
                 lastBottom = para[para.Count - 1].R.Bottom;
                 para.Clear();
             };
-            foreach (var (_, it) in items)
+            for (int i = 0; i < items.Count; i++)
             {
+                var it = items[i].it;
                 if (it is PdfLayout.Line l)
                 {
                     if (para.Count > 0 && !SameParagraph(para, l, blockR)) flush();
@@ -180,15 +185,24 @@ namespace PdfEditor
                 else
                 {
                     var p = (PdfLayout.Pic)it;
+                    // картинки одной полосы по высоте — в один абзац, слева направо
+                    var row = new List<PdfLayout.Pic> { p };
+                    while (i + 1 < items.Count && items[i + 1].it is PdfLayout.Pic q && q.R.Top < row.Max(x => x.R.Bottom)) { row.Add(q); i++; }
+                    row.Sort((x, y) => x.R.Left.CompareTo(y.R.Left));
+                    p = row[0];
                     string jc = Math.Abs((p.R.Left - blockL) - (blockR - p.R.Right)) < blockW * 0.05 + 4 && p.R.Left - blockL > 20 ? "center"
                         : blockR - p.R.Right < 6 && p.R.Left - blockL > 20 ? "right" : "left";
                     b.Append("<w:p><w:pPr><w:spacing w:before=\"" + Tw(Math.Min(gap, 144)) + "\"/>"
                         + (jc == "left" && p.R.Left - blockL > 1 ? "<w:ind w:left=\"" + Tw(p.R.Left - blockL) + "\"/>" : "")
                         + "<w:jc w:val=\"" + jc + "\"/></w:pPr>");
-                    Picture(ctx, p, false, 0, 0, false);
+                    foreach (var q in row)
+                    {
+                        if (q != p) b.Append("<w:r><w:t xml:space=\"preserve\">  </w:t></w:r>");
+                        Picture(ctx, q, false, 0, 0, false);
+                        ctx.Res.Images++;
+                    }
                     b.Append("</w:p>");
-                    ctx.Res.Images++;
-                    lastBottom = p.R.Bottom;
+                    lastBottom = row.Max(x => x.R.Bottom);
                 }
             }
             flush();
@@ -256,15 +270,16 @@ namespace PdfEditor
                 }
                 text.Append(t);
             }
-            Runs(b, text.ToString(), size, first.Bold, first.Font);
+            Runs(b, text.ToString(), first);
             b.Append("</w:p>");
             ctx.Res.Paragraphs++;
         }
 
-        static void Runs(StringBuilder b, string text, float size, bool bold, string font)
+        static void Runs(StringBuilder b, string text, PdfLayout.Line fmt)
         {
-            string f = font == null ? "" : Esc(font);
-            string rpr = "<w:rPr>" + (font != null ? "<w:rFonts w:ascii=\"" + f + "\" w:hAnsi=\"" + f + "\" w:cs=\"" + f + "\"/>" : "") + (bold ? "<w:b/>" : "") + "<w:sz w:val=\"" + Math.Max(2, (int)Math.Round(size * 2)) + "\"/></w:rPr>";
+            string f = fmt.Font == null ? "" : Esc(fmt.Font);
+            string rpr = "<w:rPr>" + (fmt.Font != null ? "<w:rFonts w:ascii=\"" + f + "\" w:hAnsi=\"" + f + "\" w:cs=\"" + f + "\"/>" : "") + (fmt.Bold ? "<w:b/>" : "") + (fmt.Color != 0 ? "<w:color w:val=\"" + fmt.Color.ToString("X6") + "\"/>" : "")
+                + "<w:sz w:val=\"" + Math.Max(2, (int)Math.Round(fmt.Size * 2)) + "\"/></w:rPr>";
             var parts = text.Split('\t');
             for (int i = 0; i < parts.Length; i++)
             {
@@ -295,7 +310,7 @@ namespace PdfEditor
                     b.Append("<w:p><w:pPr><w:framePr w:w=\"" + Tw(w) + "\" w:hAnchor=\"page\" w:vAnchor=\"page\" w:x=\"" + Tw(Math.Max(0, p.R.Left))
                         + "\" w:y=\"" + Tw(Math.Max(0, y)) + "\" w:wrap=\"around\"/>"
                         + "<w:spacing w:before=\"0\" w:after=\"0\" w:line=\"" + Tw(p.Size * 1.2f) + "\" w:lineRule=\"exact\"/></w:pPr>");
-                    Runs(b, p.Text, p.Size, p.Bold, p.Font);
+                    Runs(b, p.Text, p);
                     b.Append("</w:p>");
                     ctx.Res.Paragraphs++;
                 }
@@ -353,7 +368,7 @@ namespace PdfEditor
                         float mid = (cell.R.Left + cell.R.Right) / 2, lm = (l.R.Left + l.R.Right) / 2;
                         string jc = Math.Abs(mid - lm) < 3 && l.R.Left - cell.R.Left > 6 ? "center" : cell.R.Right - l.R.Right < 6 && l.R.Left - cell.R.Left > 12 ? "right" : null;
                         b.Append("<w:p>" + (jc != null ? "<w:pPr><w:jc w:val=\"" + jc + "\"/></w:pPr>" : ""));
-                        Runs(b, l.Text.Replace('\t', ' '), l.Size, l.Bold, l.Font);
+                        Runs(b, l.Text.Replace('\t', ' '), l);
                         b.Append("</w:p>");
                     }
                     b.Append("</w:tc>");
@@ -453,7 +468,12 @@ namespace PdfEditor
     /// </summary>
     internal class PdfLayout
     {
-        public class Glyph { public char C; public RectangleF R; public float Size; public bool Bold; public string Font; }
+        public class Glyph
+        {
+            public char C; public RectangleF R; public float Size; public bool Bold; public string Font; public int Color;
+            public int N;                                       // номер знака по ходу текста
+            public bool SpaceBefore;                            // перед ним в тексте пробел (свой или вставленный PDFium)
+        }
         public class Line
         {
             public readonly List<Glyph> G = new List<Glyph>();
@@ -461,6 +481,7 @@ namespace PdfEditor
             public float Size;
             public bool Bold;
             public string Font;
+            public int Color;
             public string Text = "";
             /// <summary>Части строки, разделённые широкими промежутками (колонки, поля форм).</summary>
             public List<Line> Parts = new List<Line>();
@@ -500,6 +521,7 @@ namespace PdfEditor
             var text = doc.GetText(page);
             var glyphs = new List<Glyph>();
             var rules = new List<Rule>();
+            var drawings = new List<RectangleF>();
             IntPtr pg = Pdfium.FPDF_LoadPage(doc.Doc, page);
             if (pg == IntPtr.Zero) throw new Exception(Pdfium.ErrorText(6));
             try
@@ -509,19 +531,28 @@ namespace PdfEditor
                 var name = new byte[256];
                 try
                 {
+                    bool space = false;
                     for (int i = 0; i < text.Length && i < text.Box.Length; i++)
                     {
                         char c = text.Text[i];
                         var r = text.Box[i];
-                        if (r.Width <= 0 && r.Height <= 0) continue;      // вставленные PDFium пробелы и переводы строк
-                        if (char.IsWhiteSpace(c) || char.IsControl(c) || c == '\u00AD' || c == '\uFFFE') continue;
-                        float size = tp == IntPtr.Zero ? 0 : (float)Pf.FPDFText_GetFontSize(tp, i);
+                        if (char.IsWhiteSpace(c)) { space = true; continue; }
+                        if (r.Width <= 0 && r.Height <= 0) continue;      // вставленные PDFium знаки
+                        if (char.IsControl(c) || c == '\u00AD' || c == '\uFFFE') continue;
+                        float size = 0;
+                        Pf.Mx tm;
+                        // кегль шрифта — с масштабом матрицы текста
+                        if (tp != IntPtr.Zero && Pf.FPDFText_GetMatrix(tp, i, out tm) != 0)
+                            size = (float)(Pf.FPDFText_GetFontSize(tp, i) * Math.Sqrt(tm.C * tm.C + tm.D * tm.D));
                         float h = Math.Max(r.Height, r.Width * 0.5f);
                         // Размер шрифта, не похожий на высоту знака, берём по рамке знака.
                         if (size < h * 0.8f || size > Math.Max(h, 4) * 4f) size = h / 0.72f;
                         string font = tp == IntPtr.Zero ? null : FontName(tp, i, name);
                         bool bold = tp != IntPtr.Zero && Pf.FPDFText_GetFontWeight(tp, i) >= 600 || font != null && font.Contains("Bold");
-                        glyphs.Add(new Glyph { C = c, R = r, Size = size, Bold = bold, Font = font == null ? null : Family(font) });
+                        uint cr, cg, cb, ca;
+                        int color = tp != IntPtr.Zero && Pf.FPDFText_GetFillColor(tp, i, out cr, out cg, out cb, out ca) != 0 ? (int)((cr << 16) | (cg << 8) | cb) : 0;
+                        glyphs.Add(new Glyph { C = c, R = r, Size = size, Bold = bold, Font = font == null ? null : Family(font), Color = color, N = glyphs.Count, SpaceBefore = space });
+                        space = false;
                     }
                 }
                 finally { if (tp != IntPtr.Zero) Pf.FPDFText_ClosePage(tp); }
@@ -530,7 +561,8 @@ namespace PdfEditor
                 {
                     int n = Pf.FPDFPage_CountObjects(pg);
                     for (int i = 0; i < n; i++)
-                        Walk(doc, pg, Pf.FPDFPage_GetObject(pg, i), new Pf.Mx { A = 1, D = 1 }, map, res, rules, tables, pics, 0);
+                        Walk(doc, pg, Pf.FPDFPage_GetObject(pg, i), new Pf.Mx { A = 1, D = 1 }, map, res, rules, drawings, tables, pics, 0);
+                    if (drawings.Count > 0) Drawings(pg, res, drawings);
                 }
             }
             finally { Pdfium.FPDF_ClosePage(pg); }
@@ -586,7 +618,7 @@ namespace PdfEditor
         }
 
         // Объекты листа по порядку; в формах (XObject) — со своей матрицей.
-        static void Walk(PdfDoc doc, IntPtr pg, IntPtr o, Pf.Mx parent, PageMap map, PdfLayout res, List<Rule> rules, bool tables, bool pics, int depth)
+        static void Walk(PdfDoc doc, IntPtr pg, IntPtr o, Pf.Mx parent, PageMap map, PdfLayout res, List<Rule> rules, List<RectangleF> drawings, bool tables, bool pics, int depth)
         {
             if (o == IntPtr.Zero) return;
             int type = Pf.FPDFPageObj_GetType(o);
@@ -597,9 +629,9 @@ namespace PdfEditor
             {
                 int n = Pf.FPDFFormObj_CountObjects(o);
                 for (int i = 0; i < n; i++)
-                    Walk(doc, pg, Pf.FPDFFormObj_GetObject(o, (ulong)i), full, map, res, rules, tables, pics, depth + 1);
+                    Walk(doc, pg, Pf.FPDFFormObj_GetObject(o, (ulong)i), full, map, res, rules, drawings, tables, pics, depth + 1);
             }
-            else if (type == Pf.PATH && tables) PathRules(o, full, map, res.Size, rules);
+            else if (type == Pf.PATH && (tables || pics)) PathRules(o, full, map, res.Size, tables ? rules : null, pics ? drawings : null);
             else if (type == Pf.IMAGE && pics)
             {
                 var corners = new[] { Apply(full, 0, 0), Apply(full, 1, 0), Apply(full, 0, 1), Apply(full, 1, 1) }.Select(p => map.ToDisp(p.X, p.Y)).ToArray();
@@ -610,6 +642,60 @@ namespace PdfEditor
                 if (pic == null) return;
                 pic.R = r;
                 res.Pics.Add(pic);
+            }
+        }
+
+        /// <summary>
+        /// Рисунки из линий (печати, подписи, логотипы): соседние рамки путей — в одну, каждая — картинкой
+        /// листа на прозрачном фоне без текста (текст листа остаётся текстом).
+        /// </summary>
+        static void Drawings(IntPtr pg, PdfLayout res, List<RectangleF> boxes)
+        {
+            var regions = new List<RectangleF>();
+            foreach (var b in boxes)
+            {
+                var r = b;
+                for (int k = regions.Count - 1; k >= 0; k--)
+                    if (RectangleF.Inflate(regions[k], 4, 4).IntersectsWith(r)) { r = RectangleF.Union(r, regions[k]); regions.RemoveAt(k); k = regions.Count; }
+                regions.Add(r);
+            }
+            float pageArea = res.Size.Width * res.Size.Height;
+            regions = regions.Select(r => RectangleF.Intersect(r, new RectangleF(PointF.Empty, res.Size)))
+                .Where(r => r.Width >= 8 && r.Height >= 8 && r.Width * r.Height < pageArea * 0.6f && !res.Pics.Any(p => p.R.IntersectsWith(r))).ToList();
+            if (regions.Count == 0) return;
+            // текст на время — невидимым (режим 3), потом — как был
+            var hidden = new List<(IntPtr, int)>();
+            int n = Pf.FPDFPage_CountObjects(pg);
+            for (int i = 0; i < n; i++)
+            {
+                IntPtr o = Pf.FPDFPage_GetObject(pg, i);
+                if (Pf.FPDFPageObj_GetType(o) != Pf.TEXT) continue;
+                int mode = Pf.FPDFTextObj_GetTextRenderMode(o);
+                if (mode != 3 && Pf.FPDFTextObj_SetTextRenderMode(o, 3) != 0) hidden.Add((o, mode));
+            }
+            try
+            {
+                const double k = 150.0 / 72;
+                int pw = (int)Math.Round(res.Size.Width * k), ph = (int)Math.Round(res.Size.Height * k);
+                foreach (var r in regions)
+                {
+                    int x = (int)Math.Floor(r.X * k), y = (int)Math.Floor(r.Y * k);
+                    int w = Math.Min(4000, (int)Math.Ceiling(r.Right * k) - x), h = Math.Min(4000, (int)Math.Ceiling(r.Bottom * k) - y);
+                    IntPtr bmp = Pdfium.FPDFBitmap_CreateEx(w, h, 4, IntPtr.Zero, 0);
+                    if (bmp == IntPtr.Zero) continue;
+                    Pdfium.FPDFBitmap_FillRect(bmp, 0, 0, w, h, 0x00000000);
+                    Pdfium.FPDF_RenderPageBitmap(bmp, pg, -x, -y, pw, ph, 0, 0);
+                    using (var b = PdfDoc.FromFpdf(bmp, true))
+                    using (var ms = new MemoryStream())
+                    {
+                        b.Save(ms, ImageFormat.Png);
+                        res.Pics.Add(new Pic { R = new RectangleF((float)(x / k), (float)(y / k), (float)(w / k), (float)(h / k)), Data = ms.ToArray(), Ext = "png" });
+                    }
+                }
+            }
+            finally
+            {
+                foreach (var (o, mode) in hidden) Pf.FPDFTextObj_SetTextRenderMode(o, mode);
             }
         }
 
@@ -628,12 +714,14 @@ namespace PdfEditor
 
         // Линии разметки из пути: прямые горизонтальные и вертикальные отрезки обводки,
         // а тонкие залитые прямоугольники — одной линией по середине.
-        static void PathRules(IntPtr o, Pf.Mx m, PageMap map, SizeF page, List<Rule> rules)
+        // Путь с кривыми или косыми линиями (печать, подпись, логотип) — в drawings своей рамкой.
+        static void PathRules(IntPtr o, Pf.Mx m, PageMap map, SizeF page, List<Rule> rules, List<RectangleF> drawings)
         {
             int fill; int stroke;
             if (Pf.FPDFPath_GetDrawMode(o, out fill, out stroke) == 0) return;
             int n = Pf.FPDFPath_CountSegments(o);
-            if (n <= 0 || n > 2000) return;
+            if (n <= 0) return;
+            bool drawn = false;
             var pts = new List<PD>();
             var segs = new List<(PD, PD)>();
             PD cur = default, start = default;
@@ -648,11 +736,15 @@ namespace PdfEditor
                 int t = Pf.FPDFPathSegment_GetType(s);
                 if (t == 2) start = p;                           // MOVETO
                 else if (t == 0) segs.Add((cur, p));             // LINETO
+                else drawn = true;                               // кривая
                 cur = p;
                 if (Pf.FPDFPathSegment_GetClose(s) != 0) { segs.Add((cur, start)); cur = start; }
             }
             if (pts.Count < 2) return;
             double x0 = pts.Min(q => q.X), x1 = pts.Max(q => q.X), y0 = pts.Min(q => q.Y), y1 = pts.Max(q => q.Y);
+            if (drawings != null && (drawn || segs.Any(q => Math.Abs(q.Item1.X - q.Item2.X) >= 1 && Math.Abs(q.Item1.Y - q.Item2.Y) >= 1)))
+                drawings.Add(RectangleF.FromLTRB((float)x0, (float)y0, (float)x1, (float)y1));
+            if (rules == null || n > 2000) return;
             // Рамка во весь лист — не таблица.
             if (x1 - x0 > page.Width * 0.95 && y1 - y0 > page.Height * 0.95) return;
             if (fill != 0 && (y1 - y0 < 3 || x1 - x0 < 3))
@@ -833,7 +925,8 @@ namespace PdfEditor
                     float size = Math.Max(g.Size, prev?.Size ?? 0);
                     float gap = prev == null ? 0 : g.R.Left - prev.R.Right;
                     if (part == null || gap > size * split) { part = new Line { R = g.R }; l.Parts.Add(part); }
-                    else if (gap > size * 0.2f) part.Text += " ";
+                    // пробел — где он есть в тексте PDF; у знаков не подряд по тексту — по ширине промежутка
+                    else if (g.N == prev.N + 1 ? g.SpaceBefore || gap > size * 0.6f : gap > size * 0.25f) part.Text += " ";
                     part.G.Add(g);
                     part.Text += g.C;
                     part.R = RectangleF.Union(part.R, g.R);
@@ -844,6 +937,7 @@ namespace PdfEditor
                     var sizes = p.G.Select(g => g.Size).OrderBy(s => s).ToList();
                     p.Size = sizes.Count == 0 ? 12 : sizes[sizes.Count / 2];
                     p.Bold = p.G.Count(g => g.Bold) * 2 > p.G.Count;
+                    p.Color = p.G.GroupBy(g => g.Color).OrderByDescending(x => x.Count()).Select(x => x.Key).FirstOrDefault();
                     p.Font = p.G.GroupBy(g => g.Font).OrderByDescending(x => x.Count()).Select(x => x.Key).FirstOrDefault();
                 }
                 l.Text = string.Join("\t", l.Parts.Select(p => p.Text));
@@ -868,9 +962,13 @@ namespace PdfEditor
 
     internal static partial class Pf
     {
-        public const int PATH = 2, FORM = 5;               // FPDF_PAGEOBJ_PATH, FPDF_PAGEOBJ_FORM
+        public const int TEXT = 1, PATH = 2, FORM = 5;     // FPDF_PAGEOBJ_TEXT, _PATH, _FORM
+        [DllImport(L)] public static extern int FPDFTextObj_GetTextRenderMode(IntPtr text);
+        [DllImport(L)] public static extern int FPDFTextObj_SetTextRenderMode(IntPtr text, int mode);
         [DllImport(L)] public static extern double FPDFText_GetFontSize(IntPtr tp, int index);
         [DllImport(L)] public static extern int FPDFText_GetFontWeight(IntPtr tp, int index);
+        [DllImport(L)] public static extern int FPDFText_GetMatrix(IntPtr tp, int index, out Mx m);
+        [DllImport(L)] public static extern int FPDFText_GetFillColor(IntPtr tp, int index, out uint r, out uint g, out uint b, out uint a);
         [DllImport(L)] public static extern ulong FPDFText_GetFontInfo(IntPtr tp, int index, byte[] buf, ulong len, out int flags);
         [DllImport(L)] public static extern int FPDFFormObj_CountObjects(IntPtr form);
         [DllImport(L)] public static extern IntPtr FPDFFormObj_GetObject(IntPtr form, ulong index);
