@@ -120,6 +120,9 @@ public class ExportTests
         Assert.Equal("Times New Roman", PdfLayout.Family("BAAAAA+TimesNewRomanPS-BoldMT"));
         Assert.Equal("Arial", PdfLayout.Family("ArialMT"));
         Assert.Equal("DejaVu Sans", PdfLayout.Family("DejaVuSans,Bold"));
+        Assert.Equal("Courier New", PdfLayout.Family("HASPPL+CMTT12"));          // шрифты TeX — ближайшими офисными
+        Assert.Equal("Times New Roman", PdfLayout.Family("PWNLKT+CMR10"));
+        Assert.Equal("Arial", PdfLayout.Family("Helvetica-Bold"));
     }
 
     [Fact]

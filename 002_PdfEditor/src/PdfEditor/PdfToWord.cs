@@ -160,8 +160,11 @@ namespace PdfEditor
             Action flush = () =>
             {
                 if (para.Count == 0) return;
-                Paragraph(ctx, para, blockL, blockR, Math.Max(0, para[0].R.Top - lastBottom - para[0].Size * 0.3f), floating);
-                lastBottom = para[para.Count - 1].R.Bottom;
+                // высота строки — шаг строк абзаца на листе (одна строка — 1,15 кегля); отступ перед абзацем —
+                // чтобы его первая базовая линия встала на своё место
+                float lineH = para.Count > 1 ? Math.Max(para[0].Size, Math.Min(para[0].Size * 2.5f, (para[para.Count - 1].Base - para[0].Base) / (para.Count - 1))) : para[0].Size * 1.15f;
+                Paragraph(ctx, para, blockL, blockR, Math.Max(0, para[0].Base - lastBottom - lineH), lineH, floating);
+                lastBottom = para[para.Count - 1].Base;
                 para.Clear();
             };
             for (int i = 0; i < items.Count; i++)
@@ -175,6 +178,7 @@ namespace PdfEditor
                 }
                 flush();
                 float gap = Math.Max(0, (it is PdfLayout.Table tt ? tt.R.Top : ((PdfLayout.Pic)it).R.Top) - lastBottom);
+                if (lastBottom == top) gap = 0;
                 if (it is PdfLayout.Table t)
                 {
                     if (gap > 2) b.Append("<w:p><w:pPr><w:spacing w:before=\"0\" w:line=\"" + Tw(Math.Min(gap, 72)) + "\" w:lineRule=\"exact\"/></w:pPr></w:p>");
@@ -228,7 +232,7 @@ namespace PdfEditor
             return l.R.Left < paraLeft + size * 1.2f;                       // отступ — новый абзац
         }
 
-        static void Paragraph(Ctx ctx, List<PdfLayout.Line> lines, float blockL, float blockR, float before, List<PdfLayout.Pic> floating)
+        static void Paragraph(Ctx ctx, List<PdfLayout.Line> lines, float blockL, float blockR, float before, float lineH, List<PdfLayout.Pic> floating)
         {
             var b = ctx.Body;
             var first = lines[0];
@@ -237,7 +241,7 @@ namespace PdfEditor
             float blockW = blockR - blockL;
             bool centered = lines.All(l => Math.Abs((l.R.Left - blockL) - (blockR - l.R.Right)) < blockW * 0.05f + 4) && first.R.Left - blockL > size * 2;
             bool rightAl = !centered && lines.All(l => blockR - l.R.Right < size) && first.R.Left - blockL > blockW * 0.3f;
-            b.Append("<w:p><w:pPr><w:spacing w:before=\"" + Tw(Math.Min(before, 144)) + "\"/>");
+            b.Append("<w:p><w:pPr><w:spacing w:before=\"" + Tw(Math.Min(before, 144)) + "\" w:line=\"" + Tw(lineH) + "\" w:lineRule=\"exact\"/>");
             if (centered) b.Append("<w:jc w:val=\"center\"/>");
             else if (rightAl) b.Append("<w:jc w:val=\"right\"/>");
             else
@@ -247,6 +251,15 @@ namespace PdfEditor
                     b.Append("<w:ind w:left=\"" + Tw(ind) + "\"" + (firstInd >= 0 ? " w:firstLine=\"" + Tw(firstInd) + "\"" : " w:hanging=\"" + Tw(-firstInd) + "\"") + "/>");
                 // по ширине — если строки, кроме последней, доходят до правого края
                 if (lines.Count > 1 && lines.Take(lines.Count - 1).All(l => l.R.Right >= blockR - 2)) b.Append("<w:jc w:val=\"both\"/>");
+            }
+            if (lines.Count == 1 && first.Parts.Count > 1)
+            {
+                // части строки — по позициям табуляции; последняя у правого края — выравнивается вправо
+                b.Append("<w:tabs>");
+                foreach (var p in first.Parts.Skip(1))
+                    b.Append(blockR - p.R.Right < p.Size && p == first.Parts[first.Parts.Count - 1]
+                        ? "<w:tab w:val=\"right\" w:pos=\"" + Tw(p.R.Right - blockL) + "\"/>" : "<w:tab w:val=\"left\" w:pos=\"" + Tw(p.R.Left - blockL) + "\"/>");
+                b.Append("</w:tabs>");
             }
             b.Append("</w:pPr>");
             // Плавающие картинки — в первый абзац, который начинается ниже их верха или рядом.
@@ -258,6 +271,7 @@ namespace PdfEditor
                 floating.Remove(p);
             }
             var text = new StringBuilder();
+            var styles = new List<PdfLayout.Glyph>();
             for (int i = 0; i < lines.Count; i++)
             {
                 string t = lines[i].Text;
@@ -265,26 +279,41 @@ namespace PdfEditor
                 {
                     // перенос «пере-/нос» склеивается, иначе строки — через пробел
                     if (text.Length > 1 && text[text.Length - 1] == '-' && char.IsLetter(text[text.Length - 2]) && t.Length > 0 && char.IsLower(t[0]))
-                        text.Length--;
-                    else text.Append(' ');
+                    { text.Length--; styles.RemoveAt(styles.Count - 1); }
+                    else { text.Append(' '); styles.Add(styles.Count > 0 ? styles[styles.Count - 1] : null); }
                 }
                 text.Append(t);
+                styles.AddRange(lines[i].Styles);
             }
-            Runs(b, text.ToString(), first);
+            Runs(b, text.ToString(), styles, first);
             b.Append("</w:p>");
             ctx.Res.Paragraphs++;
         }
 
-        static void Runs(StringBuilder b, string text, PdfLayout.Line fmt)
+        // Куски текста с одним шрифтом, начертанием, кеглем и цветом — отдельными run; styles — знак-образец
+        // для каждой буквы text (null — как у строки fmt).
+        static void Runs(StringBuilder b, string text, List<PdfLayout.Glyph> styles, PdfLayout.Line fmt)
         {
-            string f = fmt.Font == null ? "" : Esc(fmt.Font);
-            string rpr = "<w:rPr>" + (fmt.Font != null ? "<w:rFonts w:ascii=\"" + f + "\" w:hAnsi=\"" + f + "\" w:cs=\"" + f + "\"/>" : "") + (fmt.Bold ? "<w:b/>" : "") + (fmt.Color != 0 ? "<w:color w:val=\"" + fmt.Color.ToString("X6") + "\"/>" : "")
-                + "<w:sz w:val=\"" + Math.Max(2, (int)Math.Round(fmt.Size * 2)) + "\"/></w:rPr>";
-            var parts = text.Split('\t');
-            for (int i = 0; i < parts.Length; i++)
+            Func<PdfLayout.Glyph, string> rpr = g =>
             {
-                if (i > 0) b.Append("<w:r>" + rpr + "<w:tab/></w:r>");
-                if (parts[i].Length > 0) b.Append("<w:r>" + rpr + "<w:t xml:space=\"preserve\">" + Esc(parts[i]) + "</w:t></w:r>");
+                string font = g?.Font ?? fmt.Font, f = font == null ? "" : Esc(font);
+                bool bold = g?.Bold ?? fmt.Bold;
+                int color = g?.Color ?? fmt.Color;
+                float size = g?.Size ?? fmt.Size;
+                return "<w:rPr>" + (font != null ? "<w:rFonts w:ascii=\"" + f + "\" w:hAnsi=\"" + f + "\" w:cs=\"" + f + "\"/>" : "") + (bold ? "<w:b/>" : "")
+                    + (g != null && g.Italic ? "<w:i/>" : "") + (color != 0 ? "<w:color w:val=\"" + color.ToString("X6") + "\"/>" : "")
+                    + "<w:sz w:val=\"" + Math.Max(2, (int)Math.Round(size * 2)) + "\"/></w:rPr>";
+            };
+            int a = 0;
+            while (a < text.Length)
+            {
+                var g = a < styles.Count ? styles[a] : null;
+                string key = rpr(g);
+                if (text[a] == '\t') { b.Append("<w:r>" + key + "<w:tab/></w:r>"); a++; continue; }
+                int e = a + 1;
+                while (e < text.Length && text[e] != '\t' && rpr(e < styles.Count ? styles[e] : null) == key) e++;
+                b.Append("<w:r>" + key + "<w:t xml:space=\"preserve\">" + Esc(text.Substring(a, e - a)) + "</w:t></w:r>");
+                a = e;
             }
         }
 
@@ -310,7 +339,7 @@ namespace PdfEditor
                     b.Append("<w:p><w:pPr><w:framePr w:w=\"" + Tw(w) + "\" w:hAnchor=\"page\" w:vAnchor=\"page\" w:x=\"" + Tw(Math.Max(0, p.R.Left))
                         + "\" w:y=\"" + Tw(Math.Max(0, y)) + "\" w:wrap=\"around\"/>"
                         + "<w:spacing w:before=\"0\" w:after=\"0\" w:line=\"" + Tw(p.Size * 1.2f) + "\" w:lineRule=\"exact\"/></w:pPr>");
-                    Runs(b, p.Text, p);
+                    Runs(b, p.Text, p.Styles, p);
                     b.Append("</w:p>");
                     ctx.Res.Paragraphs++;
                 }
@@ -368,7 +397,7 @@ namespace PdfEditor
                         float mid = (cell.R.Left + cell.R.Right) / 2, lm = (l.R.Left + l.R.Right) / 2;
                         string jc = Math.Abs(mid - lm) < 3 && l.R.Left - cell.R.Left > 6 ? "center" : cell.R.Right - l.R.Right < 6 && l.R.Left - cell.R.Left > 12 ? "right" : null;
                         b.Append("<w:p>" + (jc != null ? "<w:pPr><w:jc w:val=\"" + jc + "\"/></w:pPr>" : ""));
-                        Runs(b, l.Text.Replace('\t', ' '), l);
+                        Runs(b, l.Text.Replace('\t', ' '), l.Styles, l);
                         b.Append("</w:p>");
                     }
                     b.Append("</w:tc>");
@@ -470,7 +499,7 @@ namespace PdfEditor
     {
         public class Glyph
         {
-            public char C; public RectangleF R; public float Size; public bool Bold; public string Font; public int Color;
+            public char C; public RectangleF R; public float Size; public bool Bold, Italic; public string Font; public int Color;
             public int N;                                       // номер знака по ходу текста
             public bool SpaceBefore;                            // перед ним в тексте пробел (свой или вставленный PDFium)
         }
@@ -482,7 +511,9 @@ namespace PdfEditor
             public bool Bold;
             public string Font;
             public int Color;
+            public float Base;                                  // базовая линия: где стоит большинство знаков
             public string Text = "";
+            public readonly List<Glyph> Styles = new List<Glyph>();   // знак-образец для каждой буквы Text
             /// <summary>Части строки, разделённые широкими промежутками (колонки, поля форм).</summary>
             public List<Line> Parts = new List<Line>();
         }
@@ -547,11 +578,13 @@ namespace PdfEditor
                         float h = Math.Max(r.Height, r.Width * 0.5f);
                         // Размер шрифта, не похожий на высоту знака, берём по рамке знака.
                         if (size < h * 0.8f || size > Math.Max(h, 4) * 4f) size = h / 0.72f;
-                        string font = tp == IntPtr.Zero ? null : FontName(tp, i, name);
-                        bool bold = tp != IntPtr.Zero && Pf.FPDFText_GetFontWeight(tp, i) >= 600 || font != null && font.Contains("Bold");
+                        int flags = 0;
+                        string font = tp == IntPtr.Zero ? null : FontName(tp, i, name, out flags);
+                        bool italic = (flags & 64) != 0 || font != null && System.Text.RegularExpressions.Regex.IsMatch(font, "Italic|Oblique|(^|\\+)CM(TI|SL)");
+                        bool bold = tp != IntPtr.Zero && Pf.FPDFText_GetFontWeight(tp, i) >= 600 || font != null && System.Text.RegularExpressions.Regex.IsMatch(font, "Bold|(^|\\+)(CM|SF)B");
                         uint cr, cg, cb, ca;
                         int color = tp != IntPtr.Zero && Pf.FPDFText_GetFillColor(tp, i, out cr, out cg, out cb, out ca) != 0 ? (int)((cr << 16) | (cg << 8) | cb) : 0;
-                        glyphs.Add(new Glyph { C = c, R = r, Size = size, Bold = bold, Font = font == null ? null : Family(font), Color = color, N = glyphs.Count, SpaceBefore = space });
+                        glyphs.Add(new Glyph { C = c, R = r, Size = size, Bold = bold, Font = font == null ? null : Family(font), Italic = italic, Color = color, N = glyphs.Count, SpaceBefore = space });
                         space = false;
                     }
                 }
@@ -596,9 +629,8 @@ namespace PdfEditor
             return res;
         }
 
-        static string FontName(IntPtr tp, int i, byte[] buf)
+        static string FontName(IntPtr tp, int i, byte[] buf, out int flags)
         {
-            int flags;
             ulong n = Pf.FPDFText_GetFontInfo(tp, i, buf, (ulong)buf.Length, out flags);
             return n == 0 || n > (ulong)buf.Length ? null : System.Text.Encoding.UTF8.GetString(buf, 0, (int)n - 1);
         }
@@ -613,6 +645,12 @@ namespace PdfEditor
             if (cut > 0) s = s.Substring(0, cut);
             foreach (string tail in new[] { "PSMT", "MT", "PS" })
                 if (s.EndsWith(tail) && s.Length > tail.Length + 2) { s = s.Substring(0, s.Length - tail.Length); break; }
+            // Шрифты TeX (CMR10, SFTT1200, LMRoman…) и 14 стандартных PDF — их ближайшими шрифтами офиса
+            if (System.Text.RegularExpressions.Regex.IsMatch(s, "^(CM|SF|LM|EC|TC)[A-Z]*[0-9]*$|^LM[A-Z][a-z]"))
+                return s.Contains("TT") || s.Contains("Mono") ? "Courier New" : s.Contains("SS") || s.Contains("Sans") ? "Arial" : "Times New Roman";
+            if (s == "Helvetica") return "Arial";
+            if (s == "Times" || s == "TimesRoman") return "Times New Roman";
+            if (s == "Courier") return "Courier New";
             s = System.Text.RegularExpressions.Regex.Replace(s, "(?<=[a-z])(?=[A-Z])", " ").Replace("Deja Vu", "DejaVu");
             return s.Length == 0 ? null : s;
         }
@@ -893,7 +931,8 @@ namespace PdfEditor
             Glyph last = null;
             foreach (var g in glyphs)
             {
-                if (run != null && g.R.Top < run.R.Bottom && g.R.Bottom > run.R.Top && g.R.Left > last.R.Left - 1
+                // знак под строкой вплотную (подчёркивание) — тоже её
+                if (run != null && g.R.Top < run.R.Bottom + g.Size * 0.3f && g.R.Bottom > run.R.Top && g.R.Left > last.R.Left - 1
                     && g.R.Left - last.R.Right < Math.Max(g.Size, last.Size) * 2)
                     run.R = RectangleF.Union(run.R, g.R);
                 else { run = new Line { R = g.R }; runs.Add(run); }
@@ -926,9 +965,10 @@ namespace PdfEditor
                     float gap = prev == null ? 0 : g.R.Left - prev.R.Right;
                     if (part == null || gap > size * split) { part = new Line { R = g.R }; l.Parts.Add(part); }
                     // пробел — где он есть в тексте PDF; у знаков не подряд по тексту — по ширине промежутка
-                    else if (g.N == prev.N + 1 ? g.SpaceBefore || gap > size * 0.6f : gap > size * 0.25f) part.Text += " ";
+                    else if (g.N == prev.N + 1 ? g.SpaceBefore || gap > size * 0.6f : gap > size * 0.25f) { part.Text += " "; part.Styles.Add(prev); }
                     part.G.Add(g);
                     part.Text += g.C;
+                    part.Styles.Add(g);
                     part.R = RectangleF.Union(part.R, g.R);
                     prev = g;
                 }
@@ -937,10 +977,17 @@ namespace PdfEditor
                     var sizes = p.G.Select(g => g.Size).OrderBy(s => s).ToList();
                     p.Size = sizes.Count == 0 ? 12 : sizes[sizes.Count / 2];
                     p.Bold = p.G.Count(g => g.Bold) * 2 > p.G.Count;
+                    var bottoms = p.G.Select(g => g.R.Bottom).OrderBy(y => y).ToList();
+                    p.Base = bottoms.Count == 0 ? p.R.Bottom : bottoms[bottoms.Count / 2];
                     p.Color = p.G.GroupBy(g => g.Color).OrderByDescending(x => x.Count()).Select(x => x.Key).FirstOrDefault();
                     p.Font = p.G.GroupBy(g => g.Font).OrderByDescending(x => x.Count()).Select(x => x.Key).FirstOrDefault();
                 }
                 l.Text = string.Join("\t", l.Parts.Select(p => p.Text));
+                for (int i = 0; i < l.Parts.Count; i++)
+                {
+                    if (i > 0) l.Styles.Add(null);
+                    l.Styles.AddRange(l.Parts[i].Styles);
+                }
             }
             return lines.OrderBy(l => l.R.Top).ToList();
         }
