@@ -166,6 +166,19 @@ public class ExportTests
     }
 
     [Fact]
+    public void SidewaysTextIsReadUpright()
+    {
+        // лист повёрнут: на экране строки идут сверху вниз — в книгу они попадают строками, по порядку
+        using var d = new PdfDoc(TestPdf.Save("side.pdf", new Pg(595, 842, 90, "Строка боком", "вторая строка")));
+        string outF = Path.Combine(TestPdf.Dir, "side.xlsx");
+        PdfToExcel.Convert(d, outF, false, "b", null);
+        using var z = ZipFile.OpenRead(outF);
+        string s = Part(z, "xl/worksheets/sheet1.xml");
+        Assert.Contains("r=\"A1\" s=\"0\" t=\"inlineStr\"><is><t xml:space=\"preserve\">Строка боком<", s);
+        Assert.Contains(">вторая строка<", s);
+    }
+
+    [Fact]
     public void CancelStopsAndWritesNothing()
     {
         using var d = new PdfDoc(MakePdf("cancel.pdf"));

@@ -533,7 +533,7 @@ namespace PdfEditor
             public int Rows { get { return Ys.Length - 1; } }
             public int Cols { get { return Xs.Length - 1; } }
         }
-        public class Pic { public RectangleF R; public byte[] Data; public string Ext; }
+        public class Pic { public RectangleF R; public byte[] Data; public string Ext; public bool Drawn; }
         /// <summary>Отрезок линии разметки: горизонтальный (At — y, от A до B по x) или вертикальный.</summary>
         public struct Rule { public bool Hor; public float At, A, B; }
 
@@ -600,6 +600,8 @@ namespace PdfEditor
             }
             finally { Pdfium.FPDF_ClosePage(pg); }
 
+            int dir = TextDir(glyphs);
+            if (dir != 0) Turn(res, dir, glyphs, rules);
             if (tables) res.Tables.AddRange(FindTables(rules));
             var free = new List<Glyph>();
             foreach (var g in glyphs)
@@ -627,6 +629,64 @@ namespace PdfEditor
                 }
             res.Lines.AddRange(MakeLines(free, 2.5f));
             return res;
+        }
+
+        /// <summary>
+        /// Куда идёт текст на листе (по соседним знакам): 0 — вправо, 1 — вниз, 2 — влево, 3 — вверх.
+        /// </summary>
+        static int TextDir(List<Glyph> glyphs)
+        {
+            var votes = new int[4];
+            for (int i = 1; i < glyphs.Count; i++)
+            {
+                var a = glyphs[i - 1]; var b = glyphs[i];
+                if (b.N != a.N + 1) continue;
+                float dx = (b.R.X + b.R.Width / 2) - (a.R.X + a.R.Width / 2), dy = (b.R.Y + b.R.Height / 2) - (a.R.Y + a.R.Height / 2);
+                if (Math.Abs(dx) < 0.1f && Math.Abs(dy) < 0.1f) continue;
+                votes[Math.Abs(dx) >= Math.Abs(dy) ? (dx > 0 ? 0 : 2) : (dy > 0 ? 1 : 3)]++;
+            }
+            int best = 0;
+            for (int k = 1; k < 4; k++) if (votes[k] > votes[best]) best = k;
+            return votes[best] > votes[0] * 2 ? best : 0;
+        }
+
+        // Лист с текстом боком — в положение для чтения: рамки знаков, линии, картинки и размер листа.
+        static void Turn(PdfLayout res, int dir, List<Glyph> glyphs, List<Rule> rules)
+        {
+            float w = res.Size.Width, h = res.Size.Height;
+            Func<RectangleF, RectangleF> t = r =>
+            {
+                switch (dir)
+                {
+                    case 1: return new RectangleF(r.Top, w - r.Right, r.Height, r.Width);           // текст шёл вниз
+                    case 3: return new RectangleF(h - r.Bottom, r.Left, r.Height, r.Width);         // текст шёл вверх
+                    default: return new RectangleF(w - r.Right, h - r.Bottom, r.Width, r.Height);   // вверх ногами
+                }
+            };
+            foreach (var g in glyphs) g.R = t(g.R);
+            for (int i = 0; i < rules.Count; i++)
+            {
+                var q = rules[i];
+                var r = t(q.Hor ? RectangleF.FromLTRB(q.A, q.At, q.B, q.At) : RectangleF.FromLTRB(q.At, q.A, q.At, q.B));
+                rules[i] = r.Width >= r.Height ? new Rule { Hor = true, At = r.Y, A = r.Left, B = r.Right } : new Rule { Hor = false, At = r.X, A = r.Top, B = r.Bottom };
+            }
+            foreach (var p in res.Pics)
+            {
+                p.R = t(p.R);
+                if (!p.Drawn) continue;                          // рисунки листа — повернуть и сами картинки
+                try
+                {
+                    using (var b = Bitmap.Decode(new MemoryStream(p.Data)))
+                    using (var ms = new MemoryStream())
+                    {
+                        b.RotateFlip(dir == 1 ? RotateFlipType.Rotate270FlipNone : dir == 3 ? RotateFlipType.Rotate90FlipNone : RotateFlipType.Rotate180FlipNone);
+                        b.Save(ms, ImageFormat.Png);
+                        p.Data = ms.ToArray();
+                    }
+                }
+                catch (Exception ex) { Log.Error("поворот картинки", ex); }
+            }
+            if (dir != 2) res.Size = new SizeF(h, w);
         }
 
         static string FontName(IntPtr tp, int i, byte[] buf, out int flags)
@@ -727,7 +787,7 @@ namespace PdfEditor
                     using (var ms = new MemoryStream())
                     {
                         b.Save(ms, ImageFormat.Png);
-                        res.Pics.Add(new Pic { R = new RectangleF((float)(x / k), (float)(y / k), (float)(w / k), (float)(h / k)), Data = ms.ToArray(), Ext = "png" });
+                        res.Pics.Add(new Pic { R = new RectangleF((float)(x / k), (float)(y / k), (float)(w / k), (float)(h / k)), Data = ms.ToArray(), Ext = "png", Drawn = true });
                     }
                 }
             }
