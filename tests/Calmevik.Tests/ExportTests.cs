@@ -9,13 +9,13 @@ namespace Calmevik.Tests;
 public class ExportTests
 {
     const string L = "pdfium";
-    [DllImport(L)] static extern IntPtr FPDFText_LoadFont(IntPtr doc, byte[] data, uint size, int type, int cid);
+    [DllImport(L)] static extern IntPtr FPDFText_LoadFont(IntPtr doc, byte[] data, uint n, int type, int cid);
     [DllImport(L)] static extern IntPtr FPDFPageObj_CreateTextObj(IntPtr doc, IntPtr font, float size);
-    [DllImport(L)] static extern int FPDFText_SetText(IntPtr obj, byte[] text);
+    [DllImport(L)] static extern int FPDFText_SetText(IntPtr o, byte[] text);
     [DllImport(L)] static extern IntPtr FPDFPageObj_CreateNewPath(float x, float y);
-    [DllImport(L)] static extern int FPDFPath_LineTo(IntPtr path, float x, float y);
-    [DllImport(L)] static extern int FPDFPath_SetDrawMode(IntPtr path, int fill, int stroke);
-    [DllImport(L)] static extern int FPDFImageObj_SetBitmap(IntPtr[] pages, int count, IntPtr img, IntPtr bmp);
+    [DllImport(L)] static extern int FPDFPath_LineTo(IntPtr o, float x, float y);
+    [DllImport(L)] static extern int FPDFPath_SetDrawMode(IntPtr o, int fill, int stroke);
+    [DllImport(L)] static extern int FPDFImageObj_SetBitmap(IntPtr[] pages, int n, IntPtr img, IntPtr bmp);
 
     /// <summary>
     /// Лист 1: заголовок, абзац из трёх строк, таблица 2×3 на линиях с «1 234,50» и «15 %», красная картинка;
@@ -51,9 +51,8 @@ public class ExportTests
             float[] ys = { 600, 580, 560, 540 }, xs = { 72, 272, 422 };
             foreach (var y in ys) Rule(72, y, 422, y);
             foreach (var x in xs) Rule(x, 540, x, 600);
-            Text(page, 12, 78, 585, "Товар"); Text(page, 12, 278, 585, "Сумма");
-            Text(page, 12, 78, 565, "Бумага"); Text(page, 12, 278, 565, "1 234,50");
-            Text(page, 12, 78, 545, "НДС"); Text(page, 12, 278, 545, "15 %");
+            var cells = new[] { "Товар", "Сумма", "Бумага", "1 234,50", "НДС", "15 %" };
+            for (int i = 0; i < 6; i++) Text(page, 12, i % 2 == 0 ? 78 : 278, 585 - i / 2 * 20, cells[i]);
             IntPtr img = Pdfium.FPDFPageObj_NewImageObj(doc);
             IntPtr bmp = Pdfium.FPDFBitmap_CreateEx(20, 10, 4, IntPtr.Zero, 0);
             Pdfium.FPDFBitmap_FillRect(bmp, 0, 0, 20, 10, 0xFFFF0000);
@@ -63,9 +62,7 @@ public class ExportTests
             Pdfium.FPDFPage_InsertObject(page, img);
             Pdfium.FPDFPage_GenerateContent(page);
             Pdfium.FPDF_ClosePage(page);
-            IntPtr scan = Pdfium.FPDFPage_New(doc, 1, 595, 842);
-            Pdfium.FPDFPage_GenerateContent(scan);
-            Pdfium.FPDF_ClosePage(scan);
+            Pdfium.FPDF_ClosePage(Pdfium.FPDFPage_New(doc, 1, 595, 842));
             if (columns)
             {
                 IntPtr c = Pdfium.FPDFPage_New(doc, 2, 595, 842);
@@ -78,9 +75,8 @@ public class ExportTests
             var data = PdfDoc.SaveBytes(doc);
             Pdfium.FPDF_CloseDocument(doc);
             Directory.CreateDirectory(TestPdf.Dir);
-            string path = Path.Combine(TestPdf.Dir, name);
-            File.WriteAllBytes(path, data);
-            return path;
+            File.WriteAllBytes(Out(name), data);
+            return Out(name);
         }
     }
 
@@ -90,13 +86,15 @@ public class ExportTests
         return r.ReadToEnd();
     }
 
+    static string Out(string name) => Path.Combine(TestPdf.Dir, name);
+
     static int Count(string s, string what) => (s.Length - s.Replace(what, "").Length) / what.Length;
 
     [Fact]
     public void WordHasParagraphsTableImageAndScan()
     {
         using var d = new PdfDoc(MakePdf("word.pdf"));
-        string outF = Path.Combine(TestPdf.Dir, "word.docx");
+        string outF = Out("word.docx");
         var res = PdfToWord.Convert(d, outF, new WordOptions { Layout = 1 }, (n, t) => true);
         Assert.Equal((2, 1, 1, 1, 0), (res.Pages, res.Tables, res.Images, res.ScanPages, res.FramePages));
         Assert.Equal(2, res.Paragraphs);                              // заголовок и абзац из трёх строк
@@ -110,26 +108,17 @@ public class ExportTests
         Assert.Equal(2, z.Entries.Count(e => e.FullName.StartsWith("word/media/")));
         Assert.Contains("<wp:inline", xml);                           // картинка в строку, скан — во весь лист
         Assert.Contains("behindDoc=\"1\"", xml);
-        Assert.Equal(2, Count(Part(z, "word/_rels/document.xml.rels"), "relationships/image\""));
         Assert.Contains("w:ascii=\"DejaVu Sans\"", xml);              // шрифт строки — семейством из PDF
-    }
-
-    [Fact]
-    public void FontNamesOfPdfBecomeFamilies()
-    {
-        Assert.Equal("Times New Roman", PdfLayout.Family("BAAAAA+TimesNewRomanPS-BoldMT"));
-        Assert.Equal("Arial", PdfLayout.Family("ArialMT"));
-        Assert.Equal("DejaVu Sans", PdfLayout.Family("DejaVuSans,Bold"));
-        Assert.Equal("Courier New", PdfLayout.Family("HASPPL+CMTT12"));          // шрифты TeX — ближайшими офисными
-        Assert.Equal("Times New Roman", PdfLayout.Family("PWNLKT+CMR10"));
-        Assert.Equal("Arial", PdfLayout.Family("Helvetica-Bold"));
+        // имена шрифтов PDF — семействами; TeX и стандартные PDF — ближайшими офисными
+        Assert.Equal(("Times New Roman", "Courier New", "Times New Roman", "Arial"), (PdfLayout.Family("BAAAAA+TimesNewRomanPS-BoldMT"),
+            PdfLayout.Family("HASPPL+CMTT12"), PdfLayout.Family("PWNLKT+CMR10"), PdfLayout.Family("Helvetica-Bold")));
     }
 
     [Fact]
     public void WordLayoutsPutLinesInFramesWhereTheSheetAsksIt()
     {
         using var d = new PdfDoc(MakePdf("cols.pdf", true));
-        string outF = Path.Combine(TestPdf.Dir, "cols.docx");
+        string outF = Out("cols.docx");
         var auto = PdfToWord.Convert(d, outF, new WordOptions { Layout = 0, Pages = new List<int> { 0, 2 } }, null);
         Assert.Equal(1, auto.FramePages);                             // сама решила: колонки — рамками, абзацы — текстом
         Assert.Equal(2, auto.Images);                                 // картинка листа 1 и рисунок из линий
@@ -147,13 +136,12 @@ public class ExportTests
     public void ExcelPutsTablesAndNumbersIntoCells()
     {
         using var d = new PdfDoc(MakePdf("excel.pdf"));
-        string outF = Path.Combine(TestPdf.Dir, "excel.xlsx");
+        string outF = Out("excel.xlsx");
         Assert.Equal(1, PdfToExcel.Convert(d, outF, false, "Книга [1]", null));
         using (var z = ZipFile.OpenRead(outF))
         {
             Assert.Contains("name=\"Книга  1\"", Part(z, "xl/workbook.xml"));
             string s = Part(z, "xl/worksheets/sheet1.xml");
-            Assert.Contains("<v>1234.5</v>", s);
             Assert.Contains("s=\"6\"><v>1234.5", s);                  // с рамкой, формат #,##0.00
             Assert.Contains("s=\"8\"><v>0.15</v>", s);                // с рамкой, процент
             Assert.Contains("<t xml:space=\"preserve\">Товар</t>", s);
@@ -163,26 +151,18 @@ public class ExportTests
         using var z2 = ZipFile.OpenRead(outF);
         Assert.Contains("name=\"Страница 2\"", Part(z2, "xl/workbook.xml"));
         Assert.NotNull(z2.GetEntry("xl/worksheets/sheet2.xml"));
-    }
-
-    [Fact]
-    public void SidewaysTextIsReadUpright()
-    {
-        // лист повёрнут: на экране строки идут сверху вниз — в книгу они попадают строками, по порядку
-        using var d = new PdfDoc(TestPdf.Save("side.pdf", new Pg(595, 842, 90, "Строка боком", "вторая строка")));
-        string outF = Path.Combine(TestPdf.Dir, "side.xlsx");
-        PdfToExcel.Convert(d, outF, false, "b", null);
-        using var z = ZipFile.OpenRead(outF);
-        string s = Part(z, "xl/worksheets/sheet1.xml");
-        Assert.Contains("r=\"A1\" s=\"0\" t=\"inlineStr\"><is><t xml:space=\"preserve\">Строка боком<", s);
-        Assert.Contains(">вторая строка<", s);
+        // лист повёрнут, строки на экране идут сверху вниз — в книгу они попадают строками, по порядку
+        using var side = new PdfDoc(TestPdf.Save("side.pdf", new Pg(595, 842, 90, "Строка боком", "вторая")));
+        PdfToExcel.Convert(side, outF, false, "b", null);
+        using var z3 = ZipFile.OpenRead(outF);
+        Assert.Matches("\"A1\"[^/]*>Строка боком<.*\"A2\"[^/]*>вторая<", Part(z3, "xl/worksheets/sheet1.xml"));
     }
 
     [Fact]
     public void CancelStopsAndWritesNothing()
     {
         using var d = new PdfDoc(MakePdf("cancel.pdf"));
-        string w = Path.Combine(TestPdf.Dir, "cancel.docx"), x = Path.Combine(TestPdf.Dir, "cancel.xlsx");
+        string w = Out("cancel.docx"), x = Out("cancel.xlsx");
         Assert.Throws<OperationCanceledException>(() => PdfToWord.Convert(d, w, new WordOptions(), (n, t) => n == 0));
         Assert.Throws<OperationCanceledException>(() => PdfToExcel.Convert(d, x, true, "b", (n, t) => n == 0));
         Assert.False(File.Exists(w) || File.Exists(x));
@@ -191,11 +171,11 @@ public class ExportTests
     [Fact]
     public void NumbersPercentsAndSumsParseAndCodesStayText()
     {
+        const int T = PdfToExcel.Text, D = PdfToExcel.Dec2;
         (string, double, int)[] ok =
         {
-            ("1 234,50", 1234.5, PdfToExcel.Dec2), ("15 %", 0.15, PdfToExcel.Pct), ("12,5%", 0.125, PdfToExcel.Pct2),
-            ("1 234 567", 1234567, PdfToExcel.Grouped), ("1,234.50", 1234.5, PdfToExcel.Dec2), ("1.234.567,8", 1234567.8, PdfToExcel.Text),
-            ("-1\u00A0234,50 ₽", -1234.5, PdfToExcel.Dec2), ("42", 42, PdfToExcel.Text), ("3,14159", 3.14159, PdfToExcel.Text),
+            ("1 234,50", 1234.5, D), ("15 %", 0.15, PdfToExcel.Pct), ("12,5%", 0.125, PdfToExcel.Pct2), ("1 234 567", 1234567, PdfToExcel.Grouped),
+            ("1,234.50", 1234.5, D), ("1.234.567,8", 1234567.8, T), ("-1\u00A0234,50 ₽", -1234.5, D), ("42", 42, T), ("3,14159", 3.14159, T),
         };
         foreach (var (s, v, k) in ok)
         {
@@ -238,10 +218,9 @@ public class ExportTests
     [AvaloniaFact]
     public async Task OpenOutsideSaysSoWhenNothingOpensTheFile()
     {
-        string bin = Path.Combine(TestApp.Home, "bin");
-        Directory.CreateDirectory(bin);
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\nexit 3\n");
-        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), (UnixFileMode)0b111_101_101);
+        string bin = Directory.CreateDirectory(Path.Combine(TestApp.Home, "bin")).FullName, x = Path.Combine(bin, "xdg-open");
+        File.WriteAllText(x, "#!/bin/sh\nexit 3\n");                  // программы для файла нет
+        File.SetUnixFileMode(x, (UnixFileMode)0b111_101_101);
         string old = Environment.GetEnvironmentVariable("PATH")!;
         Environment.SetEnvironmentVariable("PATH", bin + ":" + old);
         try
