@@ -39,6 +39,7 @@ namespace PdfEditor
                     if (step != null && !step(n, pages.Count)) throw new OperationCanceledException();
                     int p = pages[n];
                     var lay = PdfLayout.Read(doc, p, o.Tables, o.Images);
+                    ctx.Page = lay.Size;
                     bool newPage = n == 0 || o.PageBreaks;
                     if (lay.GlyphCount == 0)
                     {
@@ -108,6 +109,9 @@ namespace PdfEditor
             public WordMedia Media;
             public WordResult Res;
             public int Ids;
+            public SizeF Page;
+            /// <summary>Картинка больше половины листа под текстом — фон: за текстом.</summary>
+            public bool Back(PdfLayout.Pic p) { return p.R.Width * p.R.Height > Page.Width * Page.Height * 0.5f; }
         }
 
         /// <summary>
@@ -214,7 +218,7 @@ namespace PdfEditor
             if (floating.Count > 0)
             {
                 b.Append("<w:p>");
-                foreach (var p in floating) { Picture(ctx, p, true, p.R.Left, p.R.Top, true); ctx.Res.Images++; }
+                foreach (var p in floating) { Picture(ctx, p, true, p.R.Left, p.R.Top, true, ctx.Back(p)); ctx.Res.Images++; }
                 b.Append("</w:p>");
             }
         }
@@ -241,7 +245,18 @@ namespace PdfEditor
             float blockW = blockR - blockL;
             bool centered = lines.All(l => Math.Abs((l.R.Left - blockL) - (blockR - l.R.Right)) < blockW * 0.05f + 4) && first.R.Left - blockL > size * 2;
             bool rightAl = !centered && lines.All(l => blockR - l.R.Right < size) && first.R.Left - blockL > blockW * 0.3f;
-            b.Append("<w:p><w:pPr><w:spacing w:before=\"" + Tw(Math.Min(before, 144)) + "\" w:line=\"" + Tw(lineH) + "\" w:lineRule=\"exact\"/>");
+            b.Append("<w:p><w:pPr>");
+            if (lines.Count == 1 && first.Parts.Count > 1)
+            {
+                // части строки — по позициям табуляции; последняя у правого края — выравнивается вправо
+                // (в pPr табуляция — раньше интервалов, отступов и выравнивания)
+                b.Append("<w:tabs>");
+                foreach (var p in first.Parts.Skip(1))
+                    b.Append(blockR - p.R.Right < p.Size && p == first.Parts[first.Parts.Count - 1]
+                        ? "<w:tab w:val=\"right\" w:pos=\"" + Tw(p.R.Right - blockL) + "\"/>" : "<w:tab w:val=\"left\" w:pos=\"" + Tw(p.R.Left - blockL) + "\"/>");
+                b.Append("</w:tabs>");
+            }
+            b.Append("<w:spacing w:before=\"" + Tw(Math.Min(before, 144)) + "\" w:line=\"" + Tw(lineH) + "\" w:lineRule=\"exact\"/>");
             if (centered) b.Append("<w:jc w:val=\"center\"/>");
             else if (rightAl) b.Append("<w:jc w:val=\"right\"/>");
             else
@@ -252,21 +267,12 @@ namespace PdfEditor
                 // по ширине — если строки, кроме последней, доходят до правого края
                 if (lines.Count > 1 && lines.Take(lines.Count - 1).All(l => l.R.Right >= blockR - 2)) b.Append("<w:jc w:val=\"both\"/>");
             }
-            if (lines.Count == 1 && first.Parts.Count > 1)
-            {
-                // части строки — по позициям табуляции; последняя у правого края — выравнивается вправо
-                b.Append("<w:tabs>");
-                foreach (var p in first.Parts.Skip(1))
-                    b.Append(blockR - p.R.Right < p.Size && p == first.Parts[first.Parts.Count - 1]
-                        ? "<w:tab w:val=\"right\" w:pos=\"" + Tw(p.R.Right - blockL) + "\"/>" : "<w:tab w:val=\"left\" w:pos=\"" + Tw(p.R.Left - blockL) + "\"/>");
-                b.Append("</w:tabs>");
-            }
             b.Append("</w:pPr>");
             // Плавающие картинки — в первый абзац, который начинается ниже их верха или рядом.
             var mine = floating.Where(p => p.R.Top < lines[lines.Count - 1].R.Bottom).ToList();
             foreach (var p in mine)
             {
-                Picture(ctx, p, true, p.R.Left, p.R.Top - first.R.Top, false);
+                Picture(ctx, p, true, p.R.Left, p.R.Top - first.R.Top, false, ctx.Back(p));
                 ctx.Res.Images++;
                 floating.Remove(p);
             }
@@ -324,8 +330,7 @@ namespace PdfEditor
             b.Append("<w:p><w:pPr><w:spacing w:line=\"20\" w:lineRule=\"exact\"/></w:pPr>");
             foreach (var p in lay.Pics)
             {
-                bool back = p.R.Width * p.R.Height > lay.Size.Width * lay.Size.Height * 0.6f;
-                Picture(ctx, p, true, p.R.Left, p.R.Top, true, back);
+                Picture(ctx, p, true, p.R.Left, p.R.Top, true, ctx.Back(p));
                 ctx.Res.Images++;
             }
             b.Append("</w:p>");
