@@ -34,13 +34,15 @@ namespace PdfEditor
             using (var media = new WordMedia())
             {
                 var ctx = new Ctx { Body = body, Rels = rels, Media = media, Res = res };
+                bool own = false;                                  // прошлый лист — скан или «как на листе»: текст с нового листа
                 for (int n = 0; n < pages.Count; n++)
                 {
                     if (step != null && !step(n, pages.Count)) throw new OperationCanceledException();
                     int p = pages[n];
                     var lay = PdfLayout.Read(doc, p, o.Tables, o.Images);
                     ctx.Page = lay.Size;
-                    bool newPage = n == 0 || o.PageBreaks;
+                    bool newPage = n == 0 || o.PageBreaks || own;
+                    own = true;
                     if (lay.GlyphCount == 0)
                     {
                         // скан: картинка листа во весь лист
@@ -62,6 +64,7 @@ namespace PdfEditor
                         float left, right, top;
                         Flow(ctx, lay, out left, out right, out top);
                         Section(body, lay.Size, left, right, top, 36, newPage, n == pages.Count - 1);
+                        own = false;
                     }
                     res.Pages++;
                 }
