@@ -46,7 +46,7 @@ namespace PdfEditor
                         for (int c = 0; c < t.Cols; c++)
                         {
                             var cell = t.Cells[r, c];
-                            cur.Put(cur.Row + r, c, cell.Covered ? "" : cell.Text, true);
+                            cur.Put(cur.Row + r, c, cell.Covered ? "" : cell.Text, true, cell.ColSpan == 1);
                             if (!cell.Covered && (cell.ColSpan > 1 || cell.RowSpan > 1))
                                 cur.Merges.Add(Ref(cur.Row + r, c) + ":" + Ref(cur.Row + r + cell.RowSpan - 1, c + cell.ColSpan - 1));
                         }
@@ -122,7 +122,7 @@ namespace PdfEditor
             public readonly List<string> Merges = new List<string>();
             readonly Dictionary<int, int> width = new Dictionary<int, int>();
 
-            public void Put(int row, int col, string text, bool boxed)
+            public void Put(int row, int col, string text, bool boxed, bool sized = true)
             {
                 text = (text ?? "").Trim();
                 if (text.Length == 0 && !boxed) return;
@@ -138,7 +138,8 @@ namespace PdfEditor
                 r[col] = xml;
                 int w;
                 width.TryGetValue(col, out w);
-                width[col] = Math.Max(w, Math.Min(60, text.Length + 2));
+                // длинные строки текста вне таблиц свободно идут через соседние пустые ячейки — ширину задают таблицы
+                if (sized) width[col] = Math.Max(w, Math.Min(boxed ? 60 : 12, text.Length + 2));
             }
 
             public string Xml()
