@@ -34,7 +34,7 @@ sealed partial class MainWindow : Window
         var one = new RadioButton { Content = "Текущая (" + (Math.Max(0, lastPage) + 1) + ")", GroupName = "word" };
         var some = new RadioButton { Content = "Страницы:", GroupName = "word" };
         var range = Box("1–" + count, 0);
-        range.TextChanged += (_, _) => some.IsChecked = true;
+        range.TextChanged += (_, _) => { if (range.IsFocused) some.IsChecked = true; };   // TextChanged приходит и при показе окна
         var layout = Combo(new[]
         {
             "Сама решит по листу (рекомендуется)",
