@@ -8,7 +8,6 @@ namespace Calmevik.Tests;
 /// <summary>Документ: объединить, разделить, сжать, привести к A4.</summary>
 public class DocumentTests
 {
-    [DllImport("pdfium")] static extern int FPDFImageObj_SetBitmap(IntPtr[] pages, int count, IntPtr img, IntPtr bmp);
 
     /// <summary>Лист A4 с картинкой w×h точек во весь лист (плавные переливы и шум — как у скана), без сжатия.</summary>
     static byte[] ImagePdf(int w, int h, params Pg[] before)
@@ -32,7 +31,7 @@ public class DocumentTests
                 }
             Marshal.Copy(px, 0, Pf.FPDFBitmap_GetBuffer(bmp), px.Length);
             IntPtr img = Pdfium.FPDFPageObj_NewImageObj(doc);
-            FPDFImageObj_SetBitmap(new[] { page }, 1, img, bmp);
+            Pf.FPDFImageObj_SetBitmap(new[] { page }, 1, img, bmp);
             Pdfium.FPDFImageObj_SetMatrix(img, 595, 0, 0, 842, 0, 0);
             Pdfium.FPDFPage_InsertObject(page, img);
             Pdfium.FPDFPage_GenerateContent(page);

@@ -9,13 +9,9 @@ namespace Calmevik.Tests;
 public class ExportTests
 {
     const string L = "pdfium";
-    [DllImport(L)] static extern IntPtr FPDFText_LoadFont(IntPtr doc, byte[] data, uint n, int type, int cid);
-    [DllImport(L)] static extern IntPtr FPDFPageObj_CreateTextObj(IntPtr doc, IntPtr font, float size);
-    [DllImport(L)] static extern int FPDFText_SetText(IntPtr o, byte[] text);
     [DllImport(L)] static extern IntPtr FPDFPageObj_CreateNewPath(float x, float y);
     [DllImport(L)] static extern int FPDFPath_LineTo(IntPtr o, float x, float y);
     [DllImport(L)] static extern int FPDFPath_SetDrawMode(IntPtr o, int fill, int stroke);
-    [DllImport(L)] static extern int FPDFImageObj_SetBitmap(IntPtr[] pages, int n, IntPtr img, IntPtr bmp);
 
     /// <summary>
     /// Лист 1: заголовок, абзац из трёх строк, таблица 2×3 на линиях с «1 234,50» и «15 %», красная картинка;
@@ -28,12 +24,12 @@ public class ExportTests
             Pdfium.Init();
             IntPtr doc = Pdfium.FPDF_CreateNewDocument();
             var ttf = File.ReadAllBytes(TestPdf.Font);
-            IntPtr font = FPDFText_LoadFont(doc, ttf, (uint)ttf.Length, 2, 1);
+            IntPtr font = Pf.FPDFText_LoadFont(doc, ttf, (uint)ttf.Length, 2, 1);
             IntPtr page = Pdfium.FPDFPage_New(doc, 0, 595, 842);
             void Text(IntPtr pg, float size, float x, float y, string s)
             {
-                IntPtr t = FPDFPageObj_CreateTextObj(doc, font, size);
-                FPDFText_SetText(t, System.Text.Encoding.Unicode.GetBytes(s + "\0"));
+                IntPtr t = Pf.FPDFPageObj_CreateTextObj(doc, font, size);
+                Pf.FPDFText_SetText(t, System.Text.Encoding.Unicode.GetBytes(s + "\0"));
                 Pf.FPDFPageObj_Transform(t, 1, 0, 0, 1, x, y);
                 Pdfium.FPDFPage_InsertObject(pg, t);
             }
@@ -56,7 +52,7 @@ public class ExportTests
             IntPtr img = Pdfium.FPDFPageObj_NewImageObj(doc);
             IntPtr bmp = Pdfium.FPDFBitmap_CreateEx(20, 10, 4, IntPtr.Zero, 0);
             Pdfium.FPDFBitmap_FillRect(bmp, 0, 0, 20, 10, 0xFFFF0000);
-            FPDFImageObj_SetBitmap(new[] { page }, 1, img, bmp);
+            Pf.FPDFImageObj_SetBitmap(new[] { page }, 1, img, bmp);
             Pdfium.FPDFBitmap_Destroy(bmp);
             Pdfium.FPDFImageObj_SetMatrix(img, 100, 0, 0, 50, 72, 400);
             Pdfium.FPDFPage_InsertObject(page, img);

@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using PdfEditor;
 
 namespace Calmevik.Tests;
@@ -9,11 +8,6 @@ internal record Pg(float W, float H, int Rot, params string[] Lines);
 /// <summary>PDF для тестов, собранный через PDFium: строки по 14 пт сверху вниз, с полем 72 пт.</summary>
 internal static class TestPdf
 {
-    const string L = "pdfium";
-    [DllImport(L)] static extern IntPtr FPDFText_LoadFont(IntPtr doc, byte[] data, uint size, int type, int cid);
-    [DllImport(L)] static extern IntPtr FPDFPageObj_CreateTextObj(IntPtr doc, IntPtr font, float size);
-    [DllImport(L)] static extern int FPDFText_SetText(IntPtr obj, byte[] text);
-    [DllImport(L)] static extern void FPDFFont_Close(IntPtr font);
 
     public const string Font = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
 
@@ -24,23 +18,23 @@ internal static class TestPdf
             Pdfium.Init();
             IntPtr doc = Pdfium.FPDF_CreateNewDocument();
             var ttf = File.ReadAllBytes(Font);
-            IntPtr font = FPDFText_LoadFont(doc, ttf, (uint)ttf.Length, 2, 1);
+            IntPtr font = Pf.FPDFText_LoadFont(doc, ttf, (uint)ttf.Length, 2, 1);
             for (int i = 0; i < pages.Length; i++)
             {
                 var p = pages[i];
                 IntPtr page = Pdfium.FPDFPage_New(doc, i, p.W, p.H);
                 for (int k = 0; k < p.Lines.Length; k++)
                 {
-                    IntPtr t = FPDFPageObj_CreateTextObj(doc, font, 14);
-                    FPDFText_SetText(t, System.Text.Encoding.Unicode.GetBytes(p.Lines[k] + "\0"));
-                    PdfEditor.Pf.FPDFPageObj_Transform(t, 1, 0, 0, 1, 72, p.H - 72 - 14 - k * 30);
+                    IntPtr t = Pf.FPDFPageObj_CreateTextObj(doc, font, 14);
+                    Pf.FPDFText_SetText(t, System.Text.Encoding.Unicode.GetBytes(p.Lines[k] + "\0"));
+                    Pf.FPDFPageObj_Transform(t, 1, 0, 0, 1, 72, p.H - 72 - 14 - k * 30);
                     Pdfium.FPDFPage_InsertObject(page, t);
                 }
                 if (p.Rot != 0) Pdfium.FPDFPage_SetRotation(page, p.Rot / 90);
                 Pdfium.FPDFPage_GenerateContent(page);
                 Pdfium.FPDF_ClosePage(page);
             }
-            FPDFFont_Close(font);
+            Pf.FPDFFont_Close(font);
             var data = PdfDoc.SaveBytes(doc);
             Pdfium.FPDF_CloseDocument(doc);
             return data;
@@ -65,20 +59,5 @@ internal static class TestPdf
         return Enumerable.Range(0, d.Count).Select(i => PageText(d, i)).ToArray();
     }
 
-    [DllImport(L)] static extern IntPtr FPDFText_LoadPage(IntPtr page);
-    [DllImport(L)] static extern void FPDFText_ClosePage(IntPtr tp);
-    [DllImport(L)] static extern int FPDFText_CountChars(IntPtr tp);
-    [DllImport(L)] static extern int FPDFText_GetText(IntPtr tp, int start, int count, byte[] buf);
-
-    public static string PageText(PdfDoc d, int i)
-    {
-        IntPtr page = Pdfium.FPDF_LoadPage(d.Doc, i);
-        IntPtr tp = FPDFText_LoadPage(page);
-        int n = FPDFText_CountChars(tp);
-        var buf = new byte[(n + 1) * 2];
-        FPDFText_GetText(tp, 0, n, buf);
-        FPDFText_ClosePage(tp);
-        Pdfium.FPDF_ClosePage(page);
-        return System.Text.Encoding.Unicode.GetString(buf, 0, n * 2);
-    }
+    public static string PageText(PdfDoc d, int i) => d.GetText(i).Text;
 }
