@@ -4,13 +4,6 @@ using System.Drawing;
 
 namespace PdfEditor
 {
-    internal static class RedactFind
-    {
-        public static string[] Names { get { throw new NotImplementedException("Redaction"); } }
-        public class Hit { public int Page; public List<RectangleF> Rects = new List<RectangleF>(); }
-        public static List<Hit> Find(PdfDoc doc, bool[] kinds, string word, Func<int, int, bool> step) { throw new NotImplementedException("Redaction"); }
-    }
-
     internal class StampLib
     {
         public static StampLib Office { get { throw new NotImplementedException("Pictures"); } }
