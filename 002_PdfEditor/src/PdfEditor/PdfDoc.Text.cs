@@ -416,7 +416,7 @@ namespace PdfEditor
                 IntPtr f0 = Pf.FPDFTextObj_GetFont(first);
                 string name = FontName(f0);
                 string used;
-                string file = LinuxFonts.Find(systemFont ? Generic(name) : Family(name), IsBold(f0, name), IsItalic(f0, name), out used);
+                string file = LinuxFonts.Find(systemFont ? Generic(name) : PdfLayout.Family(name ?? ""), IsBold(f0, name), IsItalic(f0, name), out used);
                 same = SameFont(pg, file, text);
                 font = same != IntPtr.Zero ? same : LoadFont(file, used);
                 float size;
@@ -441,23 +441,10 @@ namespace PdfEditor
             }
         }
 
-        /// <summary>Семейство из имени шрифта PDF: «ABCDEF+TimesNewRomanPS-BoldMT» → «TimesNewRoman».</summary>
-        static string Family(string name)
-        {
-            string s = name ?? "";
-            int plus = s.IndexOf('+');
-            if (plus == 6) s = s.Substring(7);
-            int cut = s.IndexOfAny(new[] { '-', ',' });
-            if (cut > 0) s = s.Substring(0, cut);
-            foreach (var suf in new[] { "PSMT", "MT", "PS" })
-                if (s.Length > suf.Length && s.EndsWith(suf, StringComparison.Ordinal)) { s = s.Substring(0, s.Length - suf.Length); break; }
-            return s;
-        }
-
         /// <summary>Род шрифта для fontconfig: serif, monospace или sans-serif.</summary>
         static string Generic(string name)
         {
-            string f = Family(name).ToLowerInvariant();
+            string f = (PdfLayout.Family(name ?? "") ?? "").ToLowerInvariant();
             if (f.Contains("courier") || f.Contains("mono") || f.Contains("consolas")) return "monospace";
             if (f.Contains("times") || f.Contains("roman") || (f.Contains("serif") && !f.Contains("sans")) || f.Contains("georgia") || f.Contains("cambria") || f.Contains("garamond") || f.Contains("bookman")) return "serif";
             return "sans-serif";
