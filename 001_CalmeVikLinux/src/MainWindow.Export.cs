@@ -7,7 +7,8 @@ namespace CalmeVik.Linux;
 internal sealed partial class MainWindow : Window
 {
     /// Куда сохранить результат: выбор файла в папке текущего документа; расширение дописывается, если его нет.
-    async Task<string> AskSaveAs(string title, string name, string ext, string typeName)
+    /// overwritePrompt = false — не спрашивать «заменить?» (имя — лишь начало имён новых файлов).
+    async Task<string> AskSaveAs(string title, string name, string ext, string typeName, bool overwritePrompt = true)
     {
         IStorageFolder start = null;
         try { if (cur != null) start = await StorageProvider.TryGetFolderFromPathAsync(Path.GetDirectoryName(cur.Path)); }
@@ -15,7 +16,7 @@ internal sealed partial class MainWindow : Window
         var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = title, SuggestedFileName = name, DefaultExtension = ext, SuggestedStartLocation = start,
-            ShowOverwritePrompt = true,
+            ShowOverwritePrompt = overwritePrompt,
             FileTypeChoices = new[] { new FilePickerFileType(typeName) { Patterns = new[] { "*." + ext } } },
         });
         string path = file?.TryGetLocalPath();

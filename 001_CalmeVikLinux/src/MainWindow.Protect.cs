@@ -49,7 +49,7 @@ internal sealed partial class MainWindow : Window
             await Dialogs.Message(this, "Снять защиту PDF", "У этого файла нет ни пароля, ни запретов — снимать нечего.");
             return;
         }
-        string path = await AskUnlockedPath(Path.GetFileNameWithoutExtension(cur!.Path) + " (без защиты).pdf");
+        string path = await AskSaveAs("Снять защиту — сохранить копию", Path.GetFileNameWithoutExtension(cur!.Path) + " (без защиты).pdf", "pdf", "Документ PDF");
         if (path == null) return;
         try
         {
@@ -61,22 +61,5 @@ internal sealed partial class MainWindow : Window
             if (ans == 1) await OpenFile(path);
         }
         catch (Exception ex) { Log.Error("снять защиту", ex); await Dialogs.Message(this, "Не удалось сохранить", ex.Message); }
-    }
-
-    /// <summary>Куда сохранить копию без защиты — как «Сохранить как»; null — отменили.</summary>
-    private async Task<string> AskUnlockedPath(string name)
-    {
-        IStorageFolder start = null;
-        try { start = await StorageProvider.TryGetFolderFromPathAsync(Path.GetDirectoryName(cur!.Path)); }
-        catch { }
-        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
-        {
-            Title = "Снять защиту — сохранить копию", SuggestedFileName = name, DefaultExtension = "pdf",
-            SuggestedStartLocation = start, ShowOverwritePrompt = true,
-            FileTypeChoices = new[] { new FilePickerFileType("Документ PDF") { Patterns = new[] { "*.pdf" } } },
-        });
-        string path = file?.TryGetLocalPath();
-        if (path != null && !path.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)) path += ".pdf";
-        return path;
     }
 }
