@@ -4,6 +4,7 @@ namespace CalmeVik.Linux;
 
 internal sealed partial class MainWindow : Window
 {
-    /// <summary>Заполнение формы: клавиши окна сначала идут в поле (Forms).</summary>
+    /// <summary>Заполнение формы: готовить здесь нечего — клавиши окна и так идут сначала в поле
+    /// (OnWindowKey → FormKeyDown), ввод текста — через OnFormText.</summary>
     void initForm() { }
 }
