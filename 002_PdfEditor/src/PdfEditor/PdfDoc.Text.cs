@@ -199,7 +199,6 @@ namespace PdfEditor
         {
             IntPtr pg = Pdfium.FPDF_LoadPage(Doc, page);
             if (pg == IntPtr.Zero) throw new Exception(Pdfium.ErrorText(6));
-            IntPtr tp = IntPtr.Zero;
             try
             {
                 var map = Map(pg);
@@ -232,28 +231,16 @@ namespace PdfEditor
                         grew = true;
                     }
                 }
-                tp = Pf.FPDFText_LoadPage(pg);
                 var res = new List<PObj>();
                 foreach (var o in line.OrderBy(x => x.Index))
                 {
-                    IntPtr f = Pf.FPDFTextObj_GetFont(o.H);
                     uint cr, cg, cb, ca;
                     var col = Pf.FPDFPageObj_GetFillColor(o.H, out cr, out cg, out cb, out ca) != 0 ? Color.FromArgb((int)ca, (int)cr, (int)cg, (int)cb) : Color.Black;
-                    string name = FontName(f);
-                    res.Add(new PObj
-                    {
-                        Index = o.Index, Type = 1, Box = o.Box, Text = tp != IntPtr.Zero ? ObjText(o.H, tp) : "",
-                        Font = name, Size = (float)o.Em, Embedded = f != IntPtr.Zero && Pf.FPDFFont_GetIsEmbedded(f) == 1,
-                        Bold = IsBold(f, name), Italic = IsItalic(f, name), Color = col,
-                    });
+                    res.Add(new PObj { Index = o.Index, Type = 1, Box = o.Box, Size = (float)o.Em, Color = col });
                 }
                 return res;
             }
-            finally
-            {
-                if (tp != IntPtr.Zero) Pf.FPDFText_ClosePage(tp);
-                Pdfium.FPDF_ClosePage(pg);
-            }
+            finally { Pdfium.FPDF_ClosePage(pg); }
         }
 
         static string FontName(IntPtr f)
