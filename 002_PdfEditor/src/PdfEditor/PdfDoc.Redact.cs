@@ -309,15 +309,8 @@ namespace PdfEditor
 
             for (int i = Pf.FPDFPage_CountObjects(pg) - 1; i >= 0; i--) Remove(pg, Pf.FPDFPage_GetObject(pg, i));
             IntPtr img = Pdfium.FPDFPageObj_NewImageObj(Doc);
-            Pdfium.GetBlockFn rd = delegate (IntPtr param, uint pos, IntPtr buf, uint len)
-            {
-                if (pos + len > jpg.Length) return 0;
-                Marshal.Copy(jpg, (int)pos, buf, (int)len);
-                return 1;
-            };
-            var fa = new Pdfium.FileAccess { FileLen = (uint)jpg.Length, GetBlock = rd, Param = IntPtr.Zero };
-            if (Pdfium.FPDFImageObj_LoadJpegFileInline(new[] { pg }, 1, img, ref fa) == 0) { Pf.FPDFPageObj_Destroy(img); throw new Exception("картинка листа не встала"); }
-            GC.KeepAlive(rd);
+            try { LoadJpeg(pg, img, jpg); }
+            catch { Pf.FPDFPageObj_Destroy(img); throw new Exception("картинка листа не встала"); }
             var u = map.UnitTo(new RectangleF(0, 0, size.Width, size.Height));
             Pdfium.FPDFImageObj_SetMatrix(img, u[0], u[1], u[2], u[3], u[4], u[5]);
             Pdfium.FPDFPage_InsertObject(pg, img);
