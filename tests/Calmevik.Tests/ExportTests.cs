@@ -11,7 +11,6 @@ public class ExportTests
     const string L = "pdfium";
     [DllImport(L)] static extern IntPtr FPDFPageObj_CreateNewPath(float x, float y);
     [DllImport(L)] static extern int FPDFPath_LineTo(IntPtr o, float x, float y);
-    [DllImport(L)] static extern int FPDFPath_SetDrawMode(IntPtr o, int fill, int stroke);
 
     /// <summary>
     /// Лист 1: заголовок, абзац из трёх строк, таблица 2×3 на линиях с «1 234,50» и «15 %», красная картинка;
@@ -37,7 +36,7 @@ public class ExportTests
             {
                 IntPtr p = FPDFPageObj_CreateNewPath(x0, y0);
                 FPDFPath_LineTo(p, x1, y1);
-                FPDFPath_SetDrawMode(p, 0, 1);
+                Pf.FPDFPath_SetDrawMode(p, 0, 1);
                 Pdfium.FPDFPage_InsertObject(on == default ? page : on, p);
             }
             Text(page, 16, 220, 760, "Договор поставки");

@@ -147,8 +147,6 @@ public class RedactTests
             for (int x = (int)r.Left; x < (int)r.Right; x++) { all++; if (data[off + y * w + x] < 60) dark++; }
         return dark / (double)all;
     }
-
-    [DllImport("pdfium")] static extern int FPDFImageObj_SetBitmap(IntPtr[] pages, int count, IntPtr obj, IntPtr bmp);
     [DllImport("pdfium")] static extern IntPtr FPDF_NewXObjectFromPage(IntPtr dest, IntPtr src, int index);
     [DllImport("pdfium")] static extern IntPtr FPDF_NewFormObjectFromXObject(IntPtr xobj);
     [DllImport("pdfium")] static extern void FPDF_CloseXObject(IntPtr xobj);
@@ -161,7 +159,7 @@ public class RedactTests
         IntPtr bmp = Pdfium.FPDFBitmap_CreateEx(40, 20, 1, IntPtr.Zero, 0);
         Marshal.Copy(Enumerable.Repeat((byte)200, Pf.FPDFBitmap_GetStride(bmp) * 20).ToArray(), 0, Pf.FPDFBitmap_GetBuffer(bmp), Pf.FPDFBitmap_GetStride(bmp) * 20);
         IntPtr img = Pdfium.FPDFPageObj_NewImageObj(d.Doc);
-        FPDFImageObj_SetBitmap(new[] { page }, 1, img, bmp);
+        Pf.FPDFImageObj_SetBitmap(new[] { page }, 1, img, bmp);
         Pdfium.FPDFImageObj_SetMatrix(img, 200, 0, 0, 100, 100, 842 - 300);
         Pdfium.FPDFPage_InsertObject(page, img);
         Pdfium.FPDFPage_GenerateContent(page);
