@@ -184,7 +184,7 @@ namespace PdfEditor
                     continue;
                 }
                 flush();
-                float gap = Math.Max(0, (it is PdfLayout.Table tt ? tt.R.Top : ((PdfLayout.Pic)it).R.Top) - lastBottom);
+                float gap = Math.Max(0, items[i].top - lastBottom);
                 if (lastBottom == top) gap = 0;
                 if (it is PdfLayout.Table t)
                 {
