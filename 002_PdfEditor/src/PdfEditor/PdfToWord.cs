@@ -184,7 +184,7 @@ namespace PdfEditor
                     continue;
                 }
                 flush();
-                float gap = Math.Max(0, (it is PdfLayout.Table tt ? tt.R.Top : ((PdfLayout.Pic)it).R.Top) - lastBottom);
+                float gap = Math.Max(0, items[i].top - lastBottom);
                 if (lastBottom == top) gap = 0;
                 if (it is PdfLayout.Table t)
                 {
@@ -217,7 +217,7 @@ namespace PdfEditor
                 }
             }
             flush();
-            // Плавающие картинки, которым не нашлось абзаца (лист без строк вне таблиц).
+            // Плавающие картинки, которым не нашлось абзаца (ниже всех строк вне таблиц).
             if (floating.Count > 0)
             {
                 b.Append("<w:p>");
@@ -987,8 +987,8 @@ namespace PdfEditor
         }
 
         /// <summary>
-        /// Знаки — в строки (по перекрытию по высоте), строка — слева направо; пробел там, где промежуток
-        /// шире пятой части кегля; промежуток шире split кеглей делит строку на части.
+        /// Знаки — в строки (по перекрытию по высоте), строка — слева направо; пробел там, где он есть в тексте
+        /// PDF или где промежуток широк; промежуток шире split кеглей делит строку на части.
         /// </summary>
         public static List<Line> MakeLines(List<Glyph> glyphs, float split)
         {
