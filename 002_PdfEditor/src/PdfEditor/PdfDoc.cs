@@ -107,13 +107,19 @@ namespace PdfEditor
         /// <summary>Запись через временный файл рядом: файл назначения не остаётся наполовину записанным.</summary>
         public static void WriteFileSafe(string path, byte[] data)
         {
+            WriteFileSafe(path, fs => fs.Write(data, 0, data.Length));
+        }
+
+        /// <summary>То же, но пишет сам write — большой файл (docx, xlsx) не собирается в памяти целиком.</summary>
+        internal static void WriteFileSafe(string path, Action<Stream> write)
+        {
             string full = System.IO.Path.GetFullPath(path);
             string tmp = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(full), "." + System.IO.Path.GetFileName(full) + "." + Guid.NewGuid().ToString("N").Substring(0, 8) + ".tmp");
             try
             {
                 using (var fs = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write))
                 {
-                    fs.Write(data, 0, data.Length);
+                    write(fs);
                     fs.Flush(true);
                 }
                 File.Move(tmp, full, true);

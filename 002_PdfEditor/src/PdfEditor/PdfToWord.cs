@@ -480,22 +480,7 @@ namespace PdfEditor
         /// <summary>Архив — через временный файл рядом: файл назначения не остаётся наполовину записанным.</summary>
         internal static void WriteZip(MiniZip zip, string file)
         {
-            string full = Path.GetFullPath(file);
-            string tmp = Path.Combine(Path.GetDirectoryName(full), "." + Path.GetFileName(full) + "." + Guid.NewGuid().ToString("N").Substring(0, 8) + ".tmp");
-            try
-            {
-                using (var fs = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write))
-                {
-                    zip.WriteTo(fs);
-                    fs.Flush(true);
-                }
-                File.Move(tmp, full, true);
-            }
-            catch
-            {
-                try { File.Delete(tmp); } catch { }
-                throw;
-            }
+            PdfDoc.WriteFileSafe(file, zip.WriteTo);
         }
     }
 
