@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Runtime.InteropServices;
 
 namespace PdfEditor
 {
@@ -56,27 +55,14 @@ namespace PdfEditor
         /// <summary>Листы PDF из байтов — в документ под номером at; число вставленных листов.</summary>
         int Import(byte[] data, int at)
         {
-            IntPtr p = Marshal.AllocHGlobal(Math.Max(1, data.Length));
-            Marshal.Copy(data, 0, p, data.Length);
-            IntPtr src;
-            uint err;
-            lock (Pdfium.Sync)
+            using (var src = new PdfDoc(null, data))
             {
-                src = Pdfium.FPDF_LoadMemDocument64(p, (UIntPtr)data.Length, null);
-                err = src == IntPtr.Zero ? Pdfium.FPDF_GetLastError() : 0;
-            }
-            if (src == IntPtr.Zero) { Marshal.FreeHGlobal(p); throw new Exception(Pdfium.ErrorText(err)); }
-            try
-            {
-                int n = Pdfium.FPDF_GetPageCount(src);
-                if (Pdfium.FPDF_ImportPagesByIndex(Doc, src, null, 0, at) == 0) throw new Exception("страницы не вставились");
-                return n;
-            }
-            finally
-            {
-                lock (Pdfium.Sync) Pdfium.FPDF_CloseDocument(src);
-                Marshal.FreeHGlobal(p);
-                ReadPages();
+                try
+                {
+                    if (Pdfium.FPDF_ImportPagesByIndex(Doc, src.Doc, null, 0, at) == 0) throw new Exception("страницы не вставились");
+                    return src.Count;
+                }
+                finally { ReadPages(); }
             }
         }
 
