@@ -126,7 +126,7 @@ namespace PdfEditor
         /// <summary>Убрать выделение, подчёркивание или зачёркивание под точкой; false — там ничего нет.</summary>
         public bool RemoveMarkAt(int page, PointF pt)
         {
-            int i = HitAnnot(page, pt, st => st == 9 || st == 10 || st == 12);
+            int i = HitAnnot(page, pt, st => Array.IndexOf(Marks.Kinds, st) >= 0);
             if (i < 0) return false;
             DeleteNote(page, i);
             return true;
