@@ -216,28 +216,31 @@ namespace PdfEditor
             IntPtr pg = Pdfium.FPDF_LoadPage(Doc, page);
             if (pg == IntPtr.Zero) throw new Exception(Pdfium.ErrorText(6));
             IntPtr tp = Pf.FPDFText_LoadPage(pg);
-            try
-            {
-                var map = Map(pg);
-                int n = tp == IntPtr.Zero ? 0 : Pf.FPDFText_CountChars(tp);
-                var chars = new char[Math.Max(0, n)];
-                var boxes = new RectangleF[chars.Length];
-                for (int i = 0; i < chars.Length; i++)
-                {
-                    uint u = Pf.FPDFText_GetUnicode(tp, i);
-                    chars[i] = u <= 0xFFFF ? (char)u : '\uFFFD';
-                    double l, r, b, t;
-                    if (Pf.FPDFText_GetCharBox(tp, i, out l, out r, out b, out t) != 0 && (r > l || t > b) && Pf.FPDFText_IsGenerated(tp, i) != 1)
-                        boxes[i] = map.DispRect(l, b, r, t);
-                }
-                var text = new string(chars);
-                return new PageText { Text = text, Box = boxes, Low = PageText.Norm(text) };
-            }
+            try { return GetText(pg, tp); }
             finally
             {
                 if (tp != IntPtr.Zero) Pf.FPDFText_ClosePage(tp);
                 Pdfium.FPDF_ClosePage(pg);
             }
+        }
+
+        /// <summary>То же для уже открытых листа и его текста (tp может быть пустым — текста нет).</summary>
+        internal static PageText GetText(IntPtr pg, IntPtr tp)
+        {
+            var map = Map(pg);
+            int n = tp == IntPtr.Zero ? 0 : Pf.FPDFText_CountChars(tp);
+            var chars = new char[Math.Max(0, n)];
+            var boxes = new RectangleF[chars.Length];
+            for (int i = 0; i < chars.Length; i++)
+            {
+                uint u = Pf.FPDFText_GetUnicode(tp, i);
+                chars[i] = u <= 0xFFFF ? (char)u : '\uFFFD';
+                double l, r, b, t;
+                if (Pf.FPDFText_GetCharBox(tp, i, out l, out r, out b, out t) != 0 && (r > l || t > b) && Pf.FPDFText_IsGenerated(tp, i) != 1)
+                    boxes[i] = map.DispRect(l, b, r, t);
+            }
+            var text = new string(chars);
+            return new PageText { Text = text, Box = boxes, Low = PageText.Norm(text) };
         }
 
         /// <summary>Соответствие экранных пунктов листа и его пространства PDF (CropBox и поворот).</summary>

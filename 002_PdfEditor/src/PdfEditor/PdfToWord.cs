@@ -542,7 +542,6 @@ namespace PdfEditor
         public static PdfLayout Read(PdfDoc doc, int page, bool tables, bool pics)
         {
             var res = new PdfLayout { Size = doc.Pages[page] };
-            var text = doc.GetText(page);
             var glyphs = new List<Glyph>();
             var rules = new List<Rule>();
             var drawings = new List<RectangleF>();
@@ -555,6 +554,7 @@ namespace PdfEditor
                 var name = new byte[256];
                 try
                 {
+                    var text = PdfDoc.GetText(pg, tp);
                     bool space = false;
                     for (int i = 0; i < text.Length && i < text.Box.Length; i++)
                     {
