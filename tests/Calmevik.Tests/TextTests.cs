@@ -35,11 +35,11 @@ public class TextTests
         return w.W.OwnedWindows.Last(x => x != prev);
     }
 
-    /// <summary>Рамка первого символа строки s на листе.</summary>
+    /// <summary>Рамка первого символа строки s на листе; текст сравнивается, как его ищет программа (PageText.Norm).</summary>
     static RectangleF BoxOf(PdfDoc d, int page, string s)
     {
         var t = d.GetText(page);
-        int at = t.Text.IndexOf(s, StringComparison.Ordinal);
+        int at = PageText.Norm(t.Text).IndexOf(PageText.Norm(s), StringComparison.Ordinal);
         Assert.True(at >= 0, "нет «" + s + "» в «" + t.Text + "»");
         return t.Box[at];
     }
