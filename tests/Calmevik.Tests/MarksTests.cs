@@ -59,6 +59,12 @@ public class MarksTests
         Assert.Equal(1, Count(j, "\"/Subtype\": \"/Underline\""));
         Assert.Equal(1, Count(j, "\"/Subtype\": \"/StrikeOut\""));
         Assert.Equal(3, Count(j, "\"/QuadPoints\""));
+        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(j, "\"/QuadPoints\": \\[([^\\]]*)\\]"))
+        {
+            var v = m.Groups[1].Value.Split(',').Select(x => double.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            Assert.Equal(8, v.Length);                                                                   // одна рамка на строку
+            Assert.True(v[1] - v[5] > 10, m.Value);                                                      // не плоская (пробелы)
+        }
         var png = FormTests.Ppm(f, out int pw, out _);
         Assert.True(Near(png, pw, new Rectangle(75, 74, 150, 12), Color.FromArgb(190, 240, 180)) > 300);   // зелёное выделение
         Assert.True(Near(png, pw, new Rectangle(75, 116, 150, 6), Marks.LineColors[1]) > 100);           // синяя черта под строкой

@@ -236,7 +236,9 @@ namespace PdfEditor
                 uint u = Pf.FPDFText_GetUnicode(tp, i);
                 chars[i] = u <= 0xFFFF ? (char)u : '\uFFFD';
                 double l, r, b, t;
-                if (Pf.FPDFText_GetCharBox(tp, i, out l, out r, out b, out t) != 0 && (r > l || t > b) && Pf.FPDFText_IsGenerated(tp, i) != 1)
+                // у пробела PDFium бывает плоская рамка (ширина без высоты) — такой рамки не берём
+                if (Pf.FPDFText_GetCharBox(tp, i, out l, out r, out b, out t) != 0 && (r > l || t > b) && Pf.FPDFText_IsGenerated(tp, i) != 1
+                    && (!char.IsWhiteSpace(chars[i]) || Math.Min(r - l, t - b) > 0.1))
                     boxes[i] = map.DispRect(l, b, r, t);
             }
             var text = new string(chars);

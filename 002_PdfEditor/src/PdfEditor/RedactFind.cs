@@ -53,9 +53,9 @@ namespace PdfEditor
                     bool down = bx.Count == 2 && Math.Abs(bx[1].Y - bx[0].Y) > Math.Abs(bx[1].X - bx[0].X);
                     foreach (var r0 in t.Rects(a, b))
                     {
-                        // строка идёт сверху вниз (лист повёрнут): Rects дают по букве — сливаем в одну рамку
+                        // строка идёт сверху вниз (лист повёрнут): Rects дают по букве — сливаем в одну рамку (через пробел тоже)
                         var r = RectangleF.Inflate(r0, 1, 1); int k = rs.Count - 1;
-                        if (down && k >= 0 && RectangleF.Inflate(rs[k], 3, 3).IntersectsWith(r)
+                        if (down && k >= 0 && RectangleF.Inflate(rs[k], 3, Math.Max(3, rs[k].Width / 2)).IntersectsWith(r)
                             && Math.Min(rs[k].Right, r.Right) - Math.Max(rs[k].Left, r.Left) > Math.Min(rs[k].Width, r.Width) / 2)
                             rs[k] = RectangleF.Union(rs[k], r);
                         else rs.Add(r);
