@@ -83,7 +83,8 @@ internal sealed partial class MainWindow : Window
         Dispatcher.UIThread.Post(RequestVisibleAndThumbs, DispatcherPriority.Loaded);
     }
 
-    double RenderScale => TopLevel.GetTopLevel(this)?.RenderScaling ?? 1;
+    /// <summary>Точек экрана на единицу раскладки: масштаб экрана и размер интерфейса (всё окно увеличено на UiK).</summary>
+    double RenderScale => (TopLevel.GetTopLevel(this)?.RenderScaling ?? 1) * Pal.UiK;
 
     /// <summary>Отрисовать видимые листы (и по экрану сверху и снизу), которых нет в кэше при этом масштабе.</summary>
     void RequestVisible()
@@ -105,8 +106,8 @@ internal sealed partial class MainWindow : Window
             int ph = Math.Clamp((int)Math.Round(size.Height * K * RenderScale), 1, 6000);
             pdf.Run(() => d.Render(page, pw, ph)).ContinueWith(task =>
             {
+                if (gen != layoutGen || !ReferenceEquals(d, doc)) { if (!task.IsFaulted) task.Result.Dispose(); return; }   // листы уже другие
                 if (task.IsFaulted) { pending.Remove(page); PdfEditor.Log.Error("рисунок листа " + (page + 1), task.Exception?.InnerException); return; }
-                if (gen != layoutGen || !ReferenceEquals(d, doc)) { task.Result.Dispose(); return; }
                 pending.Remove(page);
                 using var sb = task.Result;
                 var wb = ToAvalonia(sb);

@@ -164,6 +164,9 @@ public class WindowTests
         Cfg.Set("РазмерИнтерфейса", "150");
         w.Call("ApplyUiScale");
         Assert.Equal(1.5, App.UiK);
+        var slot = w.Get<List<Border>>("slots")[0];                           // лист рисуется на все точки, что занимает при 150 %
+        await Win.Until(() => w.Get<Dictionary<int, (int, Avalonia.Media.Imaging.WriteableBitmap bmp)>>("cache").TryGetValue(0, out var c)
+            && Math.Abs(c.bmp.PixelSize.Width - slot.Width * 1.5) < 2, 3000);
         var again = new Win();
         Assert.Equal("Тёмная", App.ThemeName);
         Assert.Equal(1.5, Pal.UiK);
