@@ -86,7 +86,8 @@ internal sealed partial class MainWindow : Window
         string printer = printers[Math.Max(0, list.SelectedIndex)];
         int n = (int)(copies.Value ?? 1);
         bool two = duplex.IsChecked == true;
-        var data = await pdf.Run(() => d.ToFileBytes());
+        // листы открытого документа, без шифра: защиту файла принтеру не снять
+        var data = await pdf.Run(() => d.ToBytesNoSecurity());
         string tmp = Path.Combine(Path.GetTempPath(), "CalmeVik-print-" + Guid.NewGuid().ToString("N")[..8] + ".pdf");
         try
         {

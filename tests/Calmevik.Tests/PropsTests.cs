@@ -82,6 +82,7 @@ public class PropsTests
         var bin = Path.Combine(TestApp.Home, "fakebin");
         Directory.CreateDirectory(bin);
         var args = Path.Combine(bin, "lp.args");
+        var sent = Path.Combine(bin, "sent.pdf");
         void Script(string name, string body)
         {
             File.WriteAllText(Path.Combine(bin, name), "#!/bin/sh\n" + body + "\n");
@@ -89,12 +90,20 @@ public class PropsTests
         }
         Script("lpstat", "case \"$1\" in\n-a) echo 'Office accepting requests since Tue'; echo 'Home accepting requests since Tue';;\n"
             + "-p) echo 'printer Office is idle.  enabled since Tue';;\n-d) echo 'system default destination: Home';;\nesac");
-        Script("lp", "printf '%s\\n' \"$@\" > '" + args + "'\nfor a; do last=$a; done\nhead -c 5 \"$last\" >> '" + args + "'\necho 'request id is Home-1 (1 file(s))'");
+        Script("lp", "printf '%s\\n' \"$@\" > '" + args + "'\nfor a; do last=$a; done\ncp \"$last\" '" + sent + "'\necho 'request id is Home-1 (1 file(s))'");
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
         try
         {
-            var w = await Open("print.pdf", new Pg(595, 842, 0, "печать"));
+            // документ открыт паролем: на печать уходят его листы без шифра
+            var f = Path.Combine(TestPdf.Dir, "print.pdf");
+            Run("qpdf", "--encrypt", "secret", "owner", "256", "--", TestPdf.Save("print0.pdf", new Pg(595, 842, 0, "печать")), f);
+            var w = new Win(f);
+            var pd = await w.Dialog();
+            Win.All<TextBox>(pd).First().Text = "secret";
+            await Win.Press(pd, "Открыть");
+            await Win.Until(() => w.Cur != null);
+            await w.Settle();
             var t = w.Run("PrintTool");
             var dlg = await w.Dialog();
             Assert.Equal("Home", Win.All<ComboBox>(dlg).Single().SelectedItem);
@@ -104,7 +113,7 @@ public class PropsTests
             await t;
             var got = File.ReadAllLines(args);
             Assert.Equal(new[] { "-d", "Home", "-n", "3", "-o", "sides=two-sided-long-edge", "-t", "print.pdf" }, got[..8]);
-            Assert.Equal("%PDF-", got[^1]);
+            Assert.Contains("печать", Run("pdftotext", sent, "-"));
 
             // CUPS без принтеров: lpstat ничего не знает
             Script("lpstat", "echo 'lpstat: No destinations added.' >&2; exit 1");

@@ -148,6 +148,24 @@ public class ProtectTests
     }
 
     [Fact]
+    public void PropertiesOfFileOpenedWithPasswordAreSavedReadableAndProtected()
+    {
+        var enc = Path.Combine(TestPdf.Dir, "info-enc.pdf");
+        Assert.Equal(0, Sh("qpdf", "--encrypt", "secret", "owner", "256", "--", TestPdf.Save("info.pdf", new Pg(595, 842, 0, "x")), enc).code);
+        using var d = new PdfDoc(enc, "secret");
+        var snap = d.ToBytes();
+        d.SetInfo(new Dictionary<string, string> { ["Title"] = "Договор № 5", ["Keywords"] = "уголь, склад" });
+        File.WriteAllBytes(enc, d.ToFileBytes());
+        var info = Sh("pdfinfo", "-upw", "secret", "-enc", "UTF-8", enc).text;
+        foreach (var s in new[] { "Title:           Договор № 5", "Keywords:        уголь, склад", "Creator:         PDFium", "AES-256" })
+            Assert.Contains(s, info);
+        Assert.NotEqual(0, Sh("pdfinfo", enc).code);
+        using (var back = new PdfDoc(enc, "secret")) Assert.Equal("Договор № 5", back.GetInfo("Title"));
+        d.Load(snap);                                  // Ctrl+Z
+        Assert.Equal("", d.GetInfo("Title"));
+    }
+
+    [Fact]
     public void KeyDerivationMatchesQpdfAndOwnFile()
     {
         // Алгоритм 2.B против файла, зашифрованного qpdf

@@ -30,13 +30,15 @@ namespace PdfEditor
         /// <summary>
         /// Записать сведения о документе: новый словарь Info дописывается к байтам приращением
         /// (объект, xref, трейлер с /Prev), документ открывается заново. Пустое значение — поля нет.
+        /// У файла с шифром — к байтам без шифра, и шифр файла ставится заново: иначе PDFium расшифрует строки в мусор.
         /// </summary>
         public void SetInfo(IDictionary<string, string> values)
         {
             var all = new Dictionary<string, string>();
             foreach (var k in InfoKept) all[k] = GetInfo(k);
             foreach (var k in InfoKeys) all[k] = values.TryGetValue(k, out var v) ? v ?? "" : GetInfo(k);
-            byte[] pdf = ToBytes();
+            bool locked = Pf.FPDF_GetSecurityHandlerRevision(Doc) >= 0;
+            byte[] pdf = locked ? ToBytesNoSecurity() : ToBytes();
             string tail = Encoding.Latin1.GetString(pdf, Math.Max(0, pdf.Length - 4096), Math.Min(pdf.Length, 4096));
             int t = tail.LastIndexOf("trailer", StringComparison.Ordinal);
             var sx = Regex.Match(tail, @"startxref\s+(\d+)\s*%%EOF\s*$");
@@ -68,6 +70,8 @@ namespace PdfEditor
             var res = new byte[pdf.Length + add.Length];
             Buffer.BlockCopy(pdf, 0, res, 0, pdf.Length);
             Buffer.BlockCopy(add, 0, res, pdf.Length, add.Length);
+            // шифр тот же, что у открытого файла: пароль, которым он открыт, и права /P
+            if (locked) res = Lock(res, Password ?? "", PdfCrypt.Norm((int)(uint)Pf.FPDF_GetDocUserPermissions(Doc)));
             Load(res);
         }
 

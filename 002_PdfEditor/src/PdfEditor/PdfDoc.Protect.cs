@@ -60,8 +60,13 @@ namespace PdfEditor
             if (pw == null) return;
             int perm = Permissions;
             if (PdfCrypt.IsEncrypted(pdf)) pdf = Plain(pdf);
-            // Пароль владельца случайный: запреты не снимет никто, кто знает только пароль на открытие.
-            pdf = PdfCrypt.Encrypt(pdf, pw, Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)), perm);
+            pdf = Lock(pdf, pw, perm);
+        }
+
+        // Пароль владельца случайный: запреты не снимет никто, кто знает только пароль на открытие.
+        static byte[] Lock(byte[] pdf, string pw, int perm)
+        {
+            return PdfCrypt.Encrypt(pdf, pw, Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)), perm);
         }
 
         /// <summary>Байты, зашифрованные шифром этого файла (снимок PDFium), — без шифра.</summary>
