@@ -70,7 +70,7 @@ internal sealed partial class MainWindow : Window
     private async Task ShrinkPdf()
     {
         var d = doc;
-        var data = await pdf.Run(() => d.ToFileBytes());
+        var data = await pdf.Run(() => d.ToBytesNoSecurity());   // сжатие открывает копию без пароля; защита — при записи
         var modes = new RadioButton[3];
         var pnl = new StackPanel { Spacing = 6 };
         pnl.Children.Add(Dialogs.Caption($"«{cur.Name}» — сейчас {PdfEditor.Shrink.Size(data.Length)}. Сжимаются картинки и сканы внутри PDF — на них приходится почти весь вес. Текстовый PDF сильно меньше не станет.", false));
@@ -93,7 +93,7 @@ internal sealed partial class MainWindow : Window
         if (path == null) return;
         try
         {
-            PdfEditor.PdfDoc.WriteFileSafe(path, res.Data);
+            PdfEditor.PdfDoc.WriteFileSafe(path, await pdf.Run(() => d.ToFileBytes(res.Data)));
             PdfEditor.RecentFiles.Add(path);
             int ans = await Dialogs.Ask3(this, "Уменьшить размер",
                 $"Было {PdfEditor.Shrink.Size(res.Before)} → стало {PdfEditor.Shrink.Size(res.After)} (картинок пережато: {res.Changed} из {res.Images}).\n\nСохранено: {Path.GetFileName(path)}",
