@@ -84,6 +84,18 @@ public class RedactTests
     }
 
     [Fact]
+    public void FieldUnderFrameLeavesNoValueInFile()
+    {
+        var f = FormTests.FormPdf("redact-form.pdf");
+        File.WriteAllText(f, File.ReadAllText(f).Replace("/T (name)", "/T (name) /V (Ivan Petrov)"));   // длина xref не важна: PDFium чинит
+        using var d = new PdfDoc(f);
+        d.RedactChecked(new() { [0] = new() { new RectangleF(30, 70, 220, 36) } }, Color.Black);       // рамка над полем name
+        var o = Path.Combine(TestPdf.Dir, "redact-form-out.pdf");
+        File.WriteAllBytes(o, d.ToFileBytes());
+        Assert.DoesNotContain("Ivan", File.ReadAllText(o));
+    }
+
+    [Fact]
     public void FrameOverPartOfImagePaintsItsPixels()
     {
         var f = TestPdf.Save("img.pdf", new Pg(595, 842, 0, "Скан паспорта ниже"));

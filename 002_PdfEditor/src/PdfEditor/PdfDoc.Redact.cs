@@ -81,6 +81,8 @@ namespace PdfEditor
                     if (an == IntPtr.Zero) continue;
                     Pf.FS_RECTF ar;
                     bool hit = Pf.FPDFAnnot_GetRect(an, out ar) != 0 && boxes.Any(b => Cross(b, ar.Left, ar.Bottom, ar.Right, ar.Top));
+                    // значение поля остаётся в форме документа, даже когда виджет убран
+                    if (hit && Pf.FPDFAnnot_GetValueType(an, "V") == 3) Pf.FPDFAnnot_SetStringValue(an, "V", Wide(""));
                     Pf.FPDFPage_CloseAnnot(an);
                     if (hit) Pf.FPDFPage_RemoveAnnot(pg, i);
                 }
@@ -321,6 +323,7 @@ namespace PdfEditor
     internal static partial class Pf
     {
         // для «Скрыть данные»
+        [DllImport(L)] public static extern int FPDFAnnot_GetValueType(IntPtr annot, [MarshalAs(UnmanagedType.LPStr)] string key);
         [DllImport(L)] public static extern int FPDFPage_InsertObjectAtIndex(IntPtr page, IntPtr obj, UIntPtr index);
         [DllImport(L)] public static extern IntPtr FPDFPageObj_CreateNewRect(float x, float y, float w, float h);
         [DllImport(L)] public static extern int FPDFPageObj_SetStrokeColor(IntPtr obj, uint r, uint g, uint b, uint a);
