@@ -148,7 +148,10 @@ public class DocumentTests
 
         // «увеличивать маленькие» и поля 10 мм: 300×400 → ×1,795, поле 28,3 пт
         using var d = new PdfDoc(TestPdf.Save("a4s.pdf", new Pg(300, 400, 0, "small")));
+        d.AddHighlight(0, new List<RectangleF> { d.GetText(0).Box[0] }, Color.Yellow, 9);
         Assert.Equal(1, d.ToA4(new List<int> { 0 }, true, 10));
-        Assert.InRange(d.GetText(0).Box[0].X, 28.3f + 72 * 1.795f - 2, 28.3f + 72 * 1.795f + 2);
+        var b = d.GetText(0).Box[0];
+        Assert.InRange(b.X, 28.3f + 72 * 1.795f - 2, 28.3f + 72 * 1.795f + 2);
+        Assert.True(d.RemoveMarkAt(0, new PointF(b.X + b.Width / 2, b.Y + b.Height / 2)));   // пометка уехала вместе с буквой
     }
 }

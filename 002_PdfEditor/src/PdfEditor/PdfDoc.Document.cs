@@ -78,6 +78,20 @@ namespace PdfEditor
                     var mx = new Pf.Mx { A = k, B = 0, C = 0, D = k, E = x - r.Left * k, F = y - r.Bottom * k };
                     var clip = new Pf.FS_RECTF { Left = x, Bottom = y, Right = x + w * k, Top = y + h * k };
                     if (Pf.FPDFPage_TransFormWithClip(pg, ref mx, ref clip) == 0) throw new Exception("лист " + (i + 1) + " не преобразовался");
+                    // пометки, заметки и поля — вместе с содержимым: рамка и точки пометки
+                    Pf.FPDFPage_TransformAnnots(pg, k, 0, 0, k, mx.E, mx.F);
+                    for (int a = 0; a < Pf.FPDFPage_GetAnnotCount(pg); a++)
+                    {
+                        IntPtr an = Pf.FPDFPage_GetAnnot(pg, a);
+                        for (int n = 0; n < (int)Pf.FPDFAnnot_CountAttachmentPoints(an); n++)
+                            if (Pf.FPDFAnnot_GetAttachmentPoints(an, (UIntPtr)n, out var q) != 0)
+                            {
+                                q = new Pf.FS_QUADPOINTSF { X1 = q.X1 * k + mx.E, Y1 = q.Y1 * k + mx.F, X2 = q.X2 * k + mx.E, Y2 = q.Y2 * k + mx.F,
+                                    X3 = q.X3 * k + mx.E, Y3 = q.Y3 * k + mx.F, X4 = q.X4 * k + mx.E, Y4 = q.Y4 * k + mx.F };
+                                Pf.FPDFAnnot_SetAttachmentPoints(an, (UIntPtr)n, ref q);
+                            }
+                        Pf.FPDFPage_CloseAnnot(an);
+                    }
                     Pf.FPDFPage_SetMediaBox(pg, 0, 0, tw, th);
                     Pf.FPDFPage_SetCropBox(pg, 0, 0, tw, th);
                     changed++;
@@ -95,5 +109,7 @@ namespace PdfEditor
         [DllImport(L)] public static extern int FPDFPage_TransFormWithClip(IntPtr page, ref Mx matrix, ref FS_RECTF clip);
         [DllImport(L)] public static extern void FPDFPage_SetMediaBox(IntPtr page, float left, float bottom, float right, float top);
         [DllImport(L)] public static extern void FPDFPage_SetCropBox(IntPtr page, float left, float bottom, float right, float top);
+        [DllImport(L)] public static extern void FPDFPage_TransformAnnots(IntPtr page, double a, double b, double c, double d, double e, double f);
+        [DllImport(L)] public static extern int FPDFAnnot_SetAttachmentPoints(IntPtr annot, UIntPtr index, ref FS_QUADPOINTSF quad);
     }
 }
