@@ -145,8 +145,8 @@ namespace CalmeVik.Linux
         private async Task FormMouse(int i, PointF pt, int kind, Keys mods)
         {
             var d = doc;
+            formPage = i;                  // до ожидания: отпускание кнопки приходит, пока нажатие ещё в потоке PDF
             await pdf.Run(() => d.FormMouse(i, pt, kind, mods));
-            formPage = i;
             d.Modified = true;
             RerenderPage(i);
         }

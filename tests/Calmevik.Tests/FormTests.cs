@@ -1,5 +1,7 @@
 using System.Drawing;
 using System.Text.Json;
+using Avalonia;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using CalmeVik.Linux;
@@ -123,6 +125,28 @@ public class FormTests
         Assert.True(Dark(png, pw, 42, 78, 150, 20) > 20);
         Assert.True(Dark(png, pw, 42, 178, 150, 20) > 20);
         Assert.True(Dark(png, pw, 43, 135, 12, 12) > 8);
+    }
+
+    [AvaloniaFact]
+    public async Task ListItemPickedByMouseInWindowIsShownAndSaved()
+    {
+        var f = FormPdf("pick.pdf");
+        var w = await Started(f);
+        var slot = w.Get<List<Avalonia.Controls.Border>>("slots")[0];
+        async Task Mouse(double x, double y)      // нажатие и отпускание подряд, как у живой мыши
+        {
+            var p = slot.TranslatePoint(new Avalonia.Point(x, y) * w.Get<double>("K"), w.W)!.Value;
+            w.W.MouseDown(p, MouseButton.Left); w.W.MouseUp(p, MouseButton.Left);
+            await w.Settle();
+        }
+        await Mouse(80, 188); await Mouse(233, 188); await Mouse(80, 222);   // поле списка, стрелка, «Paris»
+        await Mouse(300, 260);                                               // мимо полей: выбор записан и виден
+        Assert.True(Dark(await w.Get<PdfThread>("pdf").Run(() => w.Doc.Render(0, 400, 300)), 42, 178, 150, 20) > 20);
+        await Mouse(233, 188); await Mouse(80, 236);                         // снова, после листа без фокуса: «Rome»
+        await w.Run("Save", false);
+        Assert.Equal("Rome", Fields(f)["city"]);
+        var pp = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", $"\"{f}\" -") { RedirectStandardOutput = true })!;
+        Assert.Contains("Rome", pp.StandardOutput.ReadToEnd());                // вид поля в файле — тот же, что /V
     }
 
     [AvaloniaFact]

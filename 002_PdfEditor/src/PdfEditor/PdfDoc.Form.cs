@@ -13,7 +13,8 @@ namespace PdfEditor
         IntPtr formPg;            // лист, где идёт ввод: на нём живут фокус поля и набранный текст
         int formPgNo = -1;
 
-        const int FormInfoSize = 64 * 8;   // с запасом: версия и ~35 указателей на обработчики, все пустые
+        const int FormInfoSize = 64 * 8;   // с запасом: версия и ~35 указателей на обработчики, пустые все, кроме FFI_GetPage
+        Pf.GetPageFn getPage;             // живёт, пока жив документ: PDFium зовёт его до выхода из среды форм
 
         partial void OnOpened()
         {
@@ -22,6 +23,10 @@ namespace PdfEditor
             formInfo = Marshal.AllocHGlobal(FormInfoSize);
             for (int i = 0; i < FormInfoSize; i += 8) Marshal.WriteInt64(formInfo, i, 0);
             Marshal.WriteInt32(formInfo, 0, 1);                            // version 1; JavaScript выключен (m_pJsPlatform пуст)
+            // FFI_GetPage: по нему PDFium находит поле листа ввода и перерисовывает его вид, записав значение. Без него,
+            // стоило листу нарисоваться без фокуса (DrawForm грузит и закрывает лист), в файл шло новое /V при старом виде.
+            getPage = (self, d, i) => i == formPgNo ? formPg : IntPtr.Zero;
+            Marshal.WriteIntPtr(formInfo, 9 * 8, Marshal.GetFunctionPointerForDelegate(getPage));
             form = Pdfium.FPDFDOC_InitFormFillEnvironment(Doc, formInfo);
             if (form == IntPtr.Zero) { Marshal.FreeHGlobal(formInfo); formInfo = IntPtr.Zero; }
         }
@@ -274,6 +279,7 @@ namespace PdfEditor
         [DllImport(L)] public static extern int FORM_SelectAllText(IntPtr form, IntPtr page);
         [DllImport(L)] public static extern int FORM_ForceToKillFocus(IntPtr form);
         [DllImport(L)] public static extern int FORM_GetFocusedAnnot(IntPtr form, out int page, out IntPtr annot);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)] public delegate IntPtr GetPageFn(IntPtr self, IntPtr doc, int index);
         [DllImport(L)] public static extern IntPtr FPDF_GetDefaultSystemFontInfo();
         [DllImport(L)] public static extern void FPDF_SetSystemFontInfo(IntPtr info);
         // FPDF_SYSFONTINFO: обработчики по порядку полей структуры (C unsigned long — 64 бита)
