@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using PdfEditor;
 
 namespace Calmevik.Tests;
@@ -47,7 +46,7 @@ public class CoreTests
     {
         var plain = TestPdf.Save("plain.pdf", new Pg(595, 842, 0, "секрет"));
         var enc = Path.Combine(TestPdf.Dir, "enc.pdf");
-        Process.Start("qpdf", new[] { "--encrypt", "польз", "влад", "256", "--", plain, enc })!.WaitForExit();
+        TestPdf.Sh("qpdf", "--encrypt", "польз", "влад", "256", "--", plain, enc);
         var none = Assert.Throws<PasswordException>(() => new PdfDoc(enc));
         Assert.False(none.Wrong);
         Assert.True(Assert.Throws<PasswordException>(() => new PdfDoc(enc, "не тот")).Wrong);

@@ -48,10 +48,7 @@ public class FormTests
     /// <summary>Значения полей, как их видит qpdf --json (другая программа).</summary>
     internal static Dictionary<string, string?> Fields(string pdf)
     {
-        var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("qpdf", $"--json \"{pdf}\"") { RedirectStandardOutput = true })!;
-        string json = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        using var j = JsonDocument.Parse(json);
+        using var j = JsonDocument.Parse(TestPdf.Sh("qpdf", "--json", pdf).text);
         return j.RootElement.GetProperty("acroform").GetProperty("fields").EnumerateArray()
             .ToDictionary(f => f.GetProperty("fullname").GetString()!, f => f.GetProperty("value").ValueKind == JsonValueKind.String ? Unq(f.GetProperty("value").GetString()!) : null);
 
@@ -145,8 +142,7 @@ public class FormTests
         await Mouse(233, 188); await Mouse(80, 236);                         // снова, после листа без фокуса: «Rome»
         await w.Run("Save", false);
         Assert.Equal("Rome", Fields(f)["city"]);
-        var pp = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", $"\"{f}\" -") { RedirectStandardOutput = true })!;
-        Assert.Contains("Rome", pp.StandardOutput.ReadToEnd());                // вид поля в файле — тот же, что /V
+        Assert.Contains("Rome", TestPdf.Sh("pdftotext", f, "-").text);                // вид поля в файле — тот же, что /V
     }
 
     [AvaloniaFact]
@@ -206,7 +202,7 @@ public class FormTests
     internal static byte[] Ppm(string pdf, out int w, out int h)
     {
         string o = Path.Combine(TestPdf.Dir, Path.GetFileNameWithoutExtension(pdf) + "-pp");
-        System.Diagnostics.Process.Start("pdftoppm", $"-r 72 -f 1 -l 1 -singlefile \"{pdf}\" \"{o}\"")!.WaitForExit();
+        TestPdf.Sh("pdftoppm", "-r", "72", "-f", "1", "-l", "1", "-singlefile", pdf, o);
         var b = File.ReadAllBytes(o + ".ppm");
         var head = System.Text.Encoding.ASCII.GetString(b, 0, 20).Split((char[])null!, 5, StringSplitOptions.RemoveEmptyEntries);
         w = int.Parse(head[1]); h = int.Parse(head[2]);

@@ -11,11 +11,8 @@ public class MarksTests
     static string Json(string pdf)
     {
         string live = pdf + ".qpdf";
-        System.Diagnostics.Process.Start("qpdf", $"\"{pdf}\" \"{live}\"")!.WaitForExit();
-        var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("qpdf", $"--json \"{live}\"") { RedirectStandardOutput = true })!;
-        string s = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return s;
+        TestPdf.Sh("qpdf", pdf, live);
+        return TestPdf.Sh("qpdf", "--json", live).text;
     }
 
     static int Count(string s, string what) => s.Split(what).Length - 1;

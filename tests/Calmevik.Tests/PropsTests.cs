@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using CalmeVik.Linux;
@@ -14,16 +13,6 @@ public class PropsTests
         await Win.Until(() => w.Cur != null);
         await w.Settle();
         return w;
-    }
-
-    static string Run(string file, params string[] args)
-    {
-        var psi = new ProcessStartInfo(file) { RedirectStandardOutput = true };
-        foreach (var a in args) psi.ArgumentList.Add(a);
-        using var p = Process.Start(psi)!;
-        var o = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return o;
     }
 
     [AvaloniaFact]
@@ -45,7 +34,7 @@ public class PropsTests
         File.WriteAllBytes(saved, await pdf.Run(() => w.Doc.ToFileBytes()));
         var back = await pdf.Run(() => { using var d = new PdfDoc(saved); return PdfDoc.InfoKeys.Select(d.GetInfo).ToArray(); });
         Assert.Equal(vals, back);
-        var info = Run("pdfinfo", "-enc", "UTF-8", saved).Split('\n').Where(l => l.Contains(':'))
+        var info = TestPdf.Sh("pdfinfo", "-enc", "UTF-8", saved).text.Split('\n').Where(l => l.Contains(':'))
             .ToDictionary(l => l[..l.IndexOf(':')], l => l[(l.IndexOf(':') + 1)..].Trim());
         Assert.Equal(vals, new[] { info["Title"], info["Author"], info["Subject"], info["Keywords"] });
         Assert.Equal("1", info["Pages"]);
@@ -97,7 +86,7 @@ public class PropsTests
         {
             // документ открыт паролем: на печать уходят его листы без шифра
             var f = Path.Combine(TestPdf.Dir, "print.pdf");
-            Run("qpdf", "--encrypt", "secret", "owner", "256", "--", TestPdf.Save("print0.pdf", new Pg(595, 842, 0, "печать")), f);
+            TestPdf.Sh("qpdf", "--encrypt", "secret", "owner", "256", "--", TestPdf.Save("print0.pdf", new Pg(595, 842, 0, "печать")), f);
             var w = new Win(f);
             var pd = await w.Dialog();
             Win.All<TextBox>(pd).First().Text = "secret";
@@ -113,7 +102,7 @@ public class PropsTests
             await t;
             var got = File.ReadAllLines(args);
             Assert.Equal(new[] { "-d", "Home", "-n", "3", "-o", "sides=two-sided-long-edge", "-t", "print.pdf" }, got[..8]);
-            Assert.Contains("печать", Run("pdftotext", sent, "-"));
+            Assert.Contains("печать", TestPdf.Sh("pdftotext", sent, "-").text);
 
             // CUPS без принтеров: lpstat ничего не знает
             Script("lpstat", "echo 'lpstat: No destinations added.' >&2; exit 1");

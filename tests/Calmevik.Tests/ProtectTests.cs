@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -11,16 +10,6 @@ namespace Calmevik.Tests;
 /// <summary>Защита: открыть по паролю, «Защитить паролем», «Снять защиту», шифр AES-256 (проверка — и qpdf/poppler).</summary>
 public class ProtectTests
 {
-    static (int code, string text) Sh(string exe, params string[] args)
-    {
-        var psi = new ProcessStartInfo(exe) { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in args) psi.ArgumentList.Add(a);
-        using var p = Process.Start(psi)!;
-        string o = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-        p.WaitForExit();
-        return (p.ExitCode, o);
-    }
-
     static string Protected(string name, string pw, int perm, params string[] lines)
     {
         var f = TestPdf.Save(name, new Pg(595, 842, 0, lines));
@@ -86,14 +75,14 @@ public class ProtectTests
         Assert.False(w.Doc.Modified);
 
         Assert.False(Assert.Throws<PasswordException>(() => new PdfDoc(f)).Wrong);
-        Assert.NotEqual(0, Sh("pdfinfo", f).code);
-        var (code, enc) = Sh("qpdf", "--show-encryption", "--password=пароль 1", f);
+        Assert.NotEqual(0, TestPdf.Sh("pdfinfo", f).code);
+        var (code, enc) = TestPdf.Sh("qpdf", "--show-encryption", "--password=пароль 1", f);
         Assert.Equal(0, code);
         foreach (var s in new[] { "R = 6", "file encryption method: AESv3", "print high resolution: not allowed",
                                   "modify other: not allowed", "modify annotations: not allowed", "extract for any purpose: allowed" })
             Assert.Contains(s, enc);
-        Assert.Equal(0, Sh("qpdf", "--check", "--password=пароль 1", f).code);
-        Assert.Contains("Секретная строка", Sh("pdftotext", "-upw", "пароль 1", f, "-").text);
+        Assert.Equal(0, TestPdf.Sh("qpdf", "--check", "--password=пароль 1", f).code);
+        Assert.Contains("Секретная строка", TestPdf.Sh("pdftotext", "-upw", "пароль 1", f, "-").text);
     }
 
     [AvaloniaFact]
@@ -121,7 +110,7 @@ public class ProtectTests
         var bytes = await w.Get<CalmeVik.Linux.PdfThread>("pdf").Run(() => w.Doc.ToBytesNoSecurity());
         var copy = Path.Combine(TestPdf.Dir, "unlocked.pdf");
         File.WriteAllBytes(copy, bytes);
-        Assert.Contains("Encrypted:       no", Sh("pdfinfo", copy).text);
+        Assert.Contains("Encrypted:       no", TestPdf.Sh("pdfinfo", copy).text);
     }
 
     [Fact]
@@ -129,8 +118,8 @@ public class ProtectTests
     {
         var f = TestPdf.Save("foreign.pdf", new Pg(595, 842, 0, "чужой"));
         var enc = Path.Combine(TestPdf.Dir, "foreign-enc.pdf");
-        Assert.Equal(0, Sh("qpdf", "--encrypt", "польз", "влад", "256", "--print=none", "--modify=none", "--", f, enc).code);
-        string P(string file, string pw) => Regex.Match(Sh("qpdf", "--show-encryption", "--password=" + pw, file).text, @"P = (-?\d+)").Groups[1].Value;
+        Assert.Equal(0, TestPdf.Sh("qpdf", "--encrypt", "польз", "влад", "256", "--print=none", "--modify=none", "--", f, enc).code);
+        string P(string file, string pw) => Regex.Match(TestPdf.Sh("qpdf", "--show-encryption", "--password=" + pw, file).text, @"P = (-?\d+)").Groups[1].Value;
         foreach (var pw in new[] { "польз", "влад" })
         {
             using var d = new PdfDoc(enc, pw);
@@ -140,7 +129,7 @@ public class ProtectTests
             var outp = Path.Combine(TestPdf.Dir, "kept.pdf");
             File.WriteAllBytes(outp, d.ToFileBytes());
             Assert.Equal(P(enc, "польз"), P(outp, pw));
-            Assert.Contains("Supplied password is user password", Sh("qpdf", "--show-encryption", "--password=" + pw, outp).text);
+            Assert.Contains("Supplied password is user password", TestPdf.Sh("qpdf", "--show-encryption", "--password=" + pw, outp).text);
         }
         using var plain = new PdfDoc(f);
         var b = plain.ToBytes();
@@ -151,15 +140,15 @@ public class ProtectTests
     public void PropertiesOfFileOpenedWithPasswordAreSavedReadableAndProtected()
     {
         var enc = Path.Combine(TestPdf.Dir, "info-enc.pdf");
-        Assert.Equal(0, Sh("qpdf", "--encrypt", "secret", "owner", "256", "--", TestPdf.Save("info.pdf", new Pg(595, 842, 0, "x")), enc).code);
+        Assert.Equal(0, TestPdf.Sh("qpdf", "--encrypt", "secret", "owner", "256", "--", TestPdf.Save("info.pdf", new Pg(595, 842, 0, "x")), enc).code);
         using var d = new PdfDoc(enc, "secret");
         var snap = d.ToBytes();
         d.SetInfo(new Dictionary<string, string> { ["Title"] = "Договор № 5", ["Keywords"] = "уголь, склад" });
         File.WriteAllBytes(enc, d.ToFileBytes());
-        var info = Sh("pdfinfo", "-upw", "secret", "-enc", "UTF-8", enc).text;
+        var info = TestPdf.Sh("pdfinfo", "-upw", "secret", "-enc", "UTF-8", enc).text;
         foreach (var s in new[] { "Title:           Договор № 5", "Keywords:        уголь, склад", "Creator:         PDFium", "AES-256" })
             Assert.Contains(s, info);
-        Assert.NotEqual(0, Sh("pdfinfo", enc).code);
+        Assert.NotEqual(0, TestPdf.Sh("pdfinfo", enc).code);
         using (var back = new PdfDoc(enc, "secret")) Assert.Equal("Договор № 5", back.GetInfo("Title"));
         d.Load(snap);                                  // Ctrl+Z
         Assert.Equal("", d.GetInfo("Title"));
@@ -171,7 +160,7 @@ public class ProtectTests
         // Алгоритм 2.B против файла, зашифрованного qpdf
         var f = TestPdf.Save("kdf.pdf", new Pg(300, 300, 0, "x"));
         var q = Path.Combine(TestPdf.Dir, "kdf-q.pdf");
-        Assert.Equal(0, Sh("qpdf", "--encrypt", "пароль", "владелец", "256", "--", f, q).code);
+        Assert.Equal(0, TestPdf.Sh("qpdf", "--encrypt", "пароль", "владелец", "256", "--", f, q).code);
         var qt = Encoding.Latin1.GetString(File.ReadAllBytes(q));
         byte[] qu = Hex(Regex.Match(qt, @"/U\s*<(\w{96})>").Groups[1].Value), qo = Hex(Regex.Match(qt, @"/O\s*<(\w{96})>").Groups[1].Value);
         Assert.Equal(qu[..32], PdfCrypt.Hash(PdfCrypt.Pw("пароль"), qu[32..40], No));

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using Avalonia.Controls;
@@ -58,7 +57,7 @@ public class RedactTests
         var bytes = await pdf.Run(() => w.Doc.ToFileBytes());
         var o = Path.Combine(TestPdf.Dir, "apply-out.pdf");
         File.WriteAllBytes(o, bytes);
-        var text = Tool("pdftotext", "-layout " + o + " -");
+        var text = TestPdf.Sh("pdftotext", "-layout", o, "-").text;
         foreach (var gone in new[] { "123456", "112-233", "345-67", "912" }) Assert.DoesNotContain(gone, text);
         foreach (var stays in new[] { "Иванов Пётр, паспорт", "выдан", "СНИЛС", "Телефон", "звонить", "Прочий текст остаётся", "Моб.", "до вечера" })
             Assert.Contains(stays, text);
@@ -106,7 +105,7 @@ public class RedactTests
         Assert.Empty(res.AsImage);
         var o = Path.Combine(TestPdf.Dir, "img-out.pdf");
         File.WriteAllBytes(o, d.ToFileBytes());
-        Assert.Contains("Скан паспорта ниже", Tool("pdftotext", o + " -"));
+        Assert.Contains("Скан паспорта ниже", TestPdf.Sh("pdftotext", o, "-").text);
         var px = ImagePixels(o);                                   // сама картинка: левая половина чёрная, правая — своя
         Assert.Equal(0, px[10 * 40 + 5]);
         Assert.Equal(0, px[10 * 40 + 19]);
@@ -125,7 +124,7 @@ public class RedactTests
         Assert.Null(res.Left);
         var o = Path.Combine(TestPdf.Dir, "xobj-out.pdf");
         File.WriteAllBytes(o, d.ToFileBytes());
-        Assert.DoesNotContain("123456", Tool("pdftotext", o + " -"));
+        Assert.DoesNotContain("123456", TestPdf.Sh("pdftotext", o, "-").text);
         Assert.True(Dark(o, 1, pass[0]) > 0.9 && Dark(o, 1, pass[1]) < 0.5);      // номер закрашен, фамилия видна
     }
 
@@ -137,19 +136,11 @@ public class RedactTests
         return parts.SelectMany(s => t.Rects(t.Text.IndexOf(s), t.Text.IndexOf(s) + s.Length)).Select(r => RectangleF.Inflate(r, 1, 1)).ToList();
     }
 
-    static string Tool(string exe, string args)
-    {
-        using var p = Process.Start(new ProcessStartInfo(exe, args) { RedirectStandardOutput = true })!;
-        var s = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return s;
-    }
-
     /// <summary>Доля тёмных точек внутри рамки (экранные пункты) по pdftoppm при 72 точках на дюйм.</summary>
     static double Dark(string pdf, int page, RectangleF r)
     {
         var b = Path.Combine(TestPdf.Dir, "shot");
-        Tool("pdftoppm", $"-r 72 -gray -f {page} -l {page} -singlefile {pdf} {b}");
+        TestPdf.Sh("pdftoppm", "-r", "72", "-gray", "-f", $"{page}", "-l", $"{page}", "-singlefile", pdf, b);
         var data = File.ReadAllBytes(b + ".pgm");
         var head = System.Text.Encoding.ASCII.GetString(data, 0, 20).Split(new[] { ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries);
         int w = int.Parse(head[1]), off = data.Length - w * int.Parse(head[2]);

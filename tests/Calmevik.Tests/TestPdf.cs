@@ -60,4 +60,16 @@ internal static class TestPdf
     }
 
     public static string PageText(PdfDoc d, int i) => d.GetText(i).Text;
+
+    /// <summary>Запустить программу системы (qpdf, poppler-utils): код выхода и её вывод (stdout, затем stderr).</summary>
+    public static (int code, string text) Sh(string exe, params string[] args)
+    {
+        var psi = new System.Diagnostics.ProcessStartInfo(exe) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        using var p = System.Diagnostics.Process.Start(psi)!;
+        var err = p.StandardError.ReadToEndAsync();
+        string o = p.StandardOutput.ReadToEnd() + err.Result;
+        p.WaitForExit();
+        return (p.ExitCode, o);
+    }
 }

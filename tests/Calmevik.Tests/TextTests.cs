@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Drawing;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -11,11 +10,7 @@ public class TextTests
     /// <summary>Текст сохранённого файла, как его читает pdftotext (poppler-utils).</summary>
     static string PdfToText(string path, int page = 0)
     {
-        var psi = new ProcessStartInfo("pdftotext") { RedirectStandardOutput = true, ArgumentList = { "-f", (page + 1).ToString(), "-l", (page + 1).ToString(), path, "-" } };
-        using var p = Process.Start(psi)!;
-        string s = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return s;
+        return TestPdf.Sh("pdftotext", "-f", (page + 1).ToString(), "-l", (page + 1).ToString(), path, "-").text;
     }
 
     static async Task<Win> Open(string f)
