@@ -71,7 +71,7 @@ namespace PdfEditor
             Buffer.BlockCopy(pdf, 0, res, 0, pdf.Length);
             Buffer.BlockCopy(add, 0, res, pdf.Length, add.Length);
             // шифр тот же, что у открытого файла: пароль, которым он открыт, и права /P
-            if (locked) res = Lock(res, Password ?? "", PdfCrypt.Norm((int)(uint)Pf.FPDF_GetDocUserPermissions(Doc)));
+            if (locked) res = Lock(res, Password ?? "", OwnPermissions);
             Load(res);
         }
 

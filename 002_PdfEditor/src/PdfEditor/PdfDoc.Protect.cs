@@ -26,11 +26,12 @@ namespace PdfEditor
         {
             get
             {
-                if (protSet) return PdfCrypt.Norm(protPerm);
-                // права пользователя из /P, даже если файл открыт паролем владельца
-                return Pf.FPDF_GetSecurityHandlerRevision(Doc) < 0 ? PdfCrypt.All : PdfCrypt.Norm((int)(uint)Pf.FPDF_GetDocUserPermissions(Doc));
+                return protSet ? PdfCrypt.Norm(protPerm) : OwnPermissions;
             }
         }
+
+        /// <summary>Права /P открытого файла: права пользователя, даже если файл открыт паролем владельца.</summary>
+        int OwnPermissions => Pf.FPDF_GetSecurityHandlerRevision(Doc) < 0 ? PdfCrypt.All : PdfCrypt.Norm((int)(uint)Pf.FPDF_GetDocUserPermissions(Doc));
 
         /// <summary>Есть запреты (печать, копирование, правка).</summary>
         public bool Restricted { get { return Permissions != PdfCrypt.All; } }
