@@ -128,9 +128,7 @@ public class DocumentTests
     public async Task ToA4FitsAndCentresPages()
     {
         var f = TestPdf.Save("a4.pdf", new Pg(612, 792, 0, "letter"), new Pg(300, 400, 0, "small"), new Pg(595.276f, 841.89f, 0, "a4"), new Pg(1190, 842, 0, "wide"), new Pg(842, 1190, 90, "rot"));
-        var w = new Win(f);
-        await Win.Until(() => w.Cur != null);
-        await w.Settle();
+        var w = await Win.Opened(f);
         var t = w.Run("ToA4Tool");
         await Win.Press(await w.Dialog(), "Привести");
         await t; await w.Settle();

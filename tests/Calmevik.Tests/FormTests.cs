@@ -57,9 +57,7 @@ public class FormTests
 
     static async Task<Win> Started(string file)
     {
-        var w = new Win(file);
-        await Win.Until(() => w.Cur != null);
-        await w.Settle();
+        var w = await Win.Opened(file);
         await w.Run("StartForm");
         await w.Settle();
         return w;

@@ -41,9 +41,7 @@ public class MarksTests
     public async Task MarksOfEachKindAreSavedAsAnnotationsOthersDraw()
     {
         var f = TestPdf.Save("marks.pdf", new Pg(600, 400, 0, "Первая строка текста", "Вторая строка текста", "Третья строка текста"));
-        var w = new Win(f);
-        await Win.Until(() => w.Cur != null);
-        await w.Settle();
+        var w = await Win.Opened(f);
         w.Call("Mark");
         for (int k = 0; k < 3; k++)
         {
@@ -75,9 +73,7 @@ public class MarksTests
     public async Task NoteIsSavedWithItsTextAndEraseRemovesIt()
     {
         var f = TestPdf.Save("note.pdf", new Pg(600, 400, 0, "Строка"));
-        var w = new Win(f);
-        await Win.Until(() => w.Cur != null);
-        await w.Settle();
+        var w = await Win.Opened(f);
         w.Call("Note");
         var t = w.Run("NoteAt", 0, new PointF(400, 200));
         var dlg = await w.Dialog();

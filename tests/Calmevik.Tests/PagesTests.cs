@@ -11,13 +11,7 @@ public class PagesTests
 
     static string[] Order(PdfDoc d) => Enumerable.Range(0, d.Count).Select(i => TestPdf.PageText(d, i).Trim()).ToArray();
 
-    static async Task<Win> Open(string name)
-    {
-        var w = new Win(TestPdf.Save(name, Five()));
-        await Win.Until(() => w.Cur != null);
-        await w.Settle();
-        return w;
-    }
+    static Task<Win> Open(string name) => Win.Opened(TestPdf.Save(name, Five()));
 
     [AvaloniaFact]
     public async Task RotateSelectedThenUndoAndRedo()
@@ -67,9 +61,7 @@ public class PagesTests
     [AvaloniaFact]
     public async Task InsertBlankAfterSelectedTakesItsSize()
     {
-        var w = new Win(TestPdf.Save("blank.pdf", new Pg(595, 842, 0, "a"), new Pg(400, 300, 0, "b"), new Pg(595, 842, 0, "c")));
-        await Win.Until(() => w.Cur != null);
-        await w.Settle();
+        var w = await Win.Opened(TestPdf.Save("blank.pdf", new Pg(595, 842, 0, "a"), new Pg(400, 300, 0, "b"), new Pg(595, 842, 0, "c")));
         w.Cur!.Sel.Add(1);
         await w.Run("InsertBlank");
         await w.Settle();

@@ -44,9 +44,7 @@ public class PicturesTests
     {
         foreach (var f in SigStore.All()) File.Delete(f);
         var path = TestPdf.Save("sig.pdf", new Pg(595, 842, 0, "Договор"));
-        var w = new Win(path);
-        await Win.Until(() => w.Cur != null);
-        await w.Settle();
+        var w = await Win.Opened(path);
 
         // Первый раз — рисуем мышью, «Запомнить» отмечено само.
         var t = w.Run("SignatureTool");
@@ -93,9 +91,7 @@ public class PicturesTests
     {
         Cfg.Set("ШтампНомер", "");
         var path = TestPdf.Save("stamp.pdf", new Pg(595, 842, 0, "Письмо"), new Pg(842, 595, 0, "Приложение"));
-        var w = new Win(path);
-        await Win.Until(() => w.Cur != null);
-        await w.Settle();
+        var w = await Win.Opened(path);
 
         var t = w.Run("StampTool");
         var dlg = await w.Dialog();
@@ -152,9 +148,7 @@ public class PicturesTests
             for (int y = 0; y < 20; y++) for (int x = 0; x < 40; x++) b.SetPixel(x, y, Color.Red);
             b.Save(png, System.Drawing.Imaging.ImageFormat.Png);
         }
-        var w = new Win(path);
-        await Win.Until(() => w.Cur != null);
-        await w.Settle();
+        var w = await Win.Opened(path);
         w.Call("BeginPlace", SigStore.Load(png), new SizeF(100, 100), "Картинка вставлена", false, "");
         await w.Run("PlaceAt", 0, new PointF(200, 300));
         await w.Settle();

@@ -7,13 +7,7 @@ namespace Calmevik.Tests;
 
 public class PropsTests
 {
-    static async Task<Win> Open(string name, params Pg[] pages)
-    {
-        var w = new Win(TestPdf.Save(name, pages));
-        await Win.Until(() => w.Cur != null);
-        await w.Settle();
-        return w;
-    }
+    static Task<Win> Open(string name, params Pg[] pages) => Win.Opened(TestPdf.Save(name, pages));
 
     [AvaloniaFact]
     public async Task PropertiesWithCyrillicReadBackFromSavedFileAndUndo()

@@ -58,9 +58,7 @@ public class ProtectTests
     public async Task ProtectPdfSavesFileThatOpensOnlyWithPassword()
     {
         var f = TestPdf.Save("protect.pdf", new Pg(595, 842, 0, "Секретная строка"));
-        var w = new Win(f);
-        await Win.Until(() => w.Cur != null);
-        await w.Settle();
+        var w = await Win.Opened(f);
         var t = w.Run("ProtectPdf");
         var dlg = await w.Dialog();
         var boxes = Win.All<TextBox>(dlg).ToList();

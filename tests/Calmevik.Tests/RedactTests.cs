@@ -13,9 +13,7 @@ public class RedactTests
     [AvaloniaFact]
     public async Task FindDataFramesChosenHits()
     {
-        var w = new Win(TestPdf.Save("find.pdf", Card));
-        await Win.Until(() => w.Cur != null);
-        await w.Settle();
+        var w = await Win.Opened(TestPdf.Save("find.pdf", Card));
         var run = w.Run("RedactFindDialog");
         var dlg = await w.Dialog();
         Win.All<TextBox>(dlg).First().Text = "иванов";
@@ -41,9 +39,7 @@ public class RedactTests
     public async Task ApplyRedactRemovesTextUnderFramesOnly()
     {
         var f = TestPdf.Save("apply.pdf", Card, new Pg(842, 595, 90, "Моб. 8 912 345 67 89 до вечера"));
-        var w = new Win(f);
-        await Win.Until(() => w.Cur != null);
-        await w.Settle();
+        var w = await Win.Opened(f);
         var pdf = w.Get<CalmeVik.Linux.PdfThread>("pdf");
         var redact = w.Get<Dictionary<int, List<RectangleF>>>("redact");
         redact[0] = await pdf.Run(() => Frames(w.Doc, 0, "45 10 123456", "112-233-445 95", "+7 (912) 345-67-89"));

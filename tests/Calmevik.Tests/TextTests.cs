@@ -13,14 +13,6 @@ public class TextTests
         return TestPdf.Sh("pdftotext", "-f", (page + 1).ToString(), "-l", (page + 1).ToString(), path, "-").text;
     }
 
-    static async Task<Win> Open(string f)
-    {
-        var w = new Win(f);
-        await Win.Until(() => w.Cur != null);
-        await w.Settle();
-        return w;
-    }
-
     static async Task Save(Win w) { await w.Run("Save", false); await w.Settle(); }
 
     /// <summary>Следующий диалог окна после prev.</summary>
@@ -43,7 +35,7 @@ public class TextTests
     public async Task AddTextThroughDialogIsExtractableAndUndoes()
     {
         var f = TestPdf.Save("add.pdf", new Pg(595, 842, 0, "Исходная строка"));
-        var w = await Open(f);
+        var w = await Win.Opened(f);
         var run = w.Run("AddTextAt", 0, new PointF(100, 300));
         var dlg = await w.Dialog();
         Win.All<TextBox>(dlg).First().Text = "Привет, мир\nВторая строка";
@@ -68,7 +60,7 @@ public class TextTests
     public async Task EditLineReplacesInPlace()
     {
         var f = TestPdf.Save("edit.pdf", new Pg(595, 842, 0, "Первая строка", "Вторая строка", "Третья строка"));
-        var w = await Open(f);
+        var w = await Win.Opened(f);
         var before = BoxOf(w.Doc, 0, "Вторая");
         var run = w.Run("EditLineAt", 0, new PointF(before.X + 20, before.Y + before.Height / 2));
         var dlg = await w.Dialog();
@@ -88,7 +80,7 @@ public class TextTests
     public async Task FindReplaceCountsAndSaysNotFound()
     {
         var f = TestPdf.Save("find.pdf", new Pg(595, 842, 0, "Кот и кот", "Пёс"), new Pg(595, 842, 0, "Мой КОТ"));
-        var w = await Open(f);
+        var w = await Win.Opened(f);
         var run = w.Run("FindReplace");
         var dlg = await w.Dialog();
         var boxes = Win.All<TextBox>(dlg).ToList();
@@ -117,7 +109,7 @@ public class TextTests
     public async Task NumberPagesDrawsChosenFormatAndPlace()
     {
         var f = TestPdf.Save("num.pdf", new Pg(595, 842, 0, "Один"), new Pg(842, 595, 90, "Два"));
-        var w = await Open(f);
+        var w = await Win.Opened(f);
         var run = w.Run("NumberPages");
         var dlg = await w.Dialog();
         var combos = Win.All<ComboBox>(dlg).ToList();

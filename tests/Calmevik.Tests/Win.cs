@@ -21,6 +21,15 @@ internal sealed class Win
         W.Show();
     }
 
+    /// <summary>Окно с открытым файлом: вкладка открыта, листы разложены.</summary>
+    public static async Task<Win> Opened(string file)
+    {
+        var w = new Win(file);
+        await Until(() => w.Cur != null);
+        await w.Settle();
+        return w;
+    }
+
     /// <summary>Ждать условия, прокручивая очередь окна (поток PDF отвечает через неё).</summary>
     public static async Task Until(Func<bool> ok, int ms = 15000)
     {

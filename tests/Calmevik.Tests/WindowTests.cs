@@ -91,9 +91,7 @@ public class WindowTests
     [AvaloniaFact]
     public async Task ZoomButtonsWheelAndFitChangeScale()
     {
-        var w = new Win(Three("zoom.pdf"));
-        await Win.Until(() => w.Cur != null);
-        await w.Settle();
+        var w = await Win.Opened(Three("zoom.pdf"));
         var fit = w.Cur!.Zoom;
         w.Call("Zoom", fit * 1.2);
         Assert.False(w.Cur.Fit);
@@ -110,9 +108,7 @@ public class WindowTests
     [AvaloniaFact]
     public async Task ThumbnailsToggleRememberedClickGoesSelectWithCtrlShift()
     {
-        var w = new Win(Three("thumbs.pdf"));
-        await Win.Until(() => w.Cur != null);
-        await w.Settle();
+        var w = await Win.Opened(Three("thumbs.pdf"));
         var thumbs = w.Get<List<Border>>("thumbSlots");
         Point At(int i) => thumbs[i].TranslatePoint(new Point(20, 20), w.W)!.Value;
         w.W.MouseDown(At(2), MouseButton.Left); w.W.MouseUp(At(2), MouseButton.Left);
@@ -177,9 +173,7 @@ public class WindowTests
     public async Task SaveWritesOrSaysNothingChangedAndKeysReachTheDocument()
     {
         var f = Three("save.pdf");
-        var w = new Win(f);
-        await Win.Until(() => w.Cur != null);
-        await w.Settle();
+        var w = await Win.Opened(f);
         await w.Run("Save", false);
         Assert.Equal("Изменений нет — файл не переписывался", w.Get<TextBlock>("fileText").Text);
         w.W.KeyPress(Key.Z, RawInputModifiers.Control);
