@@ -81,13 +81,25 @@ public class RedactTests
     [Fact]
     public void FieldUnderFrameLeavesNoValueInFile()
     {
+        // name (только чтение) и список city заполнены в другой программе, каждое со своим видом
+        static string Look(int n, string v) => $"{n} 0 obj\n<< /Type /XObject /Subtype /Form /BBox [0 0 200 24] /Length {v.Length + 32} >>\nstream\nBT /Helv 12 Tf 2 7 Td ({v}) Tj ET\nendstream\nendobj\n";
         var f = FormTests.FormPdf("redact-form.pdf");
-        File.WriteAllText(f, File.ReadAllText(f).Replace("/T (name)", "/T (name) /V (Ivan Petrov)"));   // длина xref не важна: PDFium чинит
+        var pdf = string.Join("\n", File.ReadAllLines(f).Select(l => l.Replace("/T (name)", "/T (name) /Ff 1 /V (Ivanova)").Replace("/T (city)", "/T (city) /V (Paris)")
+            .Replace("/N 11 0 R", l.Contains("(name)") ? "/N 12 0 R" : l.Contains("(city)") ? "/N 13 0 R" : "/N 11 0 R")));
+        File.WriteAllText(f, pdf.Replace("\nxref", "\n" + Look(12, "Ivanova") + Look(13, "Paris") + "xref"));   // xref сбит: PDFium чинит
         using var d = new PdfDoc(f);
-        d.RedactChecked(new() { [0] = new() { new RectangleF(30, 70, 220, 36) } }, Color.Black);       // рамка над полем name
+        d.FormMouse(0, new PointF(49, 141), 1, Keys.None);        // agree отмечено в программе
+        d.FormMouse(0, new PointF(49, 141), 2, Keys.None);
+        d.FormCommit();
+        d.RedactChecked(new() { [0] = new() { new RectangleF(30, 70, 220, 36), new RectangleF(30, 170, 220, 36) } }, Color.Black);   // над name и city
         var o = Path.Combine(TestPdf.Dir, "redact-form-out.pdf");
         File.WriteAllBytes(o, d.ToFileBytes());
-        Assert.DoesNotContain("Ivan", File.ReadAllText(o));
+        Assert.Equal(0, TestPdf.Sh("qpdf", "--qdf", "--object-streams=disable", "--preserve-unreferenced", o, o + ".qdf").code);
+        var all = File.ReadAllText(o + ".qdf");                             // весь файл, и объекты без ссылок на них
+        Assert.DoesNotContain("Ivanova", all);
+        Assert.DoesNotContain("(Paris) Tj", all);
+        Assert.DoesNotContain("/V (Paris)", all);
+        Assert.Equal("/Yes", FormTests.Fields(o)["agree"]);                  // поле вне рамок осталось как было
     }
 
     [Fact]

@@ -65,6 +65,25 @@ namespace PdfEditor
         /// Символ листа: буква, начало и рамка (user space), лежит ли под рамкой.
         class RCh { public char U; public double Ox, Oy, L, B, R, T; public bool Under; }
 
+        /// <summary>
+        /// Стереть значение поля так, как его стёр бы человек: тогда PDFium пишет и пустой вид поля в тот же поток
+        /// /AP /N. Иначе старый вид со значением уходил в файл и без ссылки на него. Поле «только чтение» и список
+        /// без своего ввода на это время принимают ввод.
+        /// </summary>
+        void EmptyField(IntPtr pg, IntPtr an)
+        {
+            ClosePageOfForm();
+            int ff = Pf.FPDFAnnot_GetFormFieldFlags(form, an);
+            Pf.FPDFAnnot_SetFormFieldFlags(form, an, ff & ~1 | 1 << 18);       // ReadOnly снят, Edit (у списка) поставлен
+            Pdfium.FORM_OnAfterLoadPage(pg, form);
+            Pf.FORM_SetFocusedAnnot(form, an);
+            Pf.FORM_SelectAllText(form, pg);
+            Pf.FORM_OnChar(form, pg, 8, 0);                                  // Backspace по выделенному
+            Pf.FORM_ForceToKillFocus(form);
+            Pdfium.FORM_OnBeforeClosePage(pg, form);
+            Pf.FPDFAnnot_SetFormFieldFlags(form, an, ff);
+        }
+
         /// <summary>Вырезать данные одного листа. false — чисто не вышло (лист нужно делать картинкой).</summary>
         bool CutPage(int p, List<RectangleF> frames, Color fill, bool asImage)
         {
@@ -82,7 +101,8 @@ namespace PdfEditor
                     Pf.FS_RECTF ar;
                     bool hit = Pf.FPDFAnnot_GetRect(an, out ar) != 0 && boxes.Any(b => Cross(b, ar.Left, ar.Bottom, ar.Right, ar.Top));
                     // значение поля остаётся в форме документа, даже когда виджет убран
-                    if (hit && Pf.FPDFAnnot_GetValueType(an, "V") == 3) Pf.FPDFAnnot_SetStringValue(an, "V", Wide(""));
+                    if (hit && form != IntPtr.Zero && Pf.FPDFAnnot_GetFormFieldType(form, an) is 4 or 6) EmptyField(pg, an);   // список, текст
+                    else if (hit && Pf.FPDFAnnot_GetValueType(an, "V") == 3) Pf.FPDFAnnot_SetStringValue(an, "V", Wide(""));
                     Pf.FPDFPage_CloseAnnot(an);
                     if (hit) Pf.FPDFPage_RemoveAnnot(pg, i);
                 }
@@ -324,6 +344,10 @@ namespace PdfEditor
     {
         // для «Скрыть данные»
         [DllImport(L)] public static extern int FPDFAnnot_GetValueType(IntPtr annot, [MarshalAs(UnmanagedType.LPStr)] string key);
+        [DllImport(L)] public static extern int FPDFAnnot_GetFormFieldType(IntPtr form, IntPtr annot);
+        [DllImport(L)] public static extern int FPDFAnnot_GetFormFieldFlags(IntPtr form, IntPtr annot);
+        [DllImport(L)] public static extern int FPDFAnnot_SetFormFieldFlags(IntPtr form, IntPtr annot, int flags);
+        [DllImport(L)] public static extern int FORM_SetFocusedAnnot(IntPtr form, IntPtr annot);
         [DllImport(L)] public static extern int FPDFPage_InsertObjectAtIndex(IntPtr page, IntPtr obj, UIntPtr index);
         [DllImport(L)] public static extern IntPtr FPDFPageObj_CreateNewRect(float x, float y, float w, float h);
         [DllImport(L)] public static extern int FPDFPageObj_SetStrokeColor(IntPtr obj, uint r, uint g, uint b, uint a);
