@@ -361,10 +361,14 @@ sealed partial class MainWindow : Window
     static List<RectangleF> TextRects(PdfEditor.PdfDoc d, int i, RectangleF r)
     {
         var text = d.GetText(i);
+        // строки листа, повёрнутого набок, идут по экрану сверху вниз: собираем их, положив лист на бок
+        bool side = d.Sideways(i, r);
+        Func<RectangleF, RectangleF> turn = b => side ? new RectangleF(b.Y, b.X, b.Height, b.Width) : b;
+        r = turn(r);
         var list = new List<RectangleF>();
         for (int k = 0; k < text.Box.Length; k++)
         {
-            var box = text.Box[k];
+            var box = turn(text.Box[k]);
             if (box.Width <= 0 || box.Height <= 0) continue;
             float cx = box.X + box.Width / 2, cy = box.Y + box.Height / 2;
             if (cx < r.Left || cx > r.Right || cy < r.Top || cy > r.Bottom) continue;
@@ -374,7 +378,7 @@ sealed partial class MainWindow : Window
             else list[into] = RectangleF.Union(list[into], box);
         }
         if (list.Count == 0 && r.Width > 4 && r.Height > 3) list.Add(r);
-        return list;
+        return list.Select(turn).ToList();
     }
 
     async Task NoteAt(int i, PointF pt)

@@ -37,17 +37,20 @@ public class MarksTests
         return n;
     }
 
-    [AvaloniaFact]
-    public async Task MarksOfEachKindAreSavedAsAnnotationsOthersDraw()
+    [AvaloniaTheory]
+    [InlineData(0)]
+    [InlineData(90)]                                   // лист повёрнут: строки идут по экрану сверху вниз
+    public async Task MarksOfEachKindAreSavedAsAnnotationsOthersDraw(int rot)
     {
-        var f = TestPdf.Save("marks.pdf", new Pg(600, 400, 0, "Первая строка текста", "Вторая строка текста", "Третья строка текста"));
+        var f = TestPdf.Save($"marks{rot}.pdf", new Pg(600, 400, rot, "Первая строка текста", "Вторая строка текста", "Третья строка текста"));
+        Rectangle T(Rectangle a) => rot == 0 ? a : new Rectangle(400 - a.Bottom, a.X, a.Height, a.Width);   // экран неповёрнутого листа → повёрнутого
         var w = await Win.Opened(f);
         w.Call("Mark");
         for (int k = 0; k < 3; k++)
         {
             w.Set("markKind", k);
             w.Set("markColor", 1);
-            await w.Run("AddMarks", 0, new RectangleF(60, 70 + k * 30, 300, 20));
+            await w.Run("AddMarks", 0, (RectangleF)T(new Rectangle(60, 70 + k * 30, 300, 20)));
         }
         var j = await Saved(w);
         Assert.Equal(1, Count(j, "\"/Subtype\": \"/Highlight\""));
@@ -58,12 +61,12 @@ public class MarksTests
         {
             var v = m.Groups[1].Value.Split(',').Select(x => double.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             Assert.Equal(8, v.Length);                                                                   // одна рамка на строку
-            Assert.True(v[1] - v[5] > 10, m.Value);                                                      // не плоская (пробелы)
+            Assert.True(v[1] - v[5] > 10 && v[2] - v[0] > 100, m.Value);                                 // не плоская, углы по ходу строки
         }
         var png = FormTests.Ppm(f, out int pw, out _);
-        Assert.True(Near(png, pw, new Rectangle(75, 74, 150, 12), Color.FromArgb(190, 240, 180)) > 300);   // зелёное выделение
-        Assert.True(Near(png, pw, new Rectangle(75, 116, 150, 6), Marks.LineColors[1]) > 100);           // синяя черта под строкой
-        Assert.True(Near(png, pw, new Rectangle(75, 138, 150, 8), Marks.LineColors[1]) > 100);           // синяя черта по строке
+        Assert.True(Near(png, pw, T(new Rectangle(75, 74, 150, 12)), Color.FromArgb(190, 240, 180)) > 300);   // зелёное выделение
+        Assert.True(Near(png, pw, T(new Rectangle(75, 116, 150, 6)), Marks.LineColors[1]) > 100);           // синяя черта под строкой
+        Assert.True(Near(png, pw, T(new Rectangle(75, 138, 150, 8)), Marks.LineColors[1]) > 100);           // синяя черта по строке
         await w.Run("Undo");
         await w.Settle();
         Assert.Equal(0, Count(await Saved(w), "\"/Subtype\": \"/StrikeOut\""));

@@ -21,7 +21,7 @@ namespace PdfEditor
             if (rects == null || rects.Count == 0) return;
             IntPtr pg = Pdfium.FPDF_LoadPage(Doc, page);
             if (pg == IntPtr.Zero) throw new Exception(Pdfium.ErrorText(6));
-            IntPtr a = IntPtr.Zero;
+            IntPtr a = IntPtr.Zero, tp = Pf.FPDFText_LoadPage(pg);
             try
             {
                 var map = Map(pg);
@@ -34,25 +34,27 @@ namespace PdfEditor
                 double[] box = null;
                 foreach (var r in rects)
                 {
-                    // Углы в порядке чтения на экране: верх-лево, верх-право, низ-лево, низ-право.
-                    var p1 = map.ToUser(r.Left, r.Top); var p2 = map.ToUser(r.Right, r.Top);
-                    var p3 = map.ToUser(r.Left, r.Bottom); var p4 = map.ToUser(r.Right, r.Bottom);
+                    // Углы в порядке чтения строки: верх-лево, верх-право, низ-лево, низ-право. Строка идёт по листу
+                    // вдоль e, верх букв — вдоль n: так и на листе, повёрнутом на 90°, 180° или 270°.
+                    var u = map.UserBox(r);
+                    var e = Along(tp, u, map); var n = new PD(-e.Y, e.X);
+                    double hw = (Math.Abs(e.X) * (u[2] - u[0]) + Math.Abs(e.Y) * (u[3] - u[1])) / 2, hh = (Math.Abs(n.X) * (u[2] - u[0]) + Math.Abs(n.Y) * (u[3] - u[1])) / 2;
+                    Func<double, double, PD> at = (x, y) => new PD((u[0] + u[2]) / 2 + x * e.X + y * n.X, (u[1] + u[3]) / 2 + x * e.Y + y * n.Y);
+                    var p1 = at(-hw, hh); var p2 = at(hw, hh); var p3 = at(-hw, -hh); var p4 = at(hw, -hh);
                     var q = new Pf.FS_QUADPOINTSF
                     {
                         X1 = (float)p1.X, Y1 = (float)p1.Y, X2 = (float)p2.X, Y2 = (float)p2.Y,
                         X3 = (float)p3.X, Y3 = (float)p3.Y, X4 = (float)p4.X, Y4 = (float)p4.Y
                     };
                     Pf.FPDFAnnot_AppendAttachmentPoints(a, ref q);
-                    var u = map.UserBox(r);
                     box = box == null ? u : new[] { Math.Min(box[0], u[0]), Math.Min(box[1], u[1]), Math.Max(box[2], u[2]), Math.Max(box[3], u[3]) };
                     if (fill) ap.Append(Pt(p1)).Append(" m ").Append(Pt(p2)).Append(" l ").Append(Pt(p4)).Append(" l ").Append(Pt(p3)).Append(" l h f\n");
                     else
                     {
                         // Черта по строке: подчёркивание — чуть ниже рамки, зачёркивание — по середине.
-                        float lw = Math.Max(0.8f, r.Height / 14f);
-                        float y = kind == 10 ? r.Bottom + lw : r.Top + r.Height * 0.55f;
-                        ap.Append(F(lw)).Append(" w ").Append(Pt(map.ToUser(r.Left, y))).Append(" m ")
-                          .Append(Pt(map.ToUser(r.Right, y))).Append(" l S\n");
+                        double lw = Math.Max(0.8, hh / 7);
+                        double y = kind == 10 ? -hh - lw : -0.1 * hh;
+                        ap.Append(F(lw)).Append(" w ").Append(Pt(at(-hw, y))).Append(" m ").Append(Pt(at(hw, y))).Append(" l S\n");
                     }
                 }
                 var rect = new Pf.FS_RECTF { Left = (float)box[0] - 2, Bottom = (float)box[1] - 2, Right = (float)box[2] + 2, Top = (float)box[3] + 2 };
@@ -65,9 +67,51 @@ namespace PdfEditor
             finally
             {
                 if (a != IntPtr.Zero) Pf.FPDFPage_CloseAnnot(a);
+                if (tp != IntPtr.Zero) Pf.FPDFText_ClosePage(tp);
                 Pdfium.FPDF_ClosePage(pg);
             }
         }
+
+        /// <summary>Идут ли строки под рамкой r (экранные пункты) по экрану сверху вниз или снизу вверх — лист повёрнут набок.</summary>
+        public bool Sideways(int page, RectangleF r)
+        {
+            IntPtr pg = Pdfium.FPDF_LoadPage(Doc, page);
+            if (pg == IntPtr.Zero) throw new Exception(Pdfium.ErrorText(6));
+            IntPtr tp = Pf.FPDFText_LoadPage(pg);
+            try
+            {
+                var map = Map(pg);
+                var e = Along(tp, map.UserBox(r), map);
+                var s = map.ToDispVec(e.X, e.Y);
+                return Math.Abs(s.Y) > Math.Abs(s.X);
+            }
+            finally
+            {
+                if (tp != IntPtr.Zero) Pf.FPDFText_ClosePage(tp);
+                Pdfium.FPDF_ClosePage(pg);
+            }
+        }
+
+        /// <summary>
+        /// Куда идёт строка в рамке u (user space): по повороту первой буквы в ней, с шагом 90°.
+        /// Букв нет — вправо по экрану, как рамку и провели.
+        /// </summary>
+        static PD Along(IntPtr tp, double[] u, PageMap map)
+        {
+            for (int i = 0, n = tp == IntPtr.Zero ? 0 : Pf.FPDFText_CountChars(tp); i < n; i++)
+            {
+                double l, r, b, t;
+                if (Pf.FPDFText_GetCharBox(tp, i, out l, out r, out b, out t) == 0
+                    || (l + r) / 2 < u[0] || (l + r) / 2 > u[2] || (b + t) / 2 < u[1] || (b + t) / 2 > u[3]) continue;
+                double ang = Pf.FPDFText_GetCharAngle(tp, i);
+                if (ang < 0) break;
+                return Axis(Math.Cos(ang), Math.Sin(ang));
+            }
+            PD o = map.ToUser(0, 0), x = map.ToUser(1, 0);
+            return Axis(x.X - o.X, x.Y - o.Y);
+        }
+
+        static PD Axis(double x, double y) { return Math.Abs(x) >= Math.Abs(y) ? new PD(Math.Sign(x), 0) : new PD(0, Math.Sign(y)); }
 
         /// <summary>Заметка-стикер: значок с левым верхним углом в точке pt (экранные пункты), текст — в Contents.</summary>
         public void AddNote(int page, PointF pt, string text)
@@ -209,6 +253,7 @@ namespace PdfEditor
         [DllImport(L)] public static extern void FPDFPage_CloseAnnot(IntPtr annot);
         [DllImport(L)] public static extern int FPDFPage_RemoveAnnot(IntPtr page, int index);
         [DllImport(L)] public static extern int FPDFAnnot_GetSubtype(IntPtr annot);
+        [DllImport(L)] public static extern float FPDFText_GetCharAngle(IntPtr tp, int index);
         [DllImport(L)] public static extern int FPDFAnnot_SetColor(IntPtr annot, int type, uint r, uint g, uint b, uint a);
         [DllImport(L)] public static extern int FPDFAnnot_AppendAttachmentPoints(IntPtr annot, ref FS_QUADPOINTSF quad);
         [DllImport(L)] public static extern UIntPtr FPDFAnnot_CountAttachmentPoints(IntPtr annot);
