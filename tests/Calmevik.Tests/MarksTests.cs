@@ -38,12 +38,16 @@ public class MarksTests
     }
 
     [AvaloniaTheory]
-    [InlineData(0)]
-    [InlineData(90)]                                   // лист повёрнут: строки идут по экрану сверху вниз
-    public async Task MarksOfEachKindAreSavedAsAnnotationsOthersDraw(int rot)
+    [InlineData(0, false)]
+    [InlineData(90, false)]                            // лист повёрнут: строки идут по экрану сверху вниз
+    [InlineData(0, true)]                              // строки повёрнуты содержимым: идут снизу вверх
+    public async Task MarksOfEachKindAreSavedAsAnnotationsOthersDraw(int rot, bool turned)
     {
-        var f = TestPdf.Save($"marks{rot}.pdf", new Pg(600, 400, rot, "Первая строка текста", "Вторая строка текста", "Третья строка текста"));
-        Rectangle T(Rectangle a) => rot == 0 ? a : new Rectangle(400 - a.Bottom, a.X, a.Height, a.Width);   // экран неповёрнутого листа → повёрнутого
+        string[] lines = { "Первая строка текста", "Вторая строка текста", "Третья строка текста" };
+        var f = TestPdf.Save($"marks{rot}{turned}.pdf", turned ? new Pg(400, 600, 0, lines) { Turned = true } : new Pg(600, 400, rot, lines));
+        // экран неповёрнутого листа → этого листа
+        Rectangle T(Rectangle a) => turned ? new Rectangle(a.Y, 600 - a.Right, a.Height, a.Width) : rot == 0 ? a : new Rectangle(400 - a.Bottom, a.X, a.Height, a.Width);
+        double ex = turned ? 0 : 1, ey = turned ? 1 : 0;                                                 // ход строки в пространстве PDF
         var w = await Win.Opened(f);
         w.Call("Mark");
         for (int k = 0; k < 3; k++)
@@ -61,7 +65,8 @@ public class MarksTests
         {
             var v = m.Groups[1].Value.Split(',').Select(x => double.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             Assert.Equal(8, v.Length);                                                                   // одна рамка на строку
-            Assert.True(v[1] - v[5] > 10 && v[2] - v[0] > 100, m.Value);                                 // не плоская, углы по ходу строки
+            Assert.True((v[2] - v[0]) * ex + (v[3] - v[1]) * ey > 100, m.Value);                        // углы по ходу строки
+            Assert.True((v[4] - v[0]) * ey - (v[5] - v[1]) * ex > 10, m.Value);                         // верх — над низом, не плоская
         }
         var png = FormTests.Ppm(f, out int pw, out _);
         Assert.True(Near(png, pw, T(new Rectangle(75, 74, 150, 12)), Color.FromArgb(190, 240, 180)) > 300);   // зелёное выделение

@@ -2,8 +2,11 @@ using PdfEditor;
 
 namespace Calmevik.Tests;
 
-/// <summary>Лист для теста: размер в пунктах, поворот и строки текста (кириллица тоже — шрифт DejaVu встраивается).</summary>
-internal record Pg(float W, float H, int Rot, params string[] Lines);
+/// <summary>
+/// Лист для теста: размер в пунктах, поворот и строки текста (кириллица тоже — шрифт DejaVu встраивается).
+/// Turned — строки повёрнуты самим содержимым (матрица [0 1 -1 0]): идут снизу вверх, первая — слева.
+/// </summary>
+internal record Pg(float W, float H, int Rot, params string[] Lines) { public bool Turned { get; init; } }
 
 /// <summary>PDF для тестов, собранный через PDFium: строки по 14 пт сверху вниз, с полем 72 пт.</summary>
 internal static class TestPdf
@@ -27,7 +30,8 @@ internal static class TestPdf
                 {
                     IntPtr t = Pf.FPDFPageObj_CreateTextObj(doc, font, 14);
                     Pf.FPDFText_SetText(t, System.Text.Encoding.Unicode.GetBytes(p.Lines[k] + "\0"));
-                    Pf.FPDFPageObj_Transform(t, 1, 0, 0, 1, 72, p.H - 72 - 14 - k * 30);
+                    if (p.Turned) Pf.FPDFPageObj_Transform(t, 0, 1, -1, 0, 72 + 14 + k * 30, 72);
+                    else Pf.FPDFPageObj_Transform(t, 1, 0, 0, 1, 72, p.H - 72 - 14 - k * 30);
                     Pdfium.FPDFPage_InsertObject(page, t);
                 }
                 if (p.Rot != 0) Pdfium.FPDFPage_SetRotation(page, p.Rot / 90);

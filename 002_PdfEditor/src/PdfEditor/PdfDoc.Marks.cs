@@ -93,8 +93,8 @@ namespace PdfEditor
         }
 
         /// <summary>
-        /// Куда идёт строка в рамке u (user space): по повороту первой буквы в ней, с шагом 90°.
-        /// Букв нет — вправо по экрану, как рамку и провели.
+        /// Куда идёт строка в рамке u (user space): по повороту первой буквы в ней, с шагом 90°
+        /// (PDFium отсчитывает угол по часовой стрелке: у матрицы [0 1 -1 0] он 3π/2). Букв нет — вправо по экрану, как рамку и провели.
         /// </summary>
         static PD Along(IntPtr tp, double[] u, PageMap map)
         {
@@ -105,7 +105,7 @@ namespace PdfEditor
                     || (l + r) / 2 < u[0] || (l + r) / 2 > u[2] || (b + t) / 2 < u[1] || (b + t) / 2 > u[3]) continue;
                 double ang = Pf.FPDFText_GetCharAngle(tp, i);
                 if (ang < 0) break;
-                return Axis(Math.Cos(ang), Math.Sin(ang));
+                return Axis(Math.Cos(ang), -Math.Sin(ang));
             }
             PD o = map.ToUser(0, 0), x = map.ToUser(1, 0);
             return Axis(x.X - o.X, x.Y - o.Y);
