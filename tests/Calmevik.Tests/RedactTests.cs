@@ -81,10 +81,10 @@ public class RedactTests
     [Fact]
     public void FieldUnderFrameLeavesNoValueInFile()
     {
-        // name (только чтение) и список city заполнены в другой программе, каждое со своим видом
+        // name (только чтение) и список city заполнены в другой программе, каждое со своим видом и значением по умолчанию
         static string Look(int n, string v) => $"{n} 0 obj\n<< /Type /XObject /Subtype /Form /BBox [0 0 200 24] /Length {v.Length + 32} >>\nstream\nBT /Helv 12 Tf 2 7 Td ({v}) Tj ET\nendstream\nendobj\n";
         var f = FormTests.FormPdf("redact-form.pdf");
-        var pdf = string.Join("\n", File.ReadAllLines(f).Select(l => l.Replace("/T (name)", "/T (name) /Ff 1 /V (Ivanova)").Replace("/T (city)", "/T (city) /V (Paris)")
+        var pdf = string.Join("\n", File.ReadAllLines(f).Select(l => l.Replace("/T (name)", "/T (name) /Ff 1 /V (Ivanova) /DV (Ivanova)").Replace("/T (city)", "/T (city) /V (Paris) /DV (Paris)")
             .Replace("/N 11 0 R", l.Contains("(name)") ? "/N 12 0 R" : l.Contains("(city)") ? "/N 13 0 R" : "/N 11 0 R")));
         File.WriteAllText(f, pdf.Replace("\nxref", "\n" + Look(12, "Ivanova") + Look(13, "Paris") + "xref"));   // xref сбит: PDFium чинит
         using var d = new PdfDoc(f);
@@ -98,7 +98,7 @@ public class RedactTests
         var all = File.ReadAllText(o + ".qdf");                             // весь файл, и объекты без ссылок на них
         Assert.DoesNotContain("Ivanova", all);
         Assert.DoesNotContain("(Paris) Tj", all);
-        Assert.DoesNotContain("/V (Paris)", all);
+        Assert.DoesNotMatch(@"/D?V \(Paris\)", all);                          // «сбросить форму» не вернёт значение
         Assert.Equal("/Yes", FormTests.Fields(o)["agree"]);                  // поле вне рамок осталось как было
     }
 

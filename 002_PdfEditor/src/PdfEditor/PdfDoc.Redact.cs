@@ -103,6 +103,8 @@ namespace PdfEditor
                     // значение поля остаётся в форме документа, даже когда виджет убран
                     if (hit && form != IntPtr.Zero && Pf.FPDFAnnot_GetFormFieldType(form, an) is 4 or 6) EmptyField(pg, an);   // список, текст
                     else if (hit && Pf.FPDFAnnot_GetValueType(an, "V") == 3) Pf.FPDFAnnot_SetStringValue(an, "V", Wide(""));
+                    // и значение по умолчанию: «сбросить форму» вернуло бы его
+                    if (hit && Pf.FPDFAnnot_GetValueType(an, "DV") == 3) Pf.FPDFAnnot_SetStringValue(an, "DV", Wide(""));
                     Pf.FPDFPage_CloseAnnot(an);
                     if (hit) Pf.FPDFPage_RemoveAnnot(pg, i);
                 }
