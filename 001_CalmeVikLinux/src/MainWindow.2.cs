@@ -247,9 +247,9 @@ namespace CalmeVik.Linux
                 redact.Clear();
                 if (tool != ETool.None) SetTool(ETool.None, null);
             }
-            // The outgoing tab keeps its own scroll position, and it comes back when that tab is
-            // selected again.
-            if (cur != null && !ReferenceEquals(cur, t)) cur.Offset = scroll.Offset;
+            // The current tab keeps its own scroll position, and it comes back when that tab is
+            // selected again (at once, if it is the tab selected now).
+            if (cur != null) cur.Offset = scroll.Offset;
             cur = t;
             ShowState();
             Relayout();

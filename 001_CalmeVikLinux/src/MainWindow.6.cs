@@ -79,7 +79,7 @@ internal sealed partial class MainWindow : Window
             if (strokes.Count == 0) return "Нарисуйте подпись или загрузите её фото";
             try
             {
-                var rtb = new RenderTargetBitmap(new PixelSize((int)pad.Width * 3, (int)pad.Height * 3), new Vector(288, 288));
+                using var rtb = new RenderTargetBitmap(new PixelSize((int)pad.Width * 3, (int)pad.Height * 3), new Vector(288, 288));
                 rtb.Render(pad);
                 using var ms = new MemoryStream();
                 rtb.Save(ms);

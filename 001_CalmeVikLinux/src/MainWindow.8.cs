@@ -113,9 +113,9 @@ namespace CalmeVik.Linux
             var snap = from[from.Count - 1];
             try
             {
-                // The current state goes onto the opposite list before the snapshot is loaded,
+                // The current state goes onto the opposite list once the snapshot has loaded,
                 // inside one engine task.
-                await pdf.Run(() => { to.Add(d.ToBytes()); d.Load(snap); return 0; });
+                await pdf.Run(() => { var now = d.ToBytes(); d.Load(snap); to.Add(now); return 0; });
                 // The snapshot leaves its list only after the load succeeded.
                 from.RemoveAt(from.Count - 1);
                 TrimUndo(t);                // журнал противоположной стороны мог вырасти

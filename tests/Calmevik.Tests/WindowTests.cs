@@ -67,6 +67,13 @@ public class WindowTests
         var strip = w.Get<StackPanel>("tabStrip");
         ((Button)strip.Children[0]).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Assert.Equal("a.pdf", w.Cur!.Name);
+        // щелчок по текущей вкладке и повторное открытие её файла оставляют прокрутку на месте
+        var sc = w.Get<ScrollViewer>("scroll");
+        await w.Settle();
+        sc.Offset = new Vector(0, 900);
+        ((Button)strip.Children[0]).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await w.Open(a);
+        Assert.Equal(900, sc.Offset.Y);
         // изменённая вкладка спрашивает; «Отмена» оставляет её
         w.Cur.Doc.Modified = true;
         var close = w.Run("CloseTab", w.Cur);
