@@ -323,7 +323,7 @@ namespace PdfEditor
                         psi.ArgumentList.Add("--outdir");
                         psi.ArgumentList.Add(dir);
                         psi.ArgumentList.Add(f);
-                        Process p = Process.Start(psi);
+                        using Process p = Process.Start(psi);
                         // 120000 ms is 2 minutes. A hung process is killed and counts as failure.
                         if (!p.WaitForExit(120000)) { try { p.Kill(); } catch { } return false; }
                         string outp = Path.Combine(dir, Path.GetFileNameWithoutExtension(f) + ".pdf");

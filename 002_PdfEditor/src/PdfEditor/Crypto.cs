@@ -497,10 +497,11 @@ internal static class Crypto {
                     foreach (var v in a.Values)
                         md = v is System.Security.Cryptography.Pkcs.Pkcs9MessageDigest m ? m.MessageDigest : null;
             if (md == null) return null;
-            // Only these three hashes come from .NET. Any other OID goes to the provider and may
+            // Only these four hashes come from .NET. Any other OID goes to the provider and may
             // give null.
             byte[]? h = si.DigestAlgorithm.Value switch {
                 "2.16.840.1.101.3.4.2.1" => SHA256.Create().ComputeHash(data),
+                "2.16.840.1.101.3.4.2.2" => SHA384.Create().ComputeHash(data),
                 "1.3.14.3.2.26" => SHA1.Create().ComputeHash(data),
                 "2.16.840.1.101.3.4.2.3" => SHA512.Create().ComputeHash(data),
                 _ => Hash(data, si.DigestAlgorithm.Value), // ГОСТ — провайдер, без КриптоПро нельзя

@@ -21,9 +21,9 @@ internal static class PageRange {
 				} else {
 					err = "Не понял диапазон страниц"; return null;
 				}
-				// Checked before swapping. The message names the larger end.
+				// Checked before swapping. The message names the end that is out of range.
 				if (a < 1 || b < 1 || a > count || b > count) {
-					err = "в документе " + count + " стр. — нет страницы " + Math.Max(a, b); return null;
+					err = "в документе " + count + " стр. — нет страницы " + (a < 1 || a > count ? a : b); return null;
 				}
 				// Reversed ranges are allowed: "5-3" gives pages 3, 4, 5.
 				if (b < a) { var tmp = a; a = b; b = tmp; }

@@ -377,11 +377,13 @@ namespace PdfEditor {
         static readonly double pre = Since();                // до Main: загрузка CLR и JIT
         public static void Mark(string what) {
             if (done) return;
-            long now = sw.ElapsedMilliseconds;
             // The first column counts from process start, and the second is the gap since the
             // previous mark. With pre 180, now 40 and last 25, it shows 220 and +15.
-            lock (marks) marks.Add(string.Format("{0,7} мс  (+{1,5})  {2}", now + (long)pre, now - last, what));
-            last = now;
+            lock (marks) {
+                long now = sw.ElapsedMilliseconds;
+                marks.Add(string.Format("{0,7} мс  (+{1,5})  {2}", now + (long)pre, now - last, what));
+                last = now;
+            }
         }
         public static void Finish(string what) {
             if (done) return;

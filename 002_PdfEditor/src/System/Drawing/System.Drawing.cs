@@ -154,7 +154,8 @@ namespace System.Drawing
                 {
                     throw new ExternalException("картинку не удалось подготовить");
                 }
-                using (var data = SKImage.FromBitmap(bmp).Encode(format, q))
+                using (var img = SKImage.FromBitmap(bmp))
+                using (var data = img.Encode(format, q))
                 {
                     if (data == null) { throw new ExternalException("картинку не удалось сохранить"); }
                     data.SaveTo(s);
@@ -316,6 +317,7 @@ namespace System.Drawing
                     // 4.9e9 would overflow int and also exceeds Array.MaxLength.
                     if (w <= 0 || h <= 0 || (long)w * h > Array.MaxLength)
                     {
+                        foreach (var f in frames) { f.Dispose(); }
                         throw new ArgumentException("TIFF повреждён");
                     }
                     var buf = new int[w * h];
@@ -327,6 +329,7 @@ namespace System.Drawing
                         if (b.GetPixels() == IntPtr.Zero)
                         {
                             b.Dispose();
+                            foreach (var f in frames) { f.Dispose(); }
                             throw new ArgumentException("слишком большая картинка");
                         }
                         byte* p = (byte*)b.GetPixels();
