@@ -46,7 +46,7 @@ namespace PdfEditor
     }
 
     // Метки объектов страницы в PDFium.
-    static class Pf9
+    static class PfMarks
     {
         const string L = "pdfium";
         public const string Under = "CPUnder";

@@ -1,7 +1,7 @@
 using System.Drawing;
 
 namespace PdfEditor;
-internal struct PD { public double X, Y; public PD(double x, double y) { X = x; Y = y; } }
+internal struct PointD { public double X, Y; public PointD(double x, double y) { X = x; Y = y; } }
 internal class PageMap {
 		/// <summary>
 		/// Affine map: user = O + x·U + y·V, where x and y are display points.
@@ -13,17 +13,17 @@ internal class PageMap {
 			// Avoids division by zero. For such a degenerate map, ToDisp no longer inverts ToUser.
 			det = ux * vy - uy * vx; if (Math.Abs(det) < 1e-12) det = 1;
 		}
-		public PD ToUser(double x, double y) { return new PD(Ox + x * Ux + y * Vx, Oy + x * Uy + y * Vy); }
-		public PD ToDisp(double ux, double uy) { // экранные пункты (y вниз) из user space
+		public PointD ToUser(double x, double y) { return new PointD(Ox + x * Ux + y * Vx, Oy + x * Uy + y * Vy); }
+		public PointD ToDisp(double ux, double uy) { // экранные пункты (y вниз) из user space
 			double dx = ux - Ox, dy = uy - Oy;
 			// Inverse of the 2×2 part by Cramer's rule.
 			double x = (dx * Vy - dy * Vx) / det, y = (Ux * dy - Uy * dx) / det;
-			return new PD(x, y);
+			return new PointD(x, y);
 		}
 		/// <summary>
 		/// Direction vectors only, so the origin is not subtracted.
 		/// </summary>
-		public PD ToDispVec(double vx, double vy) { double x = (vx * Vy - vy * Vx) / det, y = (Ux * vy - Uy * vx) / det; return new PD(x, y); }
+		public PointD ToDispVec(double vx, double vy) { double x = (vx * Vy - vy * Vx) / det, y = (Ux * vy - Uy * vx) / det; return new PointD(x, y); }
 		public RectangleF DispRect(double l, double b, double r, double t) {
 			// All four corners are needed because rotation can make any corner the extreme.
 			var p = new[] { ToDisp(l, b), ToDisp(r, t), ToDisp(l, t), ToDisp(r, b) };
@@ -45,8 +45,8 @@ internal class PageMap {
 		public double[] Conjugate(double[] t) { // экранное преобразование → то же в user space
 			// Three points determine an affine map. They are 1000 apart and divided back
 			// afterwards.
-			var q = new[] { new PD(0, 0), new PD(1000, 0), new PD(0, 1000) };
-			var u = new PD[3];
+			var q = new[] { new PointD(0, 0), new PointD(1000, 0), new PointD(0, 1000) };
+			var u = new PointD[3];
 			for (int k = 0; k < 3; k++) {
 				var d = ToDisp(q[k].X, q[k].Y);
 				double dx = t[0] * d.X + t[2] * d.Y + t[4], dy = t[1] * d.X + t[3] * d.Y + t[5];

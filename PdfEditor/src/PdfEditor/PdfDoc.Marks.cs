@@ -37,9 +37,9 @@ namespace PdfEditor
                     // Углы в порядке чтения строки: верх-лево, верх-право, низ-лево, низ-право. Строка идёт по листу
                     // вдоль e, верх букв — вдоль n: так и на листе, повёрнутом на 90°, 180° или 270°.
                     var u = map.UserBox(r);
-                    var e = Along(tp, u, map); var n = new PD(-e.Y, e.X);
+                    var e = Along(tp, u, map); var n = new PointD(-e.Y, e.X);
                     double hw = (Math.Abs(e.X) * (u[2] - u[0]) + Math.Abs(e.Y) * (u[3] - u[1])) / 2, hh = (Math.Abs(n.X) * (u[2] - u[0]) + Math.Abs(n.Y) * (u[3] - u[1])) / 2;
-                    Func<double, double, PD> at = (x, y) => new PD((u[0] + u[2]) / 2 + x * e.X + y * n.X, (u[1] + u[3]) / 2 + x * e.Y + y * n.Y);
+                    Func<double, double, PointD> at = (x, y) => new PointD((u[0] + u[2]) / 2 + x * e.X + y * n.X, (u[1] + u[3]) / 2 + x * e.Y + y * n.Y);
                     var p1 = at(-hw, hh); var p2 = at(hw, hh); var p3 = at(-hw, -hh); var p4 = at(hw, -hh);
                     var q = new Pf.FS_QUADPOINTSF
                     {
@@ -97,7 +97,7 @@ namespace PdfEditor
         /// (PDFium отсчитывает угол по часовой стрелке: у матрицы [0 1 -1 0] он 3π/2).
         /// Букв нет — вправо по экрану, как рамку и провели.
         /// </summary>
-        static PD Along(IntPtr tp, double[] u, PageMap map)
+        static PointD Along(IntPtr tp, double[] u, PageMap map)
         {
             for (int i = 0, n = tp == IntPtr.Zero ? 0 : Pf.FPDFText_CountChars(tp); i < n; i++)
             {
@@ -108,11 +108,11 @@ namespace PdfEditor
                 if (ang < 0) break;
                 return Axis(Math.Cos(ang), -Math.Sin(ang));
             }
-            PD o = map.ToUser(0, 0), x = map.ToUser(1, 0);
+            PointD o = map.ToUser(0, 0), x = map.ToUser(1, 0);
             return Axis(x.X - o.X, x.Y - o.Y);
         }
 
-        static PD Axis(double x, double y) { return Math.Abs(x) >= Math.Abs(y) ? new PD(Math.Sign(x), 0) : new PD(0, Math.Sign(y)); }
+        static PointD Axis(double x, double y) { return Math.Abs(x) >= Math.Abs(y) ? new PointD(Math.Sign(x), 0) : new PointD(0, Math.Sign(y)); }
 
         /// <summary>Заметка-стикер: значок с левым верхним углом в точке pt (экранные пункты), текст — в Contents.</summary>
         public void AddNote(int page, PointF pt, string text)
@@ -237,7 +237,7 @@ namespace PdfEditor
         }
 
         static string F(double v) { return v.ToString("0.###", CultureInfo.InvariantCulture); }
-        static string Pt(PD p) { return F(p.X) + " " + F(p.Y); }
+        static string Pt(PointD p) { return F(p.X) + " " + F(p.Y); }
         static string Rgb(Color c) { return F(c.R / 255.0) + " " + F(c.G / 255.0) + " " + F(c.B / 255.0); }
         /// <summary>Строка для PDFium: UTF-16LE с нулём в конце.</summary>
         static byte[] Wide(string s) { return Encoding.Unicode.GetBytes((s ?? "") + "\0"); }

@@ -164,7 +164,7 @@ namespace PdfEditor
             o.Em = Math.Abs(size * (m.A * m.D - m.B * m.C) / len);
             if (o.Em < 0.1) o.Em = Math.Max(1, Math.Min(o.Box.Width, o.Box.Height));
             double s0 = double.MaxValue, s1 = double.MinValue;
-            foreach (var p in new[] { new PD(l, b), new PD(l, t), new PD(r, b), new PD(r, t) })
+            foreach (var p in new[] { new PointD(l, b), new PointD(l, t), new PointD(r, b), new PointD(r, t) })
             {
                 double s = p.X * o.Dx + p.Y * o.Dy;
                 s0 = Math.Min(s0, s); s1 = Math.Max(s1, s);

@@ -801,7 +801,7 @@ namespace PdfEditor
             };
         }
 
-        static PD Apply(Pf.Mx m, double x, double y) { return new PD(m.A * x + m.C * y + m.E, m.B * x + m.D * y + m.F); }
+        static PointD Apply(Pf.Mx m, double x, double y) { return new PointD(m.A * x + m.C * y + m.E, m.B * x + m.D * y + m.F); }
 
         // Линии разметки из пути: прямые горизонтальные и вертикальные отрезки обводки,
         // а тонкие залитые прямоугольники — одной линией по середине.
@@ -813,9 +813,9 @@ namespace PdfEditor
             int n = Pf.FPDFPath_CountSegments(o);
             if (n <= 0) return;
             bool drawn = false;
-            var pts = new List<PD>();
-            var segs = new List<(PD, PD)>();
-            PD cur = default, start = default;
+            var pts = new List<PointD>();
+            var segs = new List<(PointD, PointD)>();
+            PointD cur = default, start = default;
             for (int i = 0; i < n; i++)
             {
                 IntPtr s = Pf.FPDFPath_GetPathSegment(o, i);
