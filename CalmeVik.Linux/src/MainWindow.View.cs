@@ -327,7 +327,7 @@ internal sealed partial class MainWindow : Window
 
     // --- клавиши окна ---
 
-    void initEdit()
+    void InitEdit()
     {
         AddHandler(KeyDownEvent, OnWindowKey, RoutingStrategies.Tunnel);
     }

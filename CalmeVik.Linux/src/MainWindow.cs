@@ -133,8 +133,8 @@ internal sealed partial class MainWindow : Window
                 Zoom(Z * (e.Delta.Y > 0 ? 1.1 : 1.0 / 1.1));
             }
         }, RoutingStrategies.Tunnel);
-        initEdit();
-        initForm();
+        InitEdit();
+        InitForm();
         // ввод текста поля формы перехватываем у окна
         AddHandler(InputElement.TextInputEvent, OnFormText, RoutingStrategies.Tunnel);
 
