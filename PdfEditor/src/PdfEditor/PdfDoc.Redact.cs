@@ -153,7 +153,7 @@ namespace PdfEditor
                     int type = Pf.FPDFPageObj_GetType(o);
                     List<RCh> chs;
                     byObj.TryGetValue(o, out chs);
-                    if (type == 1)             // текст
+                    if (type == Pf.TEXT)       // текст
                     {
                         if (inside || chs == null || chs.All(c => c.Under || !Real(c.U))) Remove(pg, o);
                         else if (chs.Any(c => c.Under) && !SplitText(pg, o, i, chs)) return false;
@@ -164,7 +164,7 @@ namespace PdfEditor
                         else if (!PaintImage(pg, o, boxes, fill)) return false;
                     }
                     else if (inside) Remove(pg, o);
-                    else if (type == 5) return false;          // форма: внутрь неё не режем
+                    else if (type == Pf.FORM) return false;    // форма: внутрь неё не режем
                     // путь или заливка частью под рамкой остаются — их закрывает плашка
                 }
 

@@ -46,7 +46,7 @@ namespace PdfEditor
             for (int i = 0; i < n; i++)
             {
                 IntPtr o = Pf.FPDFPage_GetObject(pg, i);
-                if (Pf.FPDFPageObj_GetType(o) != 1) continue;
+                if (Pf.FPDFPageObj_GetType(o) != Pf.TEXT) continue;
                 IntPtr f = Pf.FPDFTextObj_GetFont(o);
                 if (f != IntPtr.Zero && Pf.FPDFFont_GetIsEmbedded(f) == 1 && FontName(f) == ps && HasGlyphs(f, text)) return f;
             }
@@ -59,8 +59,8 @@ namespace PdfEditor
             IntPtr t = Pf.FPDFPageObj_CreateTextObj(Doc, font, size);
             if (t == IntPtr.Zero) throw new Exception("не удалось создать текст");
             Pf.FPDFText_SetText(t, Wide(s));
-            float l, b, r, tp;
-            width = Pf.FPDFPageObj_GetBounds(t, out l, out b, out r, out tp) != 0 ? r - l : 0;
+            float l, b, r, top;
+            width = Pf.FPDFPageObj_GetBounds(t, out l, out b, out r, out top) != 0 ? r - l : 0;
             return t;
         }
 
@@ -181,7 +181,7 @@ namespace PdfEditor
             for (int i = 0; i < n; i++)
             {
                 IntPtr o = Pf.FPDFPage_GetObject(pg, i);
-                if (Pf.FPDFPageObj_GetType(o) != 1 || Pf.FPDFTextObj_GetTextRenderMode(o) == 3) continue;
+                if (Pf.FPDFPageObj_GetType(o) != Pf.TEXT || Pf.FPDFTextObj_GetTextRenderMode(o) == 3) continue;
                 var t = Read(o, i, map);
                 if (t != null) res.Add(t);
             }
@@ -278,7 +278,7 @@ namespace PdfEditor
             {
                 if (p.Index < 0 || p.Index >= n) return null;
                 IntPtr o = Pf.FPDFPage_GetObject(pg, p.Index);
-                if (Pf.FPDFPageObj_GetType(o) != 1) return null;
+                if (Pf.FPDFPageObj_GetType(o) != Pf.TEXT) return null;
                 var t = Read(o, p.Index, map);
                 if (t == null) return null;
                 res.Add(t);
