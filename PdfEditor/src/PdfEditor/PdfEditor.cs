@@ -133,7 +133,7 @@ namespace PdfEditor {
                                 touched = true;
                                 // A failing image is skipped, and the rest of the page goes on.
                                 // The error is printed only with CPDF_DEBUG.
-                                try { if (One(page, o, lv)) { changed = true; res.Changed++; } }
+                                try { if (Recompress(page, o, lv)) { changed = true; res.Changed++; } }
                                 catch (Exception ex) { if (Environment.GetEnvironmentVariable("CPDF_DEBUG") != null) Console.WriteLine("page " + p + ": " + ex); }
                             }
                             // картинки заменены: единичным преобразованием объекты помечаются
@@ -163,10 +163,10 @@ namespace PdfEditor {
             return res;
         }
 
-        static bool One(IntPtr p, IntPtr o, Level lv) {
+        static bool Recompress(IntPtr p, IntPtr o, Level lv) {
             // JPEG has no alpha, so re-encoding would flatten transparency.
             if (Pf.FPDFPageObj_HasTransparency(o) != 0) return false;   // у картинки есть прозрачные точки
-            string filter = " " + PdfDocFilter(o);
+            string filter = " " + ImageFilters(o);
             // Эти кодировки для сканов обычно мельче JPEG — не трогаем.
             if (filter.Contains("JBIG2") || filter.Contains("CCITT") || filter.Contains("JPX")) return false;
             Pf.ImgMeta m;
@@ -228,7 +228,7 @@ namespace PdfEditor {
             // This is reached only if the new JPEG is under 90% of the old stream, or, when a
             // colour image turns grey, under 130%. With raw 100000, that means below 90000 or
             // below 130000.
-            PdfDocLoadJpeg(p, o, jpg);
+            LoadJpeg(p, o, jpg);
             return true;
         }
 
@@ -236,7 +236,7 @@ namespace PdfEditor {
         static byte[] GrayJpeg(Bitmap b, int q) { return Conv.Jpeg(b, q); }
 
         // Кодировки потока картинки, по порядку; последняя — кодировка самих пикселей.
-        static string PdfDocFilter(IntPtr o) {
+        static string ImageFilters(IntPtr o) {
             StringBuilder sb = new StringBuilder();
             int n = Pf.FPDFImageObj_GetImageFilterCount(o);
             for (int i = 0; i < n; i++) {
@@ -250,7 +250,7 @@ namespace PdfEditor {
         }
 
         // JPEG-поток — в картинку как есть, без перекрашивания
-        static void PdfDocLoadJpeg(IntPtr p, IntPtr o, byte[] data) {
+        static void LoadJpeg(IntPtr p, IntPtr o, byte[] data) {
             Pdfium.GetBlockFn rd = delegate(IntPtr param, uint pos, IntPtr buf, uint size) {
                 // A read past the end returns 0, which PDFium treats as a failed read.
                 if (pos + size > data.Length) return 0;
