@@ -83,7 +83,7 @@ namespace CalmeVik.Linux
 
         private static Button Btn(string text, bool main = false)
         {
-            var b = new Button
+            return new Button
             {
                 Content = text,
                 Padding = new Thickness(main ? 16 : 10, 5),
@@ -95,7 +95,6 @@ namespace CalmeVik.Linux
                 Foreground = main ? Brushes.White : Pal.B(Pal.BarText),
                 FontWeight = main ? FontWeight.SemiBold : FontWeight.Normal,
             };
-            return b;
         }
 
         private static TextBlock Label(string t, double w = 0)
@@ -132,8 +131,8 @@ namespace CalmeVik.Linux
         {
             // Only whole percentages from 80 to 250 are honoured; "авто", text that won't parse or
             // an out-of-range number all fall back to the screen-based value.
-            Pal.UiK = PdfEditor.App.UiK = int.TryParse(PdfEditor.Cfg.Get("РазмерИнтерфейса", "авто"), out int K) && K >= 80 && K <= 250
-                ? K / 100.0 : AutoUiK();
+            Pal.UiK = PdfEditor.App.UiK = int.TryParse(PdfEditor.Cfg.Get("РазмерИнтерфейса", "авто"), out int pct) && pct >= 80 && pct <= 250
+                ? pct / 100.0 : AutoUiK();
             scaled.LayoutTransform = new ScaleTransform(Pal.UiK, Pal.UiK);
             if (cur != null) Relayout();
         }
@@ -168,11 +167,11 @@ namespace CalmeVik.Linux
             foreach (int p in new[] { 100, 110, 125, 150, 175, 200 }) Add(p + " %", p.ToString());
             m.Items.Add(new Separator());
             m.Items.Add(new MenuItem { Header = "Тема", IsEnabled = false });
-            string cur = PdfEditor.App.ThemeName;
+            string curTheme = PdfEditor.App.ThemeName;
             foreach (string tn in PdfEditor.Themes.Names)
             {
                 string name = tn;
-                var it = new MenuItem { Header = (cur == name ? "✓ " : "    ") + name };
+                var it = new MenuItem { Header = (curTheme == name ? "✓ " : "    ") + name };
                 it.Click += (_, _) => SetTheme(name);
                 m.Items.Add(it);
             }

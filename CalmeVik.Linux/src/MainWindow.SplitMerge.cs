@@ -18,12 +18,12 @@ using Avalonia.Threading;
 
 namespace CalmeVik.Linux;
 
-/// <summary>Визуальный редактор PDF — прямое перенесение EditorForm.</summary>
+/// <summary>Визуальный редактор PDF.</summary>
 internal sealed partial class MainWindow : Window
 {
     // === Разделить и сжать ====================================================
 
-    /// <summary>Разделить PDF на части — DividePdfForm. По страницам, по диапазонам или по размеру.</summary>
+    /// <summary>Разделить PDF на части. По страницам, по диапазонам или по размеру.</summary>
     private async Task SplitPdf()
     {
         int count = doc.Count;
@@ -66,7 +66,7 @@ internal sealed partial class MainWindow : Window
             (r[1] > 0 ? $"\n\nСтраниц больше лимита сами по себе: {r[1]}" : ""));
     }
 
-    /// <summary>Уменьшить размер PDF — ShrinkPdfForm. Картинки и сканы пережимаются; результат — новый файл.</summary>
+    /// <summary>Уменьшить размер PDF. Картинки и сканы пережимаются; результат — новый файл.</summary>
     private async Task ShrinkPdf()
     {
         var d = doc;
@@ -105,7 +105,7 @@ internal sealed partial class MainWindow : Window
 
     // === Объединить ===========================================================
 
-    /// <summary>Объединить PDF — MergePdfForm (список, порядок, добавить/убрать).</summary>
+    /// <summary>Объединить PDF (список, порядок, добавить/убрать).</summary>
     private async Task MergePdf()
     {
         var list = new ObservableCollection<string>();
@@ -223,7 +223,7 @@ internal sealed partial class MainWindow : Window
 
     // === Панель инструментов ==================================================
 
-    /// <summary>Панель активного инструмента — EditToolbarForm. Варианты с правкой открываются в окне.</summary>
+    /// <summary>Панель активного инструмента. Варианты с правкой открываются в окне.</summary>
     private Border BuildEditBar()
     {
         editTitle = new TextBlock { FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center,
@@ -234,13 +234,13 @@ internal sealed partial class MainWindow : Window
         done.Click += (s, e) => SetTool(ETool.None);
         var row = new WrapPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         row.Children.Add(editTitle); row.Children.Add(editOpts);
-        var grid = new DockPanel();            // встык: кнопка прижата РОВНО к правому краю — без отступа выглядит случайной
+        var dock = new DockPanel();            // встык: кнопка прижата РОВНО к правому краю — без отступа выглядит случайной
         DockPanel.SetDock(done, Dock.Right);
-        grid.Children.Add(done); grid.Children.Add(row);
+        dock.Children.Add(done); dock.Children.Add(row);
         return editBar = new Border
         {
             Background = Pal.B(Mix(Pal.Accent, Pal.Panel, 0.86)), BorderBrush = Pal.B(Pal.Line),
-            BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(Gap, 7), Child = grid, IsVisible = false,
+            BorderThickness = new Thickness(0, 0, 0, 1), Padding = new Thickness(Gap, 7), Child = dock, IsVisible = false,
         };
     }
 

@@ -96,7 +96,7 @@ internal static class Dialogs
             Margin = new Thickness(20), Spacing = 16,
             Children = { body, buttons },
         };
-        var w = new Window
+        return new Window
         {
             Title = title,
             Content = new LayoutTransformControl { Child = sp, LayoutTransform = new ScaleTransform(Pal.UiK, Pal.UiK) },
@@ -106,7 +106,6 @@ internal static class Dialogs
             MinWidth = 360, MaxWidth = 560 * Pal.UiK,   // содержимое увеличено на UiK — окно тоже
             Background = Pal.B(Pal.Panel),
         };
-        return w;
     }
 
     static Button Btn(string t, bool main) => new Button
