@@ -88,10 +88,10 @@ namespace PdfEditor
                 // therefore goes into Rot instead of the pixels.
                 if (Ext(f) == ".jpg" || Ext(f) == ".jpeg" || Ext(f) == ".jpe" || Ext(f) == ".jfif")
                 {
-                    int ex = ExifOrientation(raw);
+                    int orient = ExifOrientation(raw);
                     // Only 3, 6 and 8 turn the page. Mirrored orientations (2, 4, 5, 7) and
                     // unknown values become 0.
-                    int rot = ex == 6 ? 90 : ex == 8 ? 270 : ex == 3 ? 180 : 0;
+                    int rot = orient == 6 ? 90 : orient == 8 ? 270 : orient == 3 ? 180 : 0;
                     list.Add(new PdfDoc.Jpeg { Data = raw, W = img.Width, H = img.Height, Rot = rot });
                     return list;
                 }

@@ -151,10 +151,10 @@ internal static class Crypto {
             string[] ts = testPfx.Split(';');
             byte[] pb = File.ReadAllBytes(ts[0]);
             var h = GCHandle.Alloc(pb, GCHandleType.Pinned);
-            var barr = new Blob { Size = pb.Length, Data = h.AddrOfPinnedObject() };
+            var pfxBlob = new Blob { Size = pb.Length, Data = h.AddrOfPinnedObject() };
             // The PFX array is pinned only for the import call. An absent password part is passed
             // as "".
-            store = PFXImportCertStore(ref barr, ts.Length > 1 ? ts[1] : "", 0);
+            store = PFXImportCertStore(ref pfxBlob, ts.Length > 1 ? ts[1] : "", 0);
             h.Free();
         } else {
             store = CertOpenSystemStore(IntPtr.Zero, "MY");
@@ -324,18 +324,18 @@ internal static class Crypto {
                 if (dig != null) {
                     // signingCertificateV2 = SEQUENCE{ SEQUENCE{ ESSCertIDv2{алгоритм (кроме SHA-256 по умолчанию), OCTET STRING{хэш сертификата}} } }
                     byte[] algId = c.Digest == "2.16.840.1.101.3.4.2.1" || c.Digest == "1.3.14.3.2.26" ? [] : Der(0x30, OidDer(c.Digest));
-                    byte[] da = algId.Length > 0 ? Der(0x30, algId, Der(0x04, dig)) : Der(0x30, Der(0x04, dig));
-                    var md = Der(0x30, Der(0x30, da));
-                    var bb = new Blob { Size = md.Length, Data = Pin(md) };
+                    byte[] certId = algId.Length > 0 ? Der(0x30, algId, Der(0x04, dig)) : Der(0x30, Der(0x04, dig));
+                    var sigCert = Der(0x30, Der(0x30, certId));
+                    var bb = new Blob { Size = sigCert.Length, Data = Pin(sigCert) };
                     attrs.Add(new Attr { Oid = Ansi("1.2.840.113549.1.9.16.2.47"), Count = 1, Values = Pin(StructBytes(bb)) });
                 }
 
                 int astSize = Marshal.SizeOf(typeof(Attr));
                 // At least one byte is allocated, so the call stays valid when there are no
                 // attributes (withTime off and no certificate hash). AuthCount is then 0.
-                IntPtr aar = Marshal.AllocHGlobal(Math.Max(1, astSize * attrs.Count));
-                free.Add(aar);
-                for (int i = 0; i < attrs.Count; i++) Marshal.StructureToPtr(attrs[i], new IntPtr(aar.ToInt64() + i * astSize), false);
+                IntPtr attrsArr = Marshal.AllocHGlobal(Math.Max(1, astSize * attrs.Count));
+                free.Add(attrsArr);
+                for (int i = 0; i < attrs.Count; i++) Marshal.StructureToPtr(attrs[i], new IntPtr(attrsArr.ToInt64() + i * astSize), false);
                 // A one-element array holding the signer's context, so the signer certificate is
                 // embedded in the message.
                 IntPtr certsArr = Marshal.AllocHGlobal(IntPtr.Size);
@@ -348,7 +348,7 @@ internal static class Crypto {
                     Cert = c.Ctx,
                     Hash = new AlgId { Oid = Ansi(c.Digest) },
                     CertCount = 1, Certs = certsArr,
-                    AuthCount = attrs.Count, Auth = aar,
+                    AuthCount = attrs.Count, Auth = attrsArr,
                 };
                 int sz = 0;
                 // Size query with a null output buffer. The second call fills the buffer.
@@ -465,10 +465,10 @@ internal static class Crypto {
             ReadTime(r, sig);
             // дополнительно: messageDigest подписи против хэша диапазонов файла
             if (r.Ok) {
-                long kap = 0; foreach (var rg in ranges) kap += rg.Value;
-                var data = new byte[kap];
-                long kk = 0;
-                foreach (var rg in ranges) { Array.Copy(file, rg.Key, data, kk, rg.Value); kk += rg.Value; }
+                long dataLen = 0; foreach (var rg in ranges) dataLen += rg.Value;
+                var data = new byte[dataLen];
+                long pos = 0;
+                foreach (var rg in ranges) { Array.Copy(file, rg.Key, data, pos, rg.Value); pos += rg.Value; }
                 // null means the digest could not be computed (no messageDigest or no provider).
                 // Only a definite mismatch overturns a positive result.
                 if (DigestMatches(sig, data) == false) {

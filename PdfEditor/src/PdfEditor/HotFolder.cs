@@ -124,14 +124,14 @@ namespace PdfEditor
             // The name includes the user, so the window and a scheduled run for the same user
             // never process the folder at once. Without a Global prefix the name is scoped to the
             // session.
-            using (var busy = new Mutex(false, "CalmeVik-HotFolder-" + Environment.UserName))
+            using (var mutex = new Mutex(false, "CalmeVik-HotFolder-" + Environment.UserName))
             {
                 // Zero timeout: a second caller gets a message back instead of waiting.
-                try { got = busy.WaitOne(0); }
+                try { got = mutex.WaitOne(0); }
                 catch (AbandonedMutexException) { got = true; }
                 if (!got) return "папка уже обрабатывается";
                 try { return Process(dir, cancel, progress); }
-                finally { busy.ReleaseMutex(); }
+                finally { mutex.ReleaseMutex(); }
             }
         }
 

@@ -62,9 +62,9 @@ internal static class SubmitRun
     {
         string pg = sheets ? " на " + pages + " л" : "";
         // With pages = 2, pg is " на 2 л" (7 chars), so the stem gets 85 − 4 − 7 = 74.
-        int nn = 85 - ".pdf".Length - pg.Length;
-        if (nn < 8) nn = 8;
-        string stem = Trim(Clean(title), nn);
+        int stemMax = 85 - ".pdf".Length - pg.Length;
+        if (stemMax < 8) stemMax = 8;
+        string stem = Trim(Clean(title), stemMax);
 
         string name = stem + pg + ".pdf";
         // The page suffix and extension also count toward 85 chars and 160 bytes, and punctuation

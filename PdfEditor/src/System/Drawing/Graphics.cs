@@ -275,22 +275,22 @@ namespace System.Drawing
                 string l = lines[i];
                 // Не влезающая строка обрезается с троеточием; ширина берётся фактическая.
                 float maxW = r.Width > 0 ? r.Width - 2 * edge : float.MaxValue;
-                float maxWidth = TextRuns.Width(skf, font, l);
-                if (maxWidth > maxW && (sf.Trimming == StringTrimming.EllipsisCharacter
-                                        || sf.Trimming == StringTrimming.EllipsisWord))
+                float lineW = TextRuns.Width(skf, font, l);
+                if (lineW > maxW && (sf.Trimming == StringTrimming.EllipsisCharacter
+                                     || sf.Trimming == StringTrimming.EllipsisWord))
                 {
                     // Characters come off the end until text plus ellipsis fits. If nothing fits,
                     // only the ellipsis remains, even when it is wider than maxW.
                     while (l.Length > 0 && TextRuns.Width(skf, font, l + "…") > maxW)
                         l = l[..^1];
                     l = l.TrimEnd() + "…";
-                    maxWidth = TextRuns.Width(skf, font, l);
+                    lineW = TextRuns.Width(skf, font, l);
                 }
                 // Horizontal alignment needs a width. Center ignores the margins, while Near and
                 // Far keep them.
                 float x = r.Width <= 0 ? r.X + edge
-                    : sf.Alignment == StringAlignment.Center ? r.X + (r.Width - maxWidth) / 2
-                    : sf.Alignment == StringAlignment.Far ? r.Right - edge - maxWidth
+                    : sf.Alignment == StringAlignment.Center ? r.X + (r.Width - lineW) / 2
+                    : sf.Alignment == StringAlignment.Far ? r.Right - edge - lineW
                     : r.X + edge;
                 // Ascent is negative, so subtracting it moves from the line top down to the
                 // baseline.
