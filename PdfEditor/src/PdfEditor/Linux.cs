@@ -99,7 +99,7 @@ namespace PdfEditor
                     return b.StartsWith(prefer);
                 }).ToList();
                 if (cand.Count == 0) continue;
-                string pick = cand.FirstOrDefault(delegate(string x) { string b = Simple(x); return b.EndsWith(want.Length == 0 ? "regular" : want); });
+                string pick = cand.FirstOrDefault(delegate(string x) { return Simple(x).EndsWith(want.Length == 0 ? "regular" : want); });
                 if (pick == null) pick = cand.OrderBy(delegate(string x) { return x.Length; }).First();   // короче — базовое начертание: Regular вместо Condensed и Narrow
                 used = Path.GetFileNameWithoutExtension(pick);
                 Remember(key, pick, used);

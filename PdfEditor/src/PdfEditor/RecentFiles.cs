@@ -6,7 +6,7 @@ internal static class RecentFiles {
 			var list = new List<string>();
 			// Empty entries and duplicates are dropped on read. Comparison is ordinal, so paths
 			// differing only in case are separate entries.
-			foreach (var raw in Cfg.Get(key, "").Split('|')) { var p = raw; if (p.Length > 0 && !list.Exists(x => string.Equals(x, p, StringComparison.Ordinal))) list.Add(p); }
+			foreach (var p in Cfg.Get(key, "").Split('|')) { if (p.Length > 0 && !list.Exists(x => string.Equals(x, p, StringComparison.Ordinal))) list.Add(p); }
 			return list;
 		}
 		static void SaveBar(string key, List<string> l) => Cfg.Set(key, string.Join("|", l.ToArray()));
