@@ -281,7 +281,7 @@ namespace PdfEditor
                 app = Activator.CreateInstance(t);
                 // Word takes a numeric alert level, while Excel and PowerPoint take a boolean.
                 // Failure is ignored.
-                try { Set(app, "DisplayAlerts", progId.StartsWith("Word") ? (object)0 : (object)false); } catch { }
+                try { Set(app, "DisplayAlerts", progId.StartsWith("Word") ? 0 : false); } catch { }
                 work(app);
                 return null;
             }

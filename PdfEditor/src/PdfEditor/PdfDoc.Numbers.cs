@@ -11,8 +11,7 @@ namespace PdfEditor
         /// </summary>
         public void AddPageNumbers(int[] pages, Func<int, string> text, int place, float size, float margin)
         {
-            string used;
-            IntPtr font = LoadSystemFont("Arial", false, false, out used);
+            IntPtr font = LoadSystemFont("Arial", false, false, out _);
             try
             {
                 foreach (int i in pages)

@@ -11,8 +11,7 @@ namespace PdfEditor
         /// </summary>
         public void AddOcrLayer(int page, List<OcrWord> words)
         {
-            string used;
-            IntPtr font = LoadSystemFont("Arial", false, false, out used);
+            IntPtr font = LoadSystemFont("Arial", false, false, out _);
             IntPtr pg = Pdfium.FPDF_LoadPage(Doc, page);
             try
             {

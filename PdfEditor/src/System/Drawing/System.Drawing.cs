@@ -129,7 +129,7 @@ namespace System.Drawing
                 {
                     // The match is by reference, so only the shared Encoder.Quality instance
                     // counts. The last matching parameter wins.
-                    if (p != null && (object)p.Encoder == (object)Imaging.Encoder.Quality) { q = p.Value; }
+                    if (p != null && p.Encoder == Imaging.Encoder.Quality) { q = p.Value; }
                 }
             }
             // Quality is clamped to 0..100. A null codec means JPEG.
